@@ -1,0 +1,12 @@
+/*
+ * Declares the immutable record that carries one memory alert.
+ */
+namespace FreeMyMemory.Core.Advisor;
+
+public sealed record Alert(
+    string Kind,
+    string Message,
+    string GroupKey,
+    IReadOnlyList<string>? Args = null,
+    string? Tip = null,
+    bool StillGrowing = false);

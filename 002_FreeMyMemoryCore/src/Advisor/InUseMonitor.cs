@@ -1,0 +1,277 @@
+/*
+ * Decides whether a candidate program is in use, and feeds the in-use tracker from two sources
+ * that never overlap. Observe takes the open window's snapshots while Watching is true.
+ * ObserveFromTray takes background snapshots while the window is closed and alerts are on. Both
+ * paths pass Tracker.IsDue, and the tray path adds its own four-second guard, claimed under a
+ * lock, so two passes cannot record the same look. Detector reads go through SafeRead, so a
+ * failing reader yields no activity. Check, IsBusyUnused and IsInUseNow ask the same tracker, and
+ * IsInUseNow reads any failure as in use.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using FreeMyMemory.Core.Metrics;
+using FreeMyMemory.Core.Model;
+using FreeMyMemory.Core.Safety;
+
+namespace FreeMyMemory.Core.Advisor;
+
+/// <summary>
+/// Implements IInUseJudge by handing every judgement to the InUseTracker it owns. What it adds is
+/// the gating of who may feed that tracker, and when.
+/// </summary>
+public sealed class InUseMonitor : IInUseJudge
+{
+    /// <summary>
+    /// Watch from the tray recommendation while the window is closed (0.5.128,
+    /// exe.27). Off: the slide is back to minute 1 with the window closed.
+    /// </summary>
+    public static readonly bool WatchFromTray = true;
+
+    /// <summary>
+    /// How often (4 s) the window-closed reader polls the meter to tell whether
+    /// the recommendation moved (0.5.128, exe.27). One monitor pass per minute
+    /// (MaintenanceCheck.ApplyMinimumInterval) is too slow a picture: a tab that
+    /// went quiet a minute or two ago still reads as what it was until the next
+    /// pass, and a second pass runs 30 s after a move even if nothing moved. Four
+    /// seconds matches PollEvery, the window while it is open, the same read
+    /// every 2 s, so a pooled orange still downgrades and an overlay opened in a
+    /// tray popup still clears.
+    ///
+    /// The refresh itself reads nothing: TrayRecommendationSearcher asks the
+    /// background Searcher whether a compute is wanted or already running and
+    /// reads tray.json when it is not. The meter is fail-open, the disk tally and
+    /// the recommendation are cached the same way, and the 5 s poll watches the
+    /// live service, not this.
+    ///
+    /// A pass that moves nothing repaints nothing, so the cadence that is visible
+    /// is unchanged: one repaint a minute at most. The pass stays sequential,
+    /// Collect, then the PID scan, then the rate.
+    /// </summary>
+    public static readonly TimeSpan TrayEvery = TimeSpan.FromSeconds(4);
+
+    /// <summary>
+    /// Half a poll of slack on the 4 s guard, so a monitor pass that fires a few
+    /// milliseconds early, the 5 s poll landing just under the gap, does not
+    /// park the look for a whole extra minute.
+    /// </summary>
+    private static readonly TimeSpan TraySlack = TimeSpan.FromMilliseconds(500);
+
+    /// <summary>
+    /// The activity reader, replaceable through the constructor. The default, ReadActivity, reads
+    /// audio session peaks and the microphone state.
+    /// </summary>
+    private readonly Func<IReadOnlyList<ProcessSample>, ActivityReading> _readActivity;
+    /// <summary>
+    /// Volatile because the window's timer writes it while the background worker reads it on
+    /// another thread.
+    /// </summary>
+    private volatile bool _watching;
+
+    /// <summary>
+    /// The last look from a tray pass, UTC (0.5.128, exe.27): a second monitor
+    /// pass while the window is closed and the background refresh is mid-read
+    /// cannot pile a second ObserveFromTray behind the first.
+    /// </summary>
+    private DateTime? _lastTrayLook;
+    /// <summary>
+    /// Covers only the due checks and the claim of _lastTrayLook. The tracker call runs after the
+    /// lock is released, so the lock is never held while candidates are rated or detectors are
+    /// read.
+    /// </summary>
+    private readonly object _trayGate = new();
+
+    public InUseMonitor(
+        Func<int, DateTime?> lastForegroundUtc,
+        Func<IReadOnlyList<ProcessSample>, ActivityReading>? readActivity = null,
+        int? processorCount = null)
+    {
+        // The processor count defaults to the machine's. It is injectable along with the
+        // foreground lookup, so the tracker can be built on fixed inputs.
+        Tracker = new InUseTracker(processorCount ?? Environment.ProcessorCount, lastForegroundUtc);
+        _readActivity = readActivity ?? ReadActivity;
+    }
+
+    public InUseTracker Tracker { get; }
+
+    /// <summary>
+    /// True only while the window's timer is running, so the monitor has been
+    /// watching for at least one poll (15-22-02: the nudge was firing on a
+    /// screen that was already showing the recommendation). The worker reads
+    /// this too: a closed window must not read memory (0.5.127, exe.26), so the
+    /// gate that decides whether the monitor is fed is the same one that decides
+    /// whether the worker samples, and there is no window in which the monitor
+    /// is fed but the worker is not.
+    /// </summary>
+    public bool Watching
+    {
+        get => _watching;
+        set => _watching = value;
+    }
+
+    /// <summary>
+    /// Note one snapshot. Run this from the background worker on every
+    /// collection, not only while the window's timer is up (exe.28 through
+    /// exe.31), and only while the window is open (0.5.127, exe.26): tray
+    /// recommendations on the maintenance task's minute-spaced passes.
+    /// </summary>
+    public void Observe(MetricsSnapshot snapshot, IReadOnlyList<RatedGroup> open)
+    {
+        ArgumentNullException.ThrowIfNull(snapshot);
+        ArgumentNullException.ThrowIfNull(open);
+        // A window snapshot is dropped when the window is not watching, or when the tracker is not
+        // due at this instant. Window passes closer together than the tracker's interval therefore
+        // record nothing.
+        if (!_watching || !Tracker.IsDue(snapshot.TakenUtc))
+        {
+            return;
+        }
+
+        // Re-check inside the call (hotfix 0.5.128, exe.28): a tray look that
+        // ran between the gate above and this line is still inside its minute,
+        // so the late window pass records nothing.
+        Tracker.Observe(snapshot.TakenUtc, snapshot.Processes, open.Select(r => r.Group), SafeRead(snapshot.Processes),
+            lookReady: false);
+    }
+
+    /// <summary>
+    /// Do the tray passes feed the monitor? True while the window is closed,
+    /// because the window feeds it itself while it is open, and alerts are on
+    /// (0.5.128, exe.27): with alerts off nobody and nothing can hear a
+    /// recommendation, so there is nothing to remember. The slide's own last
+    /// word is the seam, one source on each side, and it returns the moment the
+    /// window opens. The meter stays gated, it is the cost, not this switch.
+    /// </summary>
+    public static bool LooksFromTray(bool windowWatching, bool alertsOn) =>
+        WatchFromTray && !windowWatching && alertsOn;
+
+    /// <summary>
+    /// Is the window-closed look due? True with no previous look, on the minute
+    /// after one, false inside the guard. It does not read DateTime.UtcNow: the
+    /// caller snaps the pass time once and hands it here, so the gates in
+    /// InUseTracker and here see the same now (0.5.270, 0.5.272).
+    /// </summary>
+    public static bool TrayLookDue(DateTime? lastUtc, DateTime nowUtc) =>
+        lastUtc is not { } last || nowUtc < last || (nowUtc - last) >= TrayEvery - TraySlack;
+
+    /// <summary>
+    /// Note one snapshot from the window-closed look (0.5.272). The rate
+    /// side's contract writes that the InrunWrite fuse refuses a second pass
+    /// while the worker is still reading candidates (0.5.271); this guards
+    /// the write-the-file side that the fuse does not see.
+    /// </summary>
+    public bool ObserveFromTray(MetricsSnapshot snapshot,
+        Func<AppGroup, RatedItem> rate, bool alertsOn)
+    {
+        ArgumentNullException.ThrowIfNull(snapshot);
+        ArgumentNullException.ThrowIfNull(rate);
+
+        var at = snapshot.TakenUtc;
+
+        // The check and the claim share one lock, so of two tray passes arriving together only the
+        // first can pass; it writes its time before the second reads it. With TrayEvery 4 s and
+        // 0.5 s of slack, a look at 10:00:00 lets the next through from 10:00:03.5. A pass time
+        // earlier than the last look also passes, so a clock set back does not stall the look.
+        lock (_trayGate)
+        {
+            // alertsOn goes through the caller once, not again here: the bell may
+            // have flipped between the two reads, and one answer per pass is the
+            // contract.
+            if (!LooksFromTray(_watching, alertsOn)
+                || !TrayLookDue(_lastTrayLook, at)
+                || !Tracker.IsDue(at))
+            {
+                return false;
+            }
+
+            // The slot is claimed before any rating. A pass that later throws still counts as the
+            // last look, and the next one waits out the guard.
+            _lastTrayLook = at;
+        }
+
+        // An exception from rating, from filtering the open candidates or from the tracker is
+        // caught below, and the pass reports false.
+        try
+        {
+            // Only the open candidates, as the window feeds them.
+            var open = HomeAdvisor.RateAll(snapshot, rate)
+                .Where(HomeAdvisor.IsOpen)
+                .Select(r => r.Group);
+            return Tracker.Observe(at, snapshot.Processes, open,
+                SafeRead(snapshot.Processes),
+                lookReady: false);
+        }
+        catch (Exception)
+        {
+            // Any failure means nothing was recorded, but the claimed _lastTrayLook is kept.
+            return false;
+        }
+    }
+
+    /// <summary>The tracker's call for one candidate, from its own data.</summary>
+    public InUseReason Check(RatedGroup group, DateTime nowUtc)
+    {
+        ArgumentNullException.ThrowIfNull(group);
+        return Tracker.Check(group.Group, group.ConsoleHost, nowUtc);
+    }
+
+    /// <summary>Busy for a while on nothing heard (the orange cell's rule).</summary>
+    public bool IsBusyUnused(RatedGroup group, DateTime nowUtc)
+    {
+        ArgumentNullException.ThrowIfNull(group);
+        return Tracker.IsBusyUnused(group.Group, group.ConsoleHost, nowUtc);
+    }
+
+    /// <summary>
+    /// Answers from a fresh snapshot, not from history. The console host is found among the
+    /// snapshot's processes by PID, the detectors are read once, and any reason other than None
+    /// counts as in use.
+    /// </summary>
+    public bool IsInUseNow(AppGroup group, MetricsSnapshot? fresh)
+    {
+        ArgumentNullException.ThrowIfNull(group);
+        if (fresh is null)
+        {
+            return true; // never sample blind (exe.23): an unreadable system reads as in use
+        }
+
+        try
+        {
+            var host = Processes.ConsoleHosts.FindHost(group, Processes.ConsoleHosts.ByPid(fresh.Processes));
+            // Judged at the wall clock, not at fresh.TakenUtc, so an older snapshot is weighed at
+            // the moment of the call.
+            var now = DateTime.UtcNow;
+            return Tracker.CheckNow(group, host, fresh.Processes, SafeRead(fresh.Processes), now) != InUseReason.None;
+        }
+        catch (Exception)
+        {
+            return true; // a scan that fails reads as in use, the honest side (exe.23)
+        }
+    }
+
+    /// <summary>
+    /// One read of the three detectors, in the background from a sampling worker
+    /// (0.3.74): the audio AudIO-20s include a native peak read per session and the
+    /// microphone read a registry walk, so the window's monitor never finds any
+    /// waiting when it asks.
+    /// </summary>
+    public static ActivityReading ReadActivity(IReadOnlyList<ProcessSample> processes) =>
+        new(AudioSessions.ReadPeaks(),
+            MicrophoneInUse.Pids(processes, MicrophoneInUse.Read()));
+
+    /// <summary>
+    /// Wraps the injected reader so a detector failure never reaches Observe, ObserveFromTray or
+    /// IsInUseNow; each of them gets ActivityReading.Nothing instead.
+    /// </summary>
+    private ActivityReading SafeRead(IReadOnlyList<ProcessSample> processes)
+    {
+        try
+        {
+            return _readActivity(processes);
+        }
+        catch (Exception)
+        {
+            return ActivityReading.Nothing; // a blind reader never invents a call
+        }
+    }
+}
