@@ -46,9 +46,9 @@ public static class OfferedActions
     {
         ArgumentNullException.ThrowIfNull(f);
 
-        // Hidden copies and closed services are information rows. Apart from close on a closable
+        // Hidden copies and turned-off rows are information rows. Apart from close on a closable
         // hidden copy, the only action they can offer is turning on.
-        var info = f.Sort is RowSort.HiddenCopy or RowSort.ClosedService;
+        var info = f.Sort is RowSort.HiddenCopy or RowSort.TurnedOff or RowSort.OtherTools;
         // Any of these three conditions suppresses close and force stop, but keep off does not
         // check it.
         var chip = InUseChip.HidesActions(f.InUse, f.InUseChipOnly) || f.HiddenCopyInUse || f.InformationOnly;

@@ -109,7 +109,7 @@ public static class PerformancePage
 
     /// <summary>How much history each window covers.</summary>
     public static TimeSpan Duration(HistoryWindow w) =>
-        w == HistoryWindow.Last5Minutes ? TimeSpan.FromMinutes(5) : TimeSpan.FromSeconds(60);
+        w == HistoryWindow.FiveMinutes ? TimeSpan.FromMinutes(5) : TimeSpan.FromSeconds(60);
 
     /// <summary>Points needed to fill a window at the interval samples arrive on. Rounded up so a final partial
     /// interval still shows, with a floor of two because a single point is not a series and a cap of 600 points as a

@@ -127,7 +127,7 @@ public static class RowPolicy
         if (r == Rating.Locked)
             return (BlockReason.WindowsNeedsIt, null);
         if (min is null)
-            return (keepOff ? BlockReason.CannotKeepOff : BlockReason.CannotStop, null);
-        return (BlockReason.NeedsHigherLevel, min);
+            return (keepOff ? BlockReason.NeverKeepOff : BlockReason.CannotStop, null);
+        return (BlockReason.NeedsLevel, min);
     }
 }

@@ -238,7 +238,7 @@ public sealed partial class StartupRepository : IStartupRepository, IDisposable
     /// <summary>
     /// Entries a channel added before it threw stay in the list; only OutOfMemoryException escapes.
     /// </summary>
-    private static void Guard(Action read)
+    private static void Guard(System.Action read)
         { try { read(); } catch (Exception ex) when (ex is not OutOfMemoryException) { /* a channel the account cannot read contributes nothing */ } }
 
     /// <summary>
