@@ -117,13 +117,13 @@ public sealed class AppHost : IDisposable
         // Two command-line readers are passed: the metrics sampler's own Read, which CommandLineOf
         // also uses, and ProcessCommandLineReader.ReadFresh.
         HiddenCopies = new HiddenCopyMonitor(
-            readOrNull: Metrics.CommandLines.Read,
-            readOrMiss: ProcessCommandLineReader.ReadFresh,
-            browsers: BrowserFolders.Live(),
-            displayName: p => DisplayNames.Default.For(Catalog.FindProcess(p.ExeName), p.Path, p.ExeName),
-            listenings: TcpTable.Read,
+            commandLine: Metrics.CommandLines.Read,
+            freshCommandLine: ProcessCommandLineReader.ReadFresh,
+            folders: BrowserFolders.Live(),
+            name: p => DisplayNames.Default.For(Catalog.FindProcess(p.ExeName), p.Path, p.ExeName),
+            readTcp: TcpTable.Read,
             watching: WatchHiddenCopies,
-            coreCount: Environment.ProcessorCount);
+            processorCount: Environment.ProcessorCount);
         Growth = new GrowthWatch(WatchGrowth);
         // Handlers run in the order they subscribe: growth first, then in-use, then the
         // usual-memory handler.
@@ -173,9 +173,9 @@ public sealed class AppHost : IDisposable
         IsSafeMode = false;
         OwnSid = "S-1-5-21-1000000001-1000000002-1000000003-1001";
         // Any theme other than "light" gives Dark.
-        Settings = new AppSettings(Theme: options.DemoTheme == "light" ? ThemeMode.Light : ThemeMode.Dark,
-                                   RefreshMs: 1000, AlertUsedPercent: 90,
-                                   Hotkey: "Ctrl+Shift+M");
+        Settings = new AppSettings(theme: options.DemoTheme == "light" ? ThemeMode.Light : ThemeMode.Dark,
+                                   refreshMs: 1000, alertMemoryPercent: 90,
+                                   hotkey: "Ctrl+Shift+M");
         _protection = (int)Settings.Protection;
         Catalog = Catalog.LoadEmbedded();
         _demo = new DemoComposition(origin, Catalog, () => Protection,
