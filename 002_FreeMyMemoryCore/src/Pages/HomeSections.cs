@@ -55,7 +55,7 @@ public static class HomeSections
 
         // Only Safe or Optional rows without CloseItYourself reach here; they land in CanClose
         // only when RowPolicy lets an app with that rating stop now at this level.
-        return (r.CloseItYourself || !RowPolicy.Permissions(r.Rating.Rating, level, ItemKind.App).CanStopNow)
+        return (r.CloseItYourself || !RowPolicy.Permissions(r.Rating.Rating, level, ItemKind.AppGroup).CanStopNow)
             ? HomeSectionKind.CheckFirst
             : HomeSectionKind.CanClose;
     }

@@ -56,13 +56,13 @@ public static class OfferedActions
         var close = f.Sort == RowSort.HiddenCopy
             ? f.ClosableCopy && !chip && f.CanStopNow
             : !info && !f.Windowless && f.ServiceRunning && !chip
-                && f.Kind is >= ItemKind.Running and <= ItemKind.Startup
+                && f.Kind is >= ItemKind.Process and <= ItemKind.Startup
                 && f.CanStopNow;
 
         // Unlike close, the upper bound here is exclusive, so a Startup item can be closed but not
         // force-stopped.
         var forceStop = f.Sort != RowSort.HiddenCopy && !info && !chip
-            && f.Kind is >= ItemKind.Running and < ItemKind.Startup
+            && f.Kind is >= ItemKind.Process and < ItemKind.Startup
             && f.CanStopNow;
 
         // Both on-flags must be true whatever the kind, so an item that is already off offers
