@@ -316,9 +316,9 @@ public sealed class AppHost : IDisposable
     {
         // Volatile.Read makes a level set on one thread visible to actions running on another.
         get => (ProtectionLevel)Volatile.Read(ref _protection);
-        // Undefined values are stored as Balanced. For example, (ProtectionLevel)99 becomes
-        // Balanced.
-        set => Volatile.Write(ref _protection, Enum.IsDefined(value) ? (int)value : (int)ProtectionLevel.Balanced);
+        // Undefined values are stored as Novice, as Clamped does. For example, (ProtectionLevel)99
+        // becomes Novice.
+        set => Volatile.Write(ref _protection, Enum.IsDefined(value) ? (int)value : (int)ProtectionLevel.Novice);
     }
 
     public bool TrySaveSettings(AppSettings next, out string? error)
