@@ -19,7 +19,7 @@ public sealed class Rater
     /// <summary>Programs that run some other file named in their arguments.</summary>
     private static readonly HashSet<string> Launchers = new(StringComparer.OrdinalIgnoreCase)
     {
-        "rundll32.exe", "powershell.exe", "pwsh.exe", "cmd.exe", "wscript.exe", "cscript.exe", "mshta.exe", "reg.exe",
+        "rundll32.exe", "powershell.exe", "pwsh.exe", "cmd.exe", "reg.exe",
     };
 
     /// <summary>How far a rating restricts, least first; Locked and undefined values restrict most.</summary>
