@@ -36,8 +36,8 @@ public enum SafeModeOutcome
 /// <summary>A requested Safe Mode restart: when, on which boot, and which kind.</summary>
 public sealed record SafeModeAttempt(DateTime RequestedUtc, DateTime BootUtc, SafeModeKind Kind);
 
-/// <summary>One bcdedit call for the command runner.</summary>
-public sealed record SafeModeCommand(string Args);
+/// <summary>One bcdedit call for the command runner, or, with Tool "shutdown", the restart that follows.</summary>
+public sealed record SafeModeCommand(string Args, string Tool = "bcdedit");
 
 /// <summary>Where the Safe Mode flow keeps its pending request.</summary>
 public interface ISafeModeMemory
