@@ -57,7 +57,7 @@ public static class UpdateText
     /// </summary>
     public static string? NeedsRuntime(AppVariant variant, string? notes, int runningMajor,
         Func<string, string> text)
-        => variant == AppVariant.Small && RuntimeNeed.NewerMajor(notes, runningMajor) is { } need
+        => variant == AppVariant.Small && RuntimeNeed.NewerMajor(notes ?? "", runningMajor) is { } need
             ? F(text("Banner_Update_NeedsRuntime"), ReleaseTag.RuntimeName(need))
             : null;
 
