@@ -414,7 +414,7 @@ public sealed class ActionService
             }
             // OriginalStartType is the start type read live above, which TurnOn later restores.
             var rec = new TurnedOffRecord(TurnedOffStore.ServiceItemId(fresh.Name), ItemKind.Service, fresh.DisplayName,
-                DateTime.UtcNow, OriginalStartType: original);
+                DateTime.UtcNow, OriginalStartType: original, OriginalEnabled: null, UserSid: null);
             // The dependents go first, then the service itself if it was running,
             // and last of all the start type.
             var r2 = WithUndoRecord(rec, () =>
@@ -492,8 +492,8 @@ public sealed class ActionService
             // The current SID is passed to StartupItemId for every entry. It is stored as OwnerSid
             // only for per-user entries.
             var rec = new TurnedOffRecord(TurnedOffStore.StartupItemId(fresh, store.CurrentUserSid), ItemKind.Startup, fresh.Name, DateTime.UtcNow,
-                OriginallyEnabled: fresh.Enabled,
-                OwnerSid: perUser ? store.CurrentUserSid : null);
+                OriginalStartType: null, OriginalEnabled: fresh.Enabled,
+                UserSid: perUser ? store.CurrentUserSid : null);
             // OriginallyEnabled is always true here, because disabled entries returned above.
             return WithUndoRecord(rec, () => startup.SetEnabled(fresh, false));
         }));

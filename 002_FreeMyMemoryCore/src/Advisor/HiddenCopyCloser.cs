@@ -61,7 +61,7 @@ public static class HiddenCopyCloser
             if (r.Refused == HiddenCopyRefusal.InUse) inUse++;
             else if (r.Refused == HiddenCopyRefusal.Changed
                      || r.Result.Outcome == ActionOutcome.AlreadyGone) changed++;
-            else if (r.Result.Outcome == ActionOutcome.Success) closed++;
+            else if (r.Result.Outcome == ActionOutcome.Done) closed++;
             else failed++;
         }
         return new HiddenCopyCloseTally(closed, freed, inUse, changed, failed);

@@ -1,0 +1,133 @@
+/*
+ * Closes and ends real processes. A process is opened by pid and accepted only when its start time
+ * (GetProcessTimes) equals the identity's, so a recycled pid never matches. A polite close posts
+ * WM_CLOSE to the process's visible top-level windows (EnumWindows) and waits for it to exit; a
+ * terminate calls TerminateProcess. Access denied on opening reads as NeedsAdmin.
+ */
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+using FreeMyMemory.Core.Demo;
+using FreeMyMemory.Core.Model;
+using Microsoft.Win32.SafeHandles;
+
+namespace FreeMyMemory.Core.Actions;
+
+/// <summary>The Windows process control behind the actions.</summary>
+public sealed class ProcessControl : IProcessControl
+{
+    private const uint ProcessTerminate = 0x0001, ProcessQueryLimitedInformation = 0x1000, Synchronize = 0x00100000;
+    private const uint WmClose = 0x0010, WaitObject0 = 0;
+    private const int ErrorAccessDenied = 5, ErrorInvalidParameter = 87;
+
+    /// <summary>How long a terminated process is given to be gone.</summary>
+    private static readonly TimeSpan TerminateWait = TimeSpan.FromSeconds(2);
+
+    /// <summary>Posts WM_CLOSE to the process's windows and waits up to <paramref name="wait"/> for it to exit.</summary>
+    public ActionOutcome PostClose(ProcessIdentity id, TimeSpan wait)
+    {
+        DemoGuard.ThrowIfOn("close a process");
+        using var h = Open(id, ProcessQueryLimitedInformation | Synchronize, out var failure);
+        if (h is null) return failure;
+        var windows = VisibleTopLevelWindows(id.Pid);
+        if (windows.Count == 0) return ActionOutcome.Failed;
+        foreach (var w in windows) PostMessageW(w, WmClose, 0, 0);
+        // Still running when the wait ends, e.g. a program asking whether to save.
+        return Exited(h, wait) ? ActionOutcome.Done : ActionOutcome.StillRunning;
+    }
+
+    /// <summary>Ends the process now, discarding unsaved work.</summary>
+    public ActionOutcome Terminate(ProcessIdentity id)
+    {
+        DemoGuard.ThrowIfOn("end a process");
+        using var h = Open(id, ProcessTerminate | ProcessQueryLimitedInformation | Synchronize, out var failure);
+        if (h is null) return failure;
+        if (!TerminateProcess(h, 1))
+        {
+            var error = Marshal.GetLastPInvokeError();
+            // A process that exited meanwhile refuses termination with access denied.
+            if (Exited(h, TimeSpan.Zero)) return ActionOutcome.AlreadyGone;
+            return error == ErrorAccessDenied ? ActionOutcome.NeedsAdmin : throw new Win32Exception(error);
+        }
+        return Exited(h, TerminateWait) ? ActionOutcome.Done : ActionOutcome.StillRunning;
+    }
+
+    /// <summary>True while the process with this pid and start time runs.</summary>
+    public bool IsAlive(ProcessIdentity id)
+    {
+        using var h = Open(id, ProcessQueryLimitedInformation | Synchronize, out var failure);
+        // One that can't be opened for lack of rights still runs; the action says so.
+        return h is not null || failure == ActionOutcome.NeedsAdmin;
+    }
+
+    /// <summary>
+    /// Opens the process when it is the one identified and still running; otherwise null with
+    /// AlreadyGone, or NeedsAdmin when access was denied.
+    /// </summary>
+    private static SafeProcessHandle? Open(ProcessIdentity id, uint access, out ActionOutcome failure)
+    {
+        var h = OpenProcess(access, false, id.Pid);
+        if (h.IsInvalid)
+        {
+            var error = Marshal.GetLastPInvokeError();
+            h.Dispose();
+            failure = error switch
+            {
+                ErrorAccessDenied => ActionOutcome.NeedsAdmin,
+                // No process has this pid.
+                ErrorInvalidParameter => ActionOutcome.AlreadyGone,
+                _ => throw new Win32Exception(error),
+            };
+            return null;
+        }
+        if (!GetProcessTimes(h, out var created, out _, out _, out _)
+            || DateTime.FromFileTimeUtc(created) != id.StartTimeUtc
+            || Exited(h, TimeSpan.Zero))
+        {
+            h.Dispose();
+            failure = ActionOutcome.AlreadyGone;
+            return null;
+        }
+        failure = ActionOutcome.Done;
+        return h;
+    }
+
+    private static bool Exited(SafeProcessHandle h, TimeSpan wait) =>
+        WaitForSingleObject(h, (uint)Math.Clamp(wait.TotalMilliseconds, 0, uint.MaxValue - 1)) == WaitObject0;
+
+    private static List<nint> VisibleTopLevelWindows(int pid)
+    {
+        var found = new List<nint>();
+        EnumWindows((hwnd, _) =>
+        {
+            if (GetWindowThreadProcessId(hwnd, out var owner) != 0 && owner == pid && IsWindowVisible(hwnd)) found.Add(hwnd);
+            return true;
+        }, 0);
+        return found;
+    }
+
+    private delegate bool EnumWindowsProc(nint hwnd, nint lParam);
+
+    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
+    private static extern SafeProcessHandle OpenProcess(uint access, bool inherit, int pid);
+
+    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
+    private static extern bool GetProcessTimes(SafeProcessHandle h, out long creation, out long exit, out long kernel, out long user);
+
+    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
+    private static extern bool TerminateProcess(SafeProcessHandle h, uint exitCode);
+
+    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
+    private static extern uint WaitForSingleObject(SafeProcessHandle h, uint milliseconds);
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    private static extern bool EnumWindows(EnumWindowsProc callback, nint lParam);
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    private static extern uint GetWindowThreadProcessId(nint hwnd, out int pid);
+
+    [DllImport("user32.dll", ExactSpelling = true)]
+    private static extern bool IsWindowVisible(nint hwnd);
+
+    [DllImport("user32.dll", SetLastError = true, ExactSpelling = true)]
+    private static extern bool PostMessageW(nint hwnd, uint msg, nint wParam, nint lParam);
+}
