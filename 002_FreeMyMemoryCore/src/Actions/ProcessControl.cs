@@ -2,7 +2,7 @@
  * Closes and ends real processes. A process is opened by pid and accepted only when its start time
  * (GetProcessTimes) equals the identity's, so a recycled pid never matches. A polite close posts
  * WM_CLOSE to the process's visible top-level windows (EnumWindows) and waits for it to exit; a
- * terminate calls TerminateProcess. Access denied on opening reads as NeedsAdmin.
+ * terminate calls TerminateProcess. Access denied, on opening or posting, reads as NeedsAdmin.
  */
 using System.ComponentModel;
 using System.Runtime.InteropServices;
@@ -30,7 +30,9 @@ public sealed class ProcessControl : IProcessControl
         if (h is null) return failure;
         var windows = VisibleTopLevelWindows(id.Pid);
         if (windows.Count == 0) return ActionOutcome.Failed;
-        foreach (var w in windows) PostMessageW(w, WmClose, 0, 0);
+        var posted = windows.Count(w => PostMessageW(w, WmClose, 0, 0));
+        // Windows of an elevated program refuse messages from a program that isn't.
+        if (posted == 0 && Marshal.GetLastPInvokeError() == ErrorAccessDenied) return ActionOutcome.NeedsAdmin;
         // Still running when the wait ends, e.g. a program asking whether to save.
         return Exited(h, wait) ? ActionOutcome.Done : ActionOutcome.StillRunning;
     }
