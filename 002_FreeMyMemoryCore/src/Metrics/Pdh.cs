@@ -62,6 +62,8 @@ public sealed class PdhQuery : IDisposable
     /// </summary>
     private const uint FmtNoCap100 = 0x00008000; // PDH_FMT_NOCAP100
     private const uint FmtNoScale = 0x00001000;  // PDH_FMT_NOSCALE
+    /// <summary>Slack on a regrown array buffer, for instances that appear between two calls.</summary>
+    private const uint BufferPadding = 4 * 1024;
     private const uint MoreData = unchecked((uint)0x800007D2); // PDH_MORE_DATA
     private const uint CStatusValid = 0x0;
     /// <summary>
@@ -234,7 +236,7 @@ public sealed class PdhQuery : IDisposable
                     {
                         Marshal.FreeHGlobal(_buffer);
                         _buffer = nint.Zero;
-                        _bufferSize = Math.Max(size, _bufferSize) + FmtNoScale;
+                        _bufferSize = Math.Max(size, _bufferSize) + BufferPadding;
                         continue;
                     }
                     if (status != 0u)
@@ -295,4 +297,28 @@ public sealed class PdhQuery : IDisposable
             }
         }
     }
+}
+
+/// <summary>
+/// The pdh.dll functions, Unicode; each returns a PDH status, 0 on success.
+/// </summary>
+internal static class Pdh
+{
+    [DllImport("pdh.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
+    internal static extern uint PdhOpenQueryW(nint dataSource, nint userData, out PdhQueryHandle query);
+
+    [DllImport("pdh.dll", ExactSpelling = true)]
+    internal static extern uint PdhCloseQuery(nint query);
+
+    [DllImport("pdh.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
+    internal static extern uint PdhAddEnglishCounterW(PdhQueryHandle query, string path, nint userData, out nint counter);
+
+    [DllImport("pdh.dll", ExactSpelling = true)]
+    internal static extern uint PdhCollectQueryData(PdhQueryHandle query);
+
+    [DllImport("pdh.dll", ExactSpelling = true)]
+    internal static extern uint PdhGetFormattedCounterValue(nint counter, uint format, out uint type, out PdhValueNative value);
+
+    [DllImport("pdh.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
+    internal static extern uint PdhGetFormattedCounterArrayW(nint counter, uint format, ref uint size, out uint count, nint buffer);
 }
