@@ -122,7 +122,7 @@ public static class HiddenCopyText
         ArgumentNullException.ThrowIfNull(c);
         // The tooltip needs both conditions, so a copy with no recorded activity, or one that will
         // not become closable, shows none.
-        return c.WillBeClosable && c.InUse != CopyActivity.None;
+        return c.WillBeClosable && c.InUse != InUseReason.None;
     }
 
     /// <summary>

@@ -131,7 +131,7 @@ public sealed class InUseMonitor : IInUseJudge
         // ran between the gate above and this line is still inside its minute,
         // so the late window pass records nothing.
         Tracker.Observe(snapshot.TakenUtc, snapshot.Processes, open.Select(r => r.Group), SafeRead(snapshot.Processes),
-            lookReady: false);
+            force: false);
     }
 
     /// <summary>
@@ -199,7 +199,7 @@ public sealed class InUseMonitor : IInUseJudge
                 .Select(r => r.Group);
             return Tracker.Observe(at, snapshot.Processes, open,
                 SafeRead(snapshot.Processes),
-                lookReady: false);
+                force: false);
         }
         catch (Exception)
         {
