@@ -135,7 +135,7 @@ public sealed class ServicesTabViewModel : ObservableObject, IHoverHold
         // Reuse rows by key, so a row that changes under the pointer does not jump.
         KeyedSync.Apply(
             Rows, _byKey, all,
-            key: s => new ServiceSubject(s).Key,
+            keyOf: s => new ServiceSubject(s).Key,
             create: s =>
             {
                 // create runs on the UI thread (Apply is called there), so touching the VM here is safe.
@@ -151,7 +151,7 @@ public sealed class ServicesTabViewModel : ObservableObject, IHoverHold
                     return;                                  // unchanged - keep it
                 row.UpdateAsync(new ServiceSubject(s));
             },
-            holdOrder: _heldBack);
+            holdPositions: _heldBack);
 
         HasData = true;                                    // only now - a second visit starts from the last data, not from Waiting
     }

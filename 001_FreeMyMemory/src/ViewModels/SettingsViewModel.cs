@@ -84,7 +84,7 @@ public sealed class SettingsViewModel : ObservableObject, IPage
             current: () => host.Settings,
             save: next => main.SaveSettings(_ => next),
             startWithWindows: host.StartWithWindows,
-            setRefresh: interval => host.Metrics.Interval = interval,
+            applyInterval: interval => host.Metrics.Interval = interval,
             applyTheme: ThemeManager.Apply);
         // SyncFromSettings lights tile i when (int)s.Theme equals i, so these tiles must stay in
         // the numeric order of ThemeMode's values.
@@ -358,9 +358,9 @@ public sealed class SettingsViewModel : ObservableObject, IPage
         // Trim cannot throw.
         field = value ?? "";
         var result = save(field.Trim());
-        // An error shows when parsing failed (null) or when the editor answered NeedsValidValue;
+        // An error shows when parsing failed (null) or when the editor answered Invalid;
         // any other outcome clears the error.
-        setError(result is null || result.Outcome == SettingOutcome.NeedsValidValue ? errorText : null);
+        setError(result is null || result.Outcome == SettingOutcome.Invalid ? errorText : null);
         OnPropertyChanged(errorName);
     }
     private void Apply(SettingResult result)

@@ -6,7 +6,7 @@ namespace FreeMyMemory.Core.Advisor;
 public sealed record Alert(
     string Kind,
     string Message,
-    string GroupKey,
+    string? GroupKey = null,
     IReadOnlyList<string>? Args = null,
     string? Tip = null,
     bool StillGrowing = false);

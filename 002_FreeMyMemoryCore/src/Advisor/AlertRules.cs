@@ -290,7 +290,7 @@ public sealed class AlertRules
             // When the app is growing, the growing wording is used where there is one. The share above still decides
             // whether an app is named at all.
             if (Grows(g.Key) && Message(AppGrowingTextKey, args) is { } grown)
-                alerts.Add(new Alert(AppKind, grown, g.Key, args, Tip(g), Watched: true));
+                alerts.Add(new Alert(AppKind, grown, g.Key, args, Tip(g), StillGrowing: true));
             else if (Message(AppTextKey, args) is { } text)
                 alerts.Add(new Alert(AppKind, text, g.Key, args, Tip(g)));
             else continue;
@@ -368,7 +368,7 @@ public sealed class AlertRules
                 var args = Args(_displayName(g), Format.Bytes(g.TotalPrivateBytes),
                                 Math.Round((double)g.TotalPrivateBytes / normal), Format.Bytes(normal));
                 if (Grows(g.Key) && Message(UsualGrowingTextKey, args) is { } grown)
-                    alerts.Add(new Alert(UsualKind, grown, g.Key, args, Tip(g), Watched: true));
+                    alerts.Add(new Alert(UsualKind, grown, g.Key, args, Tip(g), StillGrowing: true));
                 else if (Message(UsualTextKey, args) is { } text)
                     alerts.Add(new Alert(UsualKind, text, g.Key, args, Tip(g)));
                 else continue;
@@ -403,7 +403,7 @@ public sealed class AlertRules
     {
         // The threshold comes from HiddenCopies and depends on the PC's total memory.
         var total = copies.Sum(c => c.Bytes);
-        var bar = HiddenCopies.Threshold(sys.TotalBytes);
+        var bar = HiddenCopies.Threshold(sys.TotalBytes, HiddenCopies.AlertBytes, HiddenCopies.AlertPercent);
 
         // Falling under half the bar counts as having gone away.
         if (_hiddenNamed is { } held && total < bar / 2) held.DippedBelow = true;

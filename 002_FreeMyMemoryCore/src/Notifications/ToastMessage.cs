@@ -99,11 +99,11 @@ public static class AlertToasts
         return how is null ? toast : toast with { Body = how };
     }
 
-    // The args carry the number of apps (third) and copies each (fourth): several copies each,
-    // one app, or several apps.
+    // The args carry the number of hidden pages (third, read into apps) and of browsers (fourth,
+    // read into each): several browsers, one page, or several pages in one browser.
     static ToastMessage? ForHiddenCopies(Func<string, string> text, string[] args)
     {
-        // Fewer than four args can't say how many apps and copies there are, so there is no toast.
+        // Fewer than four args can't say how many pages and browsers there are, so there is no toast.
         if (args.Length < 4)
             return null;
         // A count that isn't an integer in invariant form is left at 0.
@@ -111,10 +111,10 @@ public static class AlertToasts
             System.Globalization.CultureInfo.InvariantCulture, out var apps);
         int.TryParse(args[3], System.Globalization.NumberStyles.Integer,
             System.Globalization.CultureInfo.InvariantCulture, out var each);
-        // Copies each is tested first: apps 3, each 2 gives the browsers title; apps 1, each 1
-        // gives the single-copy pair; apps 3, each 1, or counts read as 0, give the several-apps
-        // pair. Every branch passes all the args, so each template uses whichever placeholders it
-        // needs.
+        // The browser count is tested first: pages 3, browsers 2 gives the browsers title; pages
+        // 1, browsers 1 gives the single-page pair; pages 3, browsers 1, or counts read as 0, give
+        // the several-pages pair. Every branch passes all the args, so each template uses
+        // whichever placeholders it needs.
         return each > 1
             ? Build(text, HiddenBrowsersTitleKey, HiddenCopiesBodyKey, ToastAction.Home, args)
             : apps == 1
