@@ -59,14 +59,23 @@ public enum FreeItNowPhase
 /// <summary>One Free it now item's state.</summary>
 public enum FreeItemState
 {
+    /// <summary>Not closed (yet).</summary>
     Waiting,
+    /// <summary>The polite close ended it, or it had already ended.</summary>
     Ended,
+    /// <summary>Closed, then started again by itself; counted as a success like the other two.</summary>
     Restarted,
+    /// <summary>A force stop ended it.</summary>
     Freed,
+    /// <summary>Asked to close but still running, perhaps on a save prompt; force stop is offered.</summary>
     StillOpen,
+    /// <summary>In use at the last check, so left open.</summary>
     InUse,
+    /// <summary>Needs administrator rights.</summary>
     NeedsElevation,
+    /// <summary>Its fresh rating may not be stopped at the current protection level.</summary>
     NotAllowed,
+    /// <summary>The action failed; Detail says why.</summary>
     Failed,
 }
 
