@@ -161,7 +161,7 @@ public sealed class HiddenCopyMonitor
             var fromWire = _readTcp();
             return TcpTable.IsConnected(pids, fromWire) || TcpTable.SeenOnPorts(TcpTable.ListeningPorts(pids, fromWire), fromWire)
                 ? HiddenCopyRefusal.InUse
-                : HiddenCopyRefusal.Nothing;
+                : HiddenCopyRefusal.None;
         }
         catch (Exception)
         {
