@@ -5,6 +5,7 @@
  * are never kept off and Locked ones are never touched. Everything but Safe is confirmed first.
  */
 using FreeMyMemory.Core.Model;
+using FreeMyMemory.Core.Processes;
 
 namespace FreeMyMemory.Core.Safety;
 
@@ -43,5 +44,5 @@ public static class ProtectionPolicy
         kind == ItemKind.Service && r is not (Rating.Safe or Rating.Optional);
 
     /// <summary>Whether a row asks before closing: by rating, and always for a console host, whose programs stop too.</summary>
-    public static bool ConfirmBeforeStop(Rating r, string? exeName) => NeedsConfirmation(r);
+    public static bool ConfirmBeforeStop(Rating r, string? exeName) => NeedsConfirmation(r) || ConsoleHosts.IsHost(exeName);
 }
