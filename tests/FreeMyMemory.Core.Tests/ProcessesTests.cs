@@ -1,6 +1,6 @@
 /*
  * Tests of the process readers' pure rules: grouping samples into apps, reading browser command
- * lines, finding a console group's host, and the history ring.
+ * lines, finding a console group's host, describing a group, counting windows, and the history ring.
  */
 using FreeMyMemory.Core.Metrics;
 using FreeMyMemory.Core.Model;
@@ -145,6 +145,19 @@ public class ProcessesTests
         };
 
         Assert.Equal("manage.py", ProcessDescriber.LiveContext(group, id => lines.GetValueOrDefault(id.Pid)));
+    }
+
+    [Fact]
+    public void Counts_user_facing_windows_and_credits_a_frame_to_its_app()
+    {
+        static WindowInfo W(int pid, bool visible = true, bool owner = false, bool cloaked = false, bool title = true,
+            int[]? frameOf = null, bool otherDesktop = false) =>
+            new(0, pid, visible, owner, cloaked, title, frameOf is not null, frameOf ?? [], OnVirtualDesktop: otherDesktop);
+
+        var counts = WindowEnumerator.Count([W(1), W(1), W(2, visible: false), W(3, owner: true), W(4, title: false),
+            W(5, cloaked: true), W(6, cloaked: true, otherDesktop: true), W(7, frameOf: [7, 8]), W(7, frameOf: [7])]);
+
+        Assert.Equal(new Dictionary<int, int> { [1] = 2, [6] = 1, [8] = 1, [7] = 1 }, counts);
     }
 
     [Fact]
