@@ -14,6 +14,7 @@ public sealed class History
     private readonly object _gate = new();
     private int _start, _count;
 
+    /// <summary>An empty ring holding up to <paramref name="capacity"/> readings.</summary>
     public History(int capacity = DefaultCapacity) => _ring = new double[capacity];
 
     /// <summary>A copy of the readings, oldest first.</summary>

@@ -35,6 +35,7 @@ public sealed class SystemMetricsReader : IDisposable
     /// <summary>Null when the machine has no hardware GPU.</summary>
     private readonly long? _gpuDedicatedTotal;
 
+    /// <summary>Opens the counters and takes the first collection.</summary>
     public SystemMetricsReader()
     {
         _cpu = _query.AddCounter(@"\Processor Information(_Total)\% Processor Utility");
@@ -178,6 +179,7 @@ public sealed class SystemMetricsReader : IDisposable
         return parts.Length == 2 && int.TryParse(parts[0], out var g) && int.TryParse(parts[1], out var i) ? (g, i) : (int.MaxValue, int.MaxValue);
     }
 
+    /// <summary>Closes the counters.</summary>
     public void Dispose() => _query.Dispose();
 
     // ---------------------------------------------------------------- DXGI

@@ -14,6 +14,7 @@ public sealed class CommandLineCache
     private readonly Dictionary<ProcessIdentity, string?> _lines = [];
     private readonly object _gate = new();
 
+    /// <summary>A cache over <paramref name="read"/>.</summary>
     /// <param name="read">Reads one process's command line; null or a throw when it can't.</param>
     public CommandLineCache(Func<ProcessIdentity, string?> read) => _read = read;
 
