@@ -18,4 +18,4 @@ public sealed record SystemMetrics(
     TimeSpan Uptime,
     IReadOnlyList<DiskSample> Disks,
     IReadOnlyList<NetSample> Nets,
-    GpuSample Gpu);
+    GpuSample? Gpu);
