@@ -4,6 +4,7 @@
  * display texts.
  */
 using System.Globalization;
+using FreeMyMemory.Core.Demo;
 using FreeMyMemory.Core.Formatting;
 using FreeMyMemory.Core.Knowledge;
 using FreeMyMemory.Core.Model;
@@ -32,6 +33,8 @@ public class FoundationTests
         Assert.Equal(ServiceStartType.Manual, Known.FindService("wuauserv")?.DefaultStartType);
         Assert.Null(Known.FindService("svchost.exe"));
         Assert.All(Known.Entries, e => Assert.True((e.MemoryTip?.Length ?? 0) <= CatalogEntry.MaxMemoryTipLength, e.Id));
+        Assert.All(DemoData.ExeNames, exe => Assert.NotNull(Known.FindProcess(exe)));
+        Assert.All(DemoData.Services(), s => Assert.NotNull(Known.FindService(s.Name)));
     }
 
     [Fact]
@@ -118,6 +121,8 @@ public class FoundationTests
         Assert.False(ProtectionPolicy.NeedsRestorePoint(Rating.Optional, ItemKind.Service));
         Assert.True(ProtectionPolicy.NeedsRestorePoint(Rating.Feature, ItemKind.Service));
         Assert.False(ProtectionPolicy.NeedsRestorePoint(Rating.Feature, ItemKind.Startup));
+        Assert.True(ProtectionPolicy.ConfirmBeforeStop(Rating.Safe, "conhost.exe"));
+        Assert.False(ProtectionPolicy.ConfirmBeforeStop(Rating.Safe, "notepad.exe"));
     }
 
     [Fact]
