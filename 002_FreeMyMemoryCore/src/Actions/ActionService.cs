@@ -489,12 +489,12 @@ public sealed class ActionService
             // A per-user entry's undo record is keyed to this user, so two
             // accounts turning the same program off don't fight over one record.
             var perUser = fresh.Scope == StartupScope.PerUser;
-            // The current SID is passed to StartupItemId for every entry. It is stored as OwnerSid
+            // The current SID is passed to StartupItemId for every entry. It is stored as UserSid
             // only for per-user entries.
             var rec = new TurnedOffRecord(TurnedOffStore.StartupItemId(fresh, store.CurrentUserSid), ItemKind.Startup, fresh.Name, DateTime.UtcNow,
                 OriginalStartType: null, OriginalEnabled: fresh.Enabled,
                 UserSid: perUser ? store.CurrentUserSid : null);
-            // OriginallyEnabled is always true here, because disabled entries returned above.
+            // OriginalEnabled is always true here, because disabled entries returned above.
             return WithUndoRecord(rec, () => startup.SetEnabled(fresh, false));
         }));
     }
