@@ -2,6 +2,7 @@
  * The command line, the Safe Mode attempt rules, and SafeModeFlow entering, leaving and cleaning
  * up through a recording command runner (no process is started).
  */
+using FreeMyMemory.Core.Demo;
 using FreeMyMemory.Core.Pages;
 using FreeMyMemory.Core.SystemInfo;
 
@@ -118,6 +119,11 @@ public class SystemInfoTests
         ], runner.Calls);
         Assert.Equal(new SafeModeAttempt(Boot.AddHours(1), Boot, kind), memory.Pending);
     }
+
+    [Fact]
+    public async Task The_demo_runner_answers_well_enough_to_start() =>
+        Assert.Equal(SafeModeOutcome.Started, await new SafeModeFlow(true, false, _ => Task.FromResult(true), k => k,
+            DemoData.SafeModeRunner).EnterAsync(SafeModeKind.Network));
 
     [Fact]
     public async Task Enter_that_fails_midway_does_not_restart_and_forgets_the_request()
