@@ -9,8 +9,8 @@ namespace FreeMyMemory.Core.Updates;
 /// <summary>The build variant of a program assembly.</summary>
 public static class AppVariants
 {
-    /// <summary>The metadata key the build sets to a variant's name.</summary>
-    public const string MetadataKey = "AppVariant";
+    // The metadata key the build sets to a variant's name.
+    private const string MetadataKey = "AppVariant";
 
     /// <summary>The variant <paramref name="assembly"/> was built as; Small when unmarked.</summary>
     public static AppVariant FromAssembly(Assembly assembly) =>
