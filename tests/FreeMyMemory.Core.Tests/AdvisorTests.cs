@@ -1,7 +1,14 @@
 /*
- * Tests of the advisor: the usual-memory file kept beside the settings.
+ * Tests of the advisor: a Free it now run over the demo PC's freeable apps, closed through the
+ * actions as the program joins them, the run's refusals and failed readings, and the usual-memory
+ * file kept beside the settings.
  */
+using FreeMyMemory.Core.Actions;
 using FreeMyMemory.Core.Advisor;
+using FreeMyMemory.Core.Demo;
+using FreeMyMemory.Core.Knowledge;
+using FreeMyMemory.Core.Model;
+using FreeMyMemory.Core.Safety;
 
 namespace FreeMyMemory.Core.Tests;
 
@@ -10,6 +17,79 @@ public sealed class AdvisorTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("fmm-advisor-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    /// <summary>The demo PC, except that one app keeps a save prompt open when asked to close.</summary>
+    private sealed class AsksToSave(DemoPc pc, int pid) : IProcessControl
+    {
+        public ActionOutcome PostClose(ProcessIdentity id, TimeSpan wait) =>
+            id.Pid == pid ? ActionOutcome.StillRunning : pc.PostClose(id, wait);
+        public ActionOutcome Terminate(ProcessIdentity id) => pc.Terminate(id);
+        public bool IsAlive(ProcessIdentity id) => pc.IsAlive(id);
+    }
+
+    [Fact]
+    public async Task Free_it_now_closes_the_ticked_apps_measures_and_force_stops_what_stays_open()
+    {
+        var origin = DateTime.UtcNow;
+        var pc = new DemoPc(origin);
+        var catalog = Catalog.LoadEmbedded();
+        var rater = new ItemRater(new Rater(catalog), new DemoSignatures(), pc.WindowCounts, pc.List);
+        var level = ProtectionLevel.Expert;
+        var actions = new ActionService(pc, pc, TurnedOffStore.InMemory([], DemoData.UserSid), pc, rater, catalog,
+            () => level, new AsksToSave(pc, DemoData.PhotosPid), pc.Sample, isAdmin: () => false);
+        var advice = HomeAdvisor.Advise(pc.Snapshot(origin), rater.Rate, level, 0);
+        var session = new FreeItNowSession(advice.FreeableGroups, rater.Rate, () => level,
+            actions.CloseAsync, actions.StopTreeAsync, () => Task.FromResult(pc.Snapshot(origin).System.UsedBytes),
+            TimeSpan.FromSeconds(2), _ => Task.CompletedTask, _ => false);
+        FreeItem Item(int pid) => session.Items.Single(i => i.Group.Root.Id.Pid == pid);
+        // Edge is left unticked: its growing tab would make the bytes freed depend on the clock.
+        var edge = Item(DemoData.EdgePid);
+        var photos = Item(DemoData.PhotosPid);
+        var calculator = Item(DemoData.CalculatorPid);
+
+        session.SetChecked(edge, false);
+        await session.CloseCheckedAsync();
+
+        Assert.Equal(FreeItNowPhase.Results, session.Phase);
+        Assert.Equal(FreeItemState.Waiting, edge.State);
+        Assert.True(pc.IsAlive(edge.Group.Root.Id));
+        Assert.Equal(FreeItemState.Ended, calculator.State);
+        Assert.False(pc.IsAlive(calculator.Group.Root.Id));
+        Assert.Equal(FreeItemState.StillOpen, photos.State);
+        Assert.True(photos.CanForceStop);
+        var ended = session.Items.Where(i => i.State == FreeItemState.Ended).ToList();
+        Assert.Equal(session.CheckedCount - 1, ended.Count);
+        Assert.Equal(ended.Sum(i => i.Group.TotalPrivateBytes), session.FreedBytes);
+
+        await session.ForceStopAsync(photos);
+
+        Assert.Equal(FreeItemState.Freed, photos.State);
+        Assert.False(photos.CanForceStop);
+        Assert.Equal(ended.Sum(i => i.Group.TotalPrivateBytes) + photos.Group.TotalPrivateBytes, session.FreedBytes);
+    }
+
+    [Fact]
+    public async Task Free_it_now_leaves_open_what_is_in_use_or_no_longer_allowed_and_survives_a_failed_reading()
+    {
+        var groups = DemoData.Snapshot(DemoData.Epoch, DemoData.Epoch).Groups;
+        var notepad = groups.Single(g => g.Root.Id.Pid == DemoData.NotepadPid);
+        var calculator = groups.Single(g => g.Root.Id.Pid == DemoData.CalculatorPid);
+        var safe = new RatedItem(Rating.Safe, null, null);
+        var closes = 0;
+        var session = new FreeItNowSession([new(notepad, safe), new(calculator, safe)],
+            g => g == notepad ? safe with { Rating = Rating.Locked } : safe, () => ProtectionLevel.Expert,
+            _ => { closes++; return Task.FromResult(new ActionResult(ActionOutcome.Done)); },
+            _ => throw new InvalidOperationException(), () => throw new IOException("no reading"),
+            TimeSpan.Zero, null, g => g == calculator);
+
+        await session.CloseCheckedAsync();
+
+        Assert.Equal(0, closes);
+        Assert.Equal(FreeItemState.NotAllowed, session.Items[0].State);
+        Assert.Equal(FreeItemState.InUse, session.Items[1].State);
+        Assert.Equal(FreeItNowPhase.Results, session.Phase);
+        Assert.Null(session.FreedBytes);
+    }
 
     [Fact]
     public void Usual_memory_is_saved_loaded_and_forgotten()
