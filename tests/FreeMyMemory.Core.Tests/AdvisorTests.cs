@@ -1,7 +1,7 @@
 /*
  * Tests of the advisor: a Free it now run over the demo PC's freeable apps, closed through the
- * actions as the program joins them, the run's refusals and failed readings, and the usual-memory
- * file kept beside the settings.
+ * actions as the program joins them, the run's refusals and failed readings, an alert raised
+ * after the quiet start, and the usual-memory file kept beside the settings.
  */
 using FreeMyMemory.Core.Actions;
 using FreeMyMemory.Core.Advisor;
@@ -9,6 +9,7 @@ using FreeMyMemory.Core.Demo;
 using FreeMyMemory.Core.Knowledge;
 using FreeMyMemory.Core.Model;
 using FreeMyMemory.Core.Safety;
+using FreeMyMemory.Core.Settings;
 
 namespace FreeMyMemory.Core.Tests;
 
@@ -89,6 +90,26 @@ public sealed class AdvisorTests : IDisposable
         Assert.Equal(FreeItemState.InUse, session.Items[1].State);
         Assert.Equal(FreeItNowPhase.Results, session.Phase);
         Assert.Null(session.FreedBytes);
+    }
+
+    [Fact]
+    public void A_memory_alert_names_the_biggest_app_once_sustained_and_the_quiet_start_does_not_count()
+    {
+        var launch = DemoData.Epoch;
+        var snap = DemoData.Snapshot(launch, launch);
+        var settings = new AppSettings() with { TrayMode = true, AlertMemoryPercent = 70, AlertSustainSeconds = 5 };
+        var rules = new AlertRules(settings, launch,
+            key => key == AlertRules.MemoryAppTextKey ? "Memory is {0}% full. {1} is using {2}." : null,
+            g => g.Root.ExeName);
+
+        // Memory is over the line from the start, but the quiet time neither warns nor starts the sustain.
+        Assert.Empty(rules.Evaluate(snap, launch + TimeSpan.FromSeconds(29)));
+        Assert.Empty(rules.Evaluate(snap, launch + AlertRules.StartupQuiet));
+        var alert = Assert.Single(rules.Evaluate(snap, launch + AlertRules.StartupQuiet + TimeSpan.FromSeconds(5)));
+
+        Assert.Equal(AlertRules.MemoryKind, alert.Kind);
+        Assert.StartsWith("Memory is 78% full. msedge.exe is using ", alert.Message);
+        Assert.Equal(snap.Groups.Single(g => g.Root.Id.Pid == DemoData.EdgePid).Key, alert.GroupKey);
     }
 
     [Fact]
