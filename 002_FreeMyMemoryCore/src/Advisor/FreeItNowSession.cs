@@ -26,6 +26,7 @@ public sealed class FreeItNowSession
     /// <summary>Used memory read just before the first close; null until then or when the read failed.</summary>
     private long? _usedBefore;
 
+    /// <summary>A run over the freeable apps, every one ticked, waiting for the choice.</summary>
     /// <param name="groups">The freeable apps, one item each, in this order.</param>
     /// <param name="rate">Rates an app afresh just before it is closed.</param>
     /// <param name="level">The protection level, read at each close.</param>
@@ -88,7 +89,7 @@ public sealed class FreeItNowSession
             await StepAsync(item, FreeItemState.Ended, async () =>
             {
                 // The rating and the level may have moved since the plan was made, and the app may
-                // have been picked up again.
+                // have been picked up again. The plan's own rule applies: stoppable now, unasked.
                 item.Rating = _rate(item.Group);
                 var rating = item.Rating.Rating;
                 if (!ProtectionPolicy.CanStopNow(rating, _level()) || ProtectionPolicy.NeedsConfirmation(rating))
