@@ -44,6 +44,20 @@ public class InUseTests
     }
 
     [Fact]
+    public void Work_nobody_engages_with_for_half_an_hour_turns_busy_unused()
+    {
+        var t = new InUseTracker(4, _ => null);
+        var app = Machine(2).App;
+
+        var end = Run(t, T0, InUseTracker.BusyUnusedAfter - TimeSpan.FromMinutes(1), 2, Quiet);
+        Assert.False(t.IsBusyUnused(app, null, end));
+
+        end = Run(t, end + TimeSpan.FromSeconds(2), TimeSpan.FromMinutes(2), 2, Quiet);
+        Assert.True(t.IsBusyUnused(app, null, end));
+        Assert.Equal(InUseReason.None, t.Check(app, null, end));
+    }
+
+    [Fact]
     public void Sound_holds_for_three_minutes_and_quiet_idle_is_not_in_use()
     {
         var t = new InUseTracker(4, _ => null);

@@ -236,8 +236,9 @@ public sealed class InUseTracker
                 {
                     Mark(rootId, nowUtc, signal);
                 }
-                // Genuine activity re-stamps engagement.
-                if ((signal & ~InUseReason.Foreground) != InUseReason.None)
+                // Genuine activity re-stamps engagement; CPU work alone does not, since work
+                // nobody engages with is what busy-but-unused looks for.
+                if ((signal & ~(InUseReason.Foreground | InUseReason.Working)) != InUseReason.None)
                 {
                     engaged[rootId] = nowUtc;
                 }
