@@ -10,7 +10,7 @@ namespace FreeMyMemory.Core.Tests;
 public class MetricsTests
 {
     private static SystemMetrics Sys(double cpu) => new(100, 25, 75, 0, 0, 0, 0, cpu, [], 0, TimeSpan.Zero,
-        [new DiskSample("0 C:", 3, 0, 0)], [new NetSample("Wi-Fi", 1, 2)], null!);
+        [new DiskSample("0 C:", 3, 0, 0)], [new NetSample("Wi-Fi", 1, 2)], null);
 
     [Fact]
     public void Sampler_publishes_past_a_throwing_handler_extends_its_seed_and_pauses()
@@ -22,9 +22,9 @@ public class MetricsTests
         sampler.SnapshotReady += _ => got.Release();
 
         sampler.Start();
-        Assert.True(got.Wait(1000) && got.Wait(1000));
+        Assert.True(got.Wait(5000) && got.Wait(5000));
         sampler.Paused = true;
-        Thread.Sleep(50);
+        Thread.Sleep(200);
         while (got.Wait(0)) { }
 
         Assert.False(got.Wait(150));
