@@ -30,7 +30,7 @@ public partial class Banner : UserControl
     /// defaults to Warning.
     /// </summary>
     public static readonly DependencyProperty ToneProperty = DependencyProperty.Register(nameof(Tone),
-        typeof(BadgeTone), typeof(Banner), new PropertyMetadata(BadgeTone.Warning));
+        typeof(BadgeTone), typeof(Banner), new PropertyMetadata(BadgeTone.Warn));
 
     /// <summary>
     /// The keys stay private so only Update can set the flags, while the public DependencyProperty

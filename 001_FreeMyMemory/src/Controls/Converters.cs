@@ -72,7 +72,7 @@ public sealed class DocViewer : FlowDocumentScrollViewer
         // A null Blocks gives an empty document instead of failing.
         foreach (var block in Blocks ?? [])
         {
-            if (block.Kind == DocBlockKind.Item)
+            if (block.Kind == DocBlockKind.Bullet)
             {
                 // The list is created at its first item and added to the document then, so a run
                 // of items shares one List. Resetting it to null below makes the next run start a
@@ -92,17 +92,17 @@ public sealed class DocViewer : FlowDocumentScrollViewer
             // size of 13 and gets a 10-pixel bottom margin.
             switch (block.Kind)
             {
-                case DocBlockKind.Title:
+                case DocBlockKind.Heading1:
                     paragraph.FontSize = 20;
                     paragraph.FontWeight = FontWeights.Bold;
                     paragraph.Margin = new Thickness(0, 0, 0, 10);
                     break;
-                case DocBlockKind.Heading:
+                case DocBlockKind.Heading2:
                     paragraph.FontSize = 15;
                     paragraph.FontWeight = FontWeights.Bold;
                     paragraph.Margin = new Thickness(0, 12, 0, 6);
                     break;
-                case DocBlockKind.Subheading:
+                case DocBlockKind.Heading3:
                     paragraph.FontSize = 13.5;
                     paragraph.FontWeight = FontWeights.SemiBold;
                     paragraph.Margin = new Thickness(0, 8, 0, 4);

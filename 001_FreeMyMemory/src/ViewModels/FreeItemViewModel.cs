@@ -37,7 +37,7 @@ public sealed class FreeItemViewModel : ObservableObject
         // null.
         var entry = item.Rating.Entry;
         Icon = Text.Icon(entry?.Icon);
-        Name = new AppGroupSubject(item.Group, background: false).NameFor(entry, forStartup: false);
+        Name = new AppGroupSubject(item.Group, IsBackground: false).NameFor(entry, readFile: false);
 
         // A null or empty consequence uses the default. With a description, the line joins the
         // description and the consequence; without one, it is the consequence alone.

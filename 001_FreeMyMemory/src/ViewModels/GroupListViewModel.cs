@@ -311,7 +311,7 @@ public sealed class GroupListViewModel : ObservableObject, IHoverHold
     {
         // A copy's label comes from the same subject SubjectFor builds for copy rows, using its
         // default name and fixed description.
-        var subject = new HiddenCopySubject(c, background: false);
+        var subject = new HiddenCopySubject(c, IsBackground: false);
         return new GroupLabel(subject.DefaultName, subject.FixedDescription);
     }
 }
@@ -463,7 +463,7 @@ public sealed class GroupRowViewModel : ObservableObject
 
     /// <summary>A group counts as in use unless it's a copy or judged not in use.</summary>
     private static bool InUseOf(ListedGroup listed) =>
-        listed.Copy is null && listed.InUse != UserInUseState.NotInUse;
+        listed.Copy is null && listed.InUse != InUseReason.None;
 
     /// <summary>The group's row subject — a per-copy group's rows speak <em>for</em> its copy.</summary>
     private static RowSubject SubjectFor(ListedGroup listed, bool background) =>

@@ -328,14 +328,14 @@ public sealed class HomeViewModel : ObservableObject
 	private void PaintMetrics(SystemMetrics s)
 	{
 		// Runs before the heavy work so the gauges update even when this snapshot's advice is
-		// dropped. Fine maps to Good, Tight to Limited, and every other level to Bad.
+		// dropped. Relaxed maps to Good, Busy to Limited, and every other level to Bad.
 		var level = HomeAdvisor.StatusOf(s);
 		var statusPercent = HomeText.MemoryPercent(s);
 		StatusWord = Text.Get(HomeText.StatusKey(level)) ?? "";
 		StatusTone = level switch
 		{
-			PcStatus.Fine => BadgeTone.Good,
-			PcStatus.Tight => BadgeTone.Limited,
+			PcStatus.Relaxed => BadgeTone.Good,
+			PcStatus.Busy => BadgeTone.Limited,
 			_ => BadgeTone.Bad,
 		};
 		MemoryPercent = statusPercent;

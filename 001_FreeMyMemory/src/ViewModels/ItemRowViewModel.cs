@@ -1185,14 +1185,14 @@ public sealed class ItemRowViewModel : ObservableObject
         // RowFeedback as a force-stop.
         switch (r.Refused)
         {
-            case HiddenCopyRefusal.AppGotWindow:
+            case HiddenCopyRefusal.InUse:
                 StatusText = Strings.Row_HiddenCopy_SkippedInUse;
                 break;
-            case HiddenCopyRefusal.GroupChanged:
+            case HiddenCopyRefusal.Changed:
                 StatusText = Strings.Row_HiddenCopy_SkippedChanged;
                 break;
             default:
-                if (r.Result.Outcome == ActionOutcome.Succeeded && r.Result.Detail is null)
+                if (r.Result.Outcome == ActionOutcome.Done && r.Result.Detail is null)
                 {
                     StatusText = Text.F(Strings.Row_HiddenCopy_Closed, Format.Bytes(r.FreedBytes));
                 }
@@ -1327,7 +1327,7 @@ public sealed class ItemRowViewModel : ObservableObject
             // "Removed from the list" is not what happened here - Windows gave it back.
             StatusText = null;
         }
-        else if (result.Outcome == ActionOutcome.Refused)
+        else if (result.Outcome == ActionOutcome.NotAllowedAtLevel)
         {
             // An exact match on the "Blocked by policy" detail maps to the policy text; otherwise
             // the flow's reason is used, else a general not-allowed text.

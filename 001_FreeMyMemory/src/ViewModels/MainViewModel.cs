@@ -281,12 +281,12 @@ public sealed class MainViewModel : ObservableObject, IRowHost
     public string ProtectionAutomationName => Text.F(Strings.Protection_AutomationName, Text.Level(Protection));
 
     /// <summary>
-    /// Every level other than Smooth and Standard maps to the Light tone.
+    /// Novice maps to the Smooth tone, Basic to Standard, and every other level to Light.
     /// </summary>
     public BadgeTone ProtectionTone => Protection switch
     {
-        ProtectionLevel.Smooth => BadgeTone.Smooth,
-        ProtectionLevel.Standard => BadgeTone.Standard,
+        ProtectionLevel.Novice => BadgeTone.Smooth,
+        ProtectionLevel.Basic => BadgeTone.Standard,
         _ => BadgeTone.Light
     };
     public bool IsProtectionMenuOpen { get => _isProtectionMenuOpen; set => SetProperty(ref _isProtectionMenuOpen, value); }

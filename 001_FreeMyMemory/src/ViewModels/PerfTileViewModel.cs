@@ -9,7 +9,6 @@
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using FreeMyMemory.Resources;
-using FreeMyMemory.Services;
 
 namespace FreeMyMemory.ViewModels;
 

@@ -55,7 +55,7 @@ public sealed record ServiceSubject(ServiceInfo Service) : RowSubject
 
 public sealed record StartupSubject(StartupEntry Entry) : RowSubject
 {
-    public override ItemKind Kind => ItemKind.StartupEntry;
+    public override ItemKind Kind => ItemKind.Startup;
     public override string Key => Entry.Id;
     public override string DefaultName => Entry.Name;
     public override string? DefaultDescription => null;
@@ -82,7 +82,7 @@ public sealed record OtherToolsSubject(
     /// <summary>
     /// When both are set, the row counts as a service.
     /// </summary>
-    public override ItemKind Kind => Service is not null ? ItemKind.Service : ItemKind.StartupEntry;
+    public override ItemKind Kind => Service is not null ? ItemKind.Service : ItemKind.Startup;
     public override string Key => ItemId;
     /// <summary>
     /// With neither a startup entry nor a service, the item id is shown as the name.

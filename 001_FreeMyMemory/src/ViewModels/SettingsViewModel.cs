@@ -111,7 +111,7 @@ public sealed class SettingsViewModel : ObservableObject, IPage
                                         .Select(l => new SettingChoice("Protection", Text.Level(l), () => Apply(_editor.SetDefaultProtection(l))))
                                         .ToList();
         EnterSafeModeCommand = new AsyncRelayCommand(() => EnterSafeModeAsync(SafeModeKind.Minimal), () => CanUseSafeMode);
-        EnterSafeModeNetworkCommand = new AsyncRelayCommand(() => EnterSafeModeAsync(SafeModeKind.WithNetworking), () => CanUseSafeMode);
+        EnterSafeModeNetworkCommand = new AsyncRelayCommand(() => EnterSafeModeAsync(SafeModeKind.Network), () => CanUseSafeMode);
         CleanUpSafeModeCommand = new AsyncRelayCommand(CleanUpSafeModeAsync, () => CanUseSafeMode);
         OpenGitHubCommand = new RelayCommand(() => _main.OpenWebLink(RepoUrl));
         OpenLicenseCommand = new RelayCommand(() => _main.OpenWebLink(LicenseUrl));
@@ -437,7 +437,7 @@ public sealed class SettingsViewModel : ObservableObject, IPage
         try
         {
             var outcome = await _main.CreateSafeModeFlow().EnterAsync(kind);
-            if (outcome == SafeModeOutcome.Restarting)   // no window reopens on the far side, so this is the only words left
+            if (outcome == SafeModeOutcome.Started)   // no window reopens on the far side, so this is the only words left
                 SafeModeStatus = Strings.SafeMode_Restarting;
             // Called for every outcome, after the restarting status has been set.
             _main.ShowSafeModeOutcome(outcome, Strings.SafeMode_Failed);

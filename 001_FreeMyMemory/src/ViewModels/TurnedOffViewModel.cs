@@ -391,7 +391,7 @@ public sealed class TurnedOffViewModel : ObservableObject, IPage
     {
         // Only Windows-component actions ask the service cache to refresh; every action re-reads
         // the page.
-        if (sender is ItemRowViewModel { Kind: ItemKind.WindowsComponent })
+        if (sender is ItemRowViewModel { Kind: ItemKind.Service })
             _main.Host.ServiceCache.RequestRefresh();
 
         _ = RefreshAsync();
