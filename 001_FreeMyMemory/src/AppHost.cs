@@ -214,7 +214,7 @@ public sealed class AppHost : IDisposable
     public TimeZoneInfo DisplayZone { get; }
     public Func<ProcessIdentity, string?> CommandLineOf { get; }
     public IStartWithWindows StartWithWindows { get; }
-    public Func<SafeModeCommand, Task<(int ExitCode, string Output)>> SafeModeRunner { get; }
+    public Func<SafeModeCommand, Task<(int Code, string Output)>> SafeModeRunner { get; }
     public GrowthWatch Growth { get; }
 
     /// <summary>Whether anything needs growth readings right now.</summary>

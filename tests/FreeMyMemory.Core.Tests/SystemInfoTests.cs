@@ -79,7 +79,7 @@ public class SystemInfoTests
         public string? FailOn { get; init; }
         public string EnumOutput { get; init; } = "";
 
-        public Task<(int Code, string Text)> Run(SafeModeCommand c)
+        public Task<(int Code, string Output)> Run(SafeModeCommand c)
         {
             Calls.Add(c.Tool + " " + c.Args);
             int code = FailOn is not null && c.Args.StartsWith(FailOn, StringComparison.Ordinal) ? 1 : 0;

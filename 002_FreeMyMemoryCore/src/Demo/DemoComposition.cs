@@ -74,7 +74,7 @@ public sealed class DemoComposition : IDisposable
     public IStartWithWindows StartWithWindows { get; } = new DemoStartWithWindows();
 
     /// <summary>Answers Safe Mode's commands as the demo's boot configuration does.</summary>
-    public Func<SafeModeCommand, Task<(int ExitCode, string Output)>> SafeModeRunner { get; } =
+    public Func<SafeModeCommand, Task<(int Code, string Output)>> SafeModeRunner { get; } =
         async c => await DemoData.SafeModeRunner(c);
 
     /// <summary>The PC's used memory now, after whatever was closed.</summary>

@@ -34,7 +34,7 @@ public sealed class SafeModeFlow
     /// </summary>
     private readonly Func<string, Task<bool>> _confirm;
     private readonly Func<string, string> _text;
-    private readonly Func<SafeModeCommand, Task<(int Code, string Text)>> _runner;
+    private readonly Func<SafeModeCommand, Task<(int Code, string Output)>> _runner;
     private readonly Func<SafeModeKind, SafeModeBlocker> _readiness;
     /// <summary>
     /// When this is null, nothing is remembered across boots and the updates guard never lets an
@@ -60,7 +60,7 @@ public sealed class SafeModeFlow
         bool inSafeMode,
         Func<string, Task<bool>> confirm,
         Func<string, string> text,
-        Func<SafeModeCommand, Task<(int Code, string Text)>> runner,
+        Func<SafeModeCommand, Task<(int Code, string Output)>> runner,
         Func<SafeModeKind, SafeModeBlocker>? readiness = null,
         ISafeModeMemory? memory = null,
         Func<DateTime>? bootUtc = null,
