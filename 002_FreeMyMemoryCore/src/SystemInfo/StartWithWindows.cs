@@ -56,7 +56,7 @@ public sealed class StartWithWindows : IStartWithWindows
         if (previous is not null) Write(previous);
     }
 
-    /// <summary>The program the shortcut starts, or null when there is no shortcut.</summary>
+    /// <summary>The program the shortcut starts, or null when there is no shortcut or it names no file.</summary>
     private string? Target()
     {
         if (!File.Exists(_shortcut)) return null;
@@ -66,7 +66,8 @@ public sealed class StartWithWindows : IStartWithWindows
             ((IPersistFile)link).Load(_shortcut, 0);
             var path = new StringBuilder(MaxPath);
             link.GetPath(path, path.Capacity, IntPtr.Zero, 0);
-            return path.ToString();
+            // GetPath answers S_FALSE with an empty buffer for a shortcut to no file-system path.
+            return path.Length > 0 ? path.ToString() : null;
         }
         finally { Marshal.ReleaseComObject(link); }
     }
