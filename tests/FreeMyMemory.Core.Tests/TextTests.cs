@@ -1,6 +1,7 @@
 /*
  * The program's resource texts as the core's text builders use them: each formatted value takes
  * the arguments its builder passes, so toasts, Home hints and row status lines come out as text.
+ * Also the privacy text as the Privacy tab parses it.
  */
 using System.Resources;
 using FreeMyMemory.Core.Actions;
@@ -8,6 +9,7 @@ using FreeMyMemory.Core.Advisor;
 using FreeMyMemory.Core.Model;
 using FreeMyMemory.Core.Notifications;
 using FreeMyMemory.Core.Pages;
+using FreeMyMemory.Core.Settings;
 
 namespace FreeMyMemory.Core.Tests;
 
@@ -62,5 +64,19 @@ public sealed class TextTests
                 var feedback = RowFeedback.Describe(verb, ItemKind.AppGroup, new ActionResult(outcome, "Access is denied"));
                 if (feedback.Key is { } key) Readable(string.Format(Text(key), feedback.Detail ?? ""));
             }
+    }
+
+    [Fact]
+    public void The_privacy_text_parses_into_plain_blocks_that_name_the_files_kept()
+    {
+        using var stream = typeof(TextTests).Assembly.GetManifestResourceStream("FreeMyMemory.PRIVACY.md")!;
+        var blocks = SimpleMarkdown.Parse(new StreamReader(stream).ReadToEnd());
+
+        Assert.Equal(DocBlockKind.Heading1, blocks[0].Kind);
+        Assert.Contains(blocks, b => b.Kind == DocBlockKind.Bullet);
+        Assert.DoesNotContain(blocks, b => b.PlainText.Contains("**") || b.PlainText.Contains('`'));
+        var text = string.Concat(blocks.Select(b => b.PlainText));
+        foreach (var file in new[] { SettingsStore.FileName, "FreeMyMemory.baseline.json", Path.GetFileName(TurnedOffStore.DefaultMachineFile), "FreeMyMemory.log" })
+            Assert.Contains(file, text);
     }
 }

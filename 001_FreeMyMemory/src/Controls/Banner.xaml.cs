@@ -27,7 +27,7 @@ public partial class Banner : UserControl
     public static readonly DependencyProperty DismissCommandProperty = Register<ICommand>(nameof(DismissCommand));
     /// <summary>
     /// Tone uses a plain registration without the Update callback because no flag reads it, and it
-    /// defaults to Warning.
+    /// defaults to Warn.
     /// </summary>
     public static readonly DependencyProperty ToneProperty = DependencyProperty.Register(nameof(Tone),
         typeof(BadgeTone), typeof(Banner), new PropertyMetadata(BadgeTone.Warn));

@@ -1,7 +1,7 @@
 /*
  * Holds two binding converters and DocViewer, which turns a list of DocBlock values into a themed
  * FlowDocument. Assigning Blocks runs Rebuild, which creates a new document each time. Consecutive
- * Item blocks are gathered into one bulleted list, and any other block ends that list and becomes
+ * Bullet blocks are gathered into one bulleted list, and any other block ends that list and becomes
  * a styled paragraph. Fonts and colours are set as resource references, so the document follows
  * theme changes without a rebuild.
  */
@@ -76,7 +76,7 @@ public sealed class DocViewer : FlowDocumentScrollViewer
             {
                 // The list is created at its first item and added to the document then, so a run
                 // of items shares one List. Resetting it to null below makes the next run start a
-                // new list. For example, Item, Item, Text, Item gives a two-entry list, a
+                // new list. For example, Bullet, Bullet, Paragraph, Bullet gives a two-entry list, a
                 // paragraph, and then a one-entry list.
                 list ??= new List { MarkerStyle = TextMarkerStyle.Disc, Margin = new Thickness(0, 0, 0, 10), Padding = new Thickness(18, 0, 0, 0) };
                 if (list.ListItems.Count == 0) document.Blocks.Add(list);

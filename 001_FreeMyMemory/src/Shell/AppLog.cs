@@ -8,7 +8,7 @@ using System.Globalization;
 
 namespace FreeMyMemory.Shell;
 
-/// <summary>Writes starts, warnings and errors to the per-user log file.</summary>
+/// <summary>Writes events, warnings and errors to the per-user log file.</summary>
 public static class AppLog
 {
     const long MaxBytes = 1024 * 1024;
