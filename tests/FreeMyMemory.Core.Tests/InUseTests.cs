@@ -55,6 +55,7 @@ public class InUseTests
         end = Run(t, end + TimeSpan.FromSeconds(2), TimeSpan.FromMinutes(2), 2, Quiet);
         Assert.True(t.IsBusyUnused(app, null, end));
         Assert.Equal(InUseReason.None, t.Check(app, null, end));
+        Assert.Equal(InUseReason.None, t.CheckNow(app, null, Machine(2).Processes, Quiet, end));
     }
 
     [Fact]

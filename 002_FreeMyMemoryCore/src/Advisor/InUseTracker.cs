@@ -345,9 +345,9 @@ public sealed class InUseTracker
             {
                 Mark(root, nowUtc, signal);
             }
-            // Engagement is bumped only for a root Observe already tracks; CheckNow never adds
-            // roots to _engagedAt.
-            if ((signal & ~InUseReason.Foreground) != InUseReason.None
+            // Engagement is bumped only for a root Observe already tracks, and as there not by
+            // CPU work alone; CheckNow never adds roots to _engagedAt.
+            if ((signal & ~(InUseReason.Foreground | InUseReason.Working)) != InUseReason.None
                 && _engagedAt.ContainsKey(root))
             {
                 _engagedAt[root] = nowUtc;
