@@ -25,6 +25,7 @@ public sealed class DemoComposition : IDisposable
     /// <summary>Five minutes of one-second history, enough for every span the Performance page draws.</summary>
     const int HistoryPoints = 300;
 
+    /// <summary>Builds the PC for <paramref name="origin"/>, with the host's catalog, live protection level and refresh.</summary>
     public DemoComposition(DateTime origin, Catalog catalog, Func<ProtectionLevel> protection, TimeSpan refresh)
     {
         Pc = new DemoPc(origin);
@@ -56,21 +57,35 @@ public sealed class DemoComposition : IDisposable
 
     /// <summary>The fictional PC every service below acts on.</summary>
     public DemoPc Pc { get; }
+    /// <summary>Rates over the catalog.</summary>
     public Rater Rater { get; }
+    /// <summary>Nothing on the demo PC is Microsoft-signed.</summary>
     public ISignatureChecker Signatures { get; }
+    /// <summary>The PC's services.</summary>
     public IServiceRepository Services { get; }
+    /// <summary>The PC's service list, loaded on first read.</summary>
     public ServiceListCache ServiceCache { get; }
+    /// <summary>Rates the PC's items, with its windows and services.</summary>
     public ItemRater ItemRater { get; }
+    /// <summary>The PC's startup entries.</summary>
     public IStartupRepository Startup { get; }
+    /// <summary>The undo records, in memory, seeded with the demo's.</summary>
     public TurnedOffStore Store { get; }
+    /// <summary>Always creates the restore point.</summary>
     public IRestorePointService RestorePoints { get; }
+    /// <summary>Every action, on the PC.</summary>
     public ActionService Actions { get; }
     /// <summary>Ticks on the PC's snapshots; not started here.</summary>
     public MetricsSampler Metrics { get; }
+    /// <summary>No app has been in front.</summary>
     public IForegroundSource Foreground { get; }
+    /// <summary>In-use watching, with the PC's sound.</summary>
     public InUseMonitor InUse { get; }
+    /// <summary>The PC's hidden browser copies, with no TCP rows.</summary>
     public HiddenCopyMonitor HiddenCopies { get; }
+    /// <summary>Always watching; seeded so the growing tab reads as growing at launch.</summary>
     public GrowthWatch Growth { get; }
+    /// <summary>Start with Windows, in memory.</summary>
     public IStartWithWindows StartWithWindows { get; } = new DemoStartWithWindows();
 
     /// <summary>Answers Safe Mode's commands as the demo's boot configuration does.</summary>
