@@ -389,7 +389,7 @@ public sealed class TurnedOffViewModel : ObservableObject, IPage
 
     private void OnActionCompleted(object? sender, ActionResult e)
     {
-        // Only Windows-component actions ask the service cache to refresh; every action re-reads
+        // Only service actions ask the service cache to refresh; every action re-reads
         // the page.
         if (sender is ItemRowViewModel { Kind: ItemKind.Service })
             _main.Host.ServiceCache.RequestRefresh();

@@ -161,8 +161,7 @@ public sealed class TurnedOffStore
     {
         if (_memoryLock is not null)
         {
-            await _memoryLock.WaitAsync().ConfigureAwait(false);
-            return new HeldSemaphore(_memoryLock);
+            return await _memoryLock.WaitAsync(timeout).ConfigureAwait(false) ? new HeldSemaphore(_memoryLock) : null;
         }
         var path = _machineFile + ".lock";
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

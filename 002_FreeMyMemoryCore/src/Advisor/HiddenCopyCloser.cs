@@ -57,7 +57,7 @@ public static class HiddenCopyCloser
             freed += Math.Max(0L, r.FreedBytes);
             // The refusal is checked before the outcome, so an InUse refusal counts as in use
             // whatever the outcome says. AlreadyGone counts as changed, not closed. Any other
-            // outcome that is not Success is counted as failed.
+            // outcome that is not Done is counted as failed.
             if (r.Refused == HiddenCopyRefusal.InUse) inUse++;
             else if (r.Refused == HiddenCopyRefusal.Changed
                      || r.Result.Outcome == ActionOutcome.AlreadyGone) changed++;
