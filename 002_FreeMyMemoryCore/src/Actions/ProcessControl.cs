@@ -7,8 +7,10 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using FreeMyMemory.Core.Demo;
+using FreeMyMemory.Core.Interop.Kernel32;
+using FreeMyMemory.Core.Interop.User32;
 using FreeMyMemory.Core.Model;
-using Microsoft.Win32.SafeHandles;
+using FreeMyMemory.Core.Processes;
 
 namespace FreeMyMemory.Core.Actions;
 
@@ -30,7 +32,7 @@ public sealed class ProcessControl : IProcessControl
         if (h is null) return failure;
         var windows = VisibleTopLevelWindows(id.Pid);
         if (windows.Count == 0) return ActionOutcome.Failed;
-        var posted = windows.Count(w => PostMessageW(w, WmClose, 0, 0));
+        var posted = windows.Count(w => User32Native.PostMessageW(w, WmClose, 0, 0));
         // Windows of an elevated program refuse messages from a program that isn't.
         if (posted == 0 && Marshal.GetLastPInvokeError() == ErrorAccessDenied) return ActionOutcome.NeedsAdmin;
         // Still running when the wait ends, e.g. a program asking whether to save.
@@ -43,7 +45,7 @@ public sealed class ProcessControl : IProcessControl
         DemoGuard.ThrowIfOn("end a process");
         using var h = Open(id, ProcessTerminate | ProcessQueryLimitedInformation | Synchronize, out var failure);
         if (h is null) return failure;
-        if (!TerminateProcess(h, 1))
+        if (!Kernel32Native.TerminateProcess(h, 1))
         {
             var error = Marshal.GetLastPInvokeError();
             // A process that exited meanwhile refuses termination with access denied.
@@ -65,9 +67,9 @@ public sealed class ProcessControl : IProcessControl
     /// Opens the process when it is the one identified and still running; otherwise null with
     /// AlreadyGone, or NeedsAdmin when access was denied.
     /// </summary>
-    private static SafeProcessHandle? Open(ProcessIdentity id, uint access, out ActionOutcome failure)
+    private static ProcessHandle? Open(ProcessIdentity id, uint access, out ActionOutcome failure)
     {
-        var h = OpenProcess(access, false, id.Pid);
+        var h = Kernel32Native.OpenProcess(access, false, id.Pid);
         if (h.IsInvalid)
         {
             var error = Marshal.GetLastPInvokeError();
@@ -81,8 +83,7 @@ public sealed class ProcessControl : IProcessControl
             };
             return null;
         }
-        if (!GetProcessTimes(h, out var created, out _, out _, out _)
-            || DateTime.FromFileTimeUtc(created) != id.StartTimeUtc
+        if (ProcessNative.StartTimeUtc(h) != id.StartTimeUtc
             || Exited(h, TimeSpan.Zero))
         {
             h.Dispose();
@@ -93,43 +94,17 @@ public sealed class ProcessControl : IProcessControl
         return h;
     }
 
-    private static bool Exited(SafeProcessHandle h, TimeSpan wait) =>
-        WaitForSingleObject(h, (uint)Math.Clamp(wait.TotalMilliseconds, 0, uint.MaxValue - 1)) == WaitObject0;
+    private static bool Exited(ProcessHandle h, TimeSpan wait) =>
+        Kernel32Native.WaitForSingleObject(h, (uint)Math.Clamp(wait.TotalMilliseconds, 0, uint.MaxValue - 1)) == WaitObject0;
 
     private static List<nint> VisibleTopLevelWindows(int pid)
     {
         var found = new List<nint>();
-        EnumWindows((hwnd, _) =>
+        User32Native.EnumWindows((hwnd, _) =>
         {
-            if (GetWindowThreadProcessId(hwnd, out var owner) != 0 && owner == pid && IsWindowVisible(hwnd)) found.Add(hwnd);
+            if (User32Native.GetWindowThreadProcessId(hwnd, out var owner) != 0 && owner == pid && User32Native.IsWindowVisible(hwnd)) found.Add(hwnd);
             return true;
         }, 0);
         return found;
     }
-
-    private delegate bool EnumWindowsProc(nint hwnd, nint lParam);
-
-    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
-    private static extern SafeProcessHandle OpenProcess(uint access, bool inherit, int pid);
-
-    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
-    private static extern bool GetProcessTimes(SafeProcessHandle h, out long creation, out long exit, out long kernel, out long user);
-
-    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
-    private static extern bool TerminateProcess(SafeProcessHandle h, uint exitCode);
-
-    [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
-    private static extern uint WaitForSingleObject(SafeProcessHandle h, uint milliseconds);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern bool EnumWindows(EnumWindowsProc callback, nint lParam);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern uint GetWindowThreadProcessId(nint hwnd, out int pid);
-
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern bool IsWindowVisible(nint hwnd);
-
-    [DllImport("user32.dll", SetLastError = true, ExactSpelling = true)]
-    private static extern bool PostMessageW(nint hwnd, uint msg, nint wParam, nint lParam);
 }
