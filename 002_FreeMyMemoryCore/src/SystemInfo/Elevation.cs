@@ -5,13 +5,15 @@
  */
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using FreeMyMemory.Core.Interop.Kernel32;
+using FreeMyMemory.Core.Interop.User32;
+using FreeMyMemory.Core.Processes;
 
 namespace FreeMyMemory.Core.SystemInfo;
 
 /// <summary>The process's elevation and accounts, and the elevated relaunch.</summary>
 public static class Elevation
 {
-    private const uint ProcessQueryLimitedInformation = 0x1000;
     private const uint TokenQuery = 0x0008;
     private const uint TokenDuplicate = 0x0002;
     private const uint SeeMaskNoCloseProcess = 0x00000040;
@@ -43,20 +45,15 @@ public static class Elevation
     public static string? ShellUserSid()
     {
         IntPtr shell = GetShellWindow();
-        if (shell == IntPtr.Zero || GetWindowThreadProcessId(shell, out uint pid) == 0 || pid == 0) return null;
-        IntPtr process = OpenProcess(ProcessQueryLimitedInformation, false, pid);
-        if (process == IntPtr.Zero) return null;
+        if (shell == IntPtr.Zero || User32Native.GetWindowThreadProcessId(shell, out int pid) == 0 || pid == 0) return null;
+        using var process = ProcessNative.Open(pid, queryInformation: false, out _);
+        if (process is null || !OpenProcessToken(process, TokenQuery | TokenDuplicate, out IntPtr token)) return null;
         try
         {
-            if (!OpenProcessToken(process, TokenQuery | TokenDuplicate, out IntPtr token)) return null;
-            try
-            {
-                using var identity = new WindowsIdentity(token);
-                return identity.User?.Value;
-            }
-            finally { CloseHandle(token); }
+            using var identity = new WindowsIdentity(token);
+            return identity.User?.Value;
         }
-        finally { CloseHandle(process); }
+        finally { Kernel32Native.CloseHandle(token); }
     }
 
     /// <summary>
@@ -79,7 +76,7 @@ public static class Elevation
             nShow = SwShowNormal,
         };
         if (!ShellExecuteExW(ref info)) return false;
-        if (info.hProcess != IntPtr.Zero) CloseHandle(info.hProcess);
+        if (info.hProcess != IntPtr.Zero) Kernel32Native.CloseHandle(info.hProcess);
         launched();
         return true;
     }
@@ -110,15 +107,6 @@ public static class Elevation
     [DllImport("user32.dll", ExactSpelling = true)]
     private static extern IntPtr GetShellWindow();
 
-    [DllImport("user32.dll", ExactSpelling = true)]
-    private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId);
-
-    [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
-    private static extern IntPtr OpenProcess(uint access, bool inherit, uint processId);
-
     [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
-    private static extern bool OpenProcessToken(IntPtr process, uint access, out IntPtr token);
-
-    [DllImport("kernel32.dll", ExactSpelling = true)]
-    private static extern bool CloseHandle(IntPtr handle);
+    private static extern bool OpenProcessToken(SafeHandle process, uint access, out IntPtr token);
 }
