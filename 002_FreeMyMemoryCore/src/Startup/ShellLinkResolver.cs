@@ -1,6 +1,7 @@
 /*
  * Reads a shortcut (.lnk) file's target and arguments through the shell's ShellLink object
- * (IShellLinkW loaded through IPersistFile).
+ * (IShellLinkW loaded through IPersistFile). The COM declarations also serve the code that writes
+ * shortcuts.
  */
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
@@ -39,12 +40,13 @@ public static class ShellLinkResolver
         }
     }
 
+    /// <summary>The shell's ShellLink object.</summary>
     [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
-    private class ShellLink;
+    internal class ShellLink;
 
-    /// <summary>The leading part of IShellLinkW's vtable, in its declared order, up to GetArguments.</summary>
+    /// <summary>IShellLinkW's vtable in its declared order, up to SetPath.</summary>
     [ComImport, Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IShellLinkW
+    internal interface IShellLinkW
     {
         void GetPath([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder file, int cch, nint findData, uint flags);
         void GetIDList(out nint idList);
@@ -54,5 +56,15 @@ public static class ShellLinkResolver
         void GetWorkingDirectory([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder dir, int cch);
         void SetWorkingDirectory([MarshalAs(UnmanagedType.LPWStr)] string dir);
         void GetArguments([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder args, int cch);
+        void SetArguments([MarshalAs(UnmanagedType.LPWStr)] string args);
+        void GetHotkey(out short hotkey);
+        void SetHotkey(short hotkey);
+        void GetShowCmd(out int showCmd);
+        void SetShowCmd(int showCmd);
+        void GetIconLocation([Out, MarshalAs(UnmanagedType.LPWStr)] StringBuilder path, int cch, out int index);
+        void SetIconLocation([MarshalAs(UnmanagedType.LPWStr)] string path, int index);
+        void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string path, uint reserved);
+        void Resolve(nint hwnd, uint flags);
+        void SetPath([MarshalAs(UnmanagedType.LPWStr)] string file);
     }
 }
