@@ -3,10 +3,13 @@
  * GetPerformanceInfo, and through one PDH query the processor (overall, per core, clock), the
  * physical disks, the network interfaces, the GPU engines and adapter memory, the memory
  * compression store and running Hyper-V guests. The GPU's total dedicated memory comes from DXGI
- * once; without a hardware adapter there is no GPU. Each Read also leaves the GPU use per pid and
- * the guests for the metrics sampler. Rate counters need two collections, so the constructor
- * collects once; memory is exact on the first Read.
+ * once; without a hardware adapter there is no GPU. Its temperature comes from the kernel's
+ * display driver interface (D3DKMT), where the driver reports one. The installed Hyper-V guests
+ * are read once through WMI, so a guest that is switched off is listed too. Each Read also leaves
+ * the GPU use per pid and the guests for the metrics sampler. Rate counters need two collections,
+ * so the constructor collects once; memory is exact on the first Read.
  */
+using System.Management;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using FreeMyMemory.Core.Interop.Kernel32;
@@ -34,6 +37,10 @@ public sealed class SystemMetricsReader : IDisposable
         _netSent, _netReceived, _gpuEngine, _gpuDedicated, _gpuShared, _compressed, _guestPages;
     /// <summary>Null when the machine has no hardware GPU.</summary>
     private readonly long? _gpuDedicatedTotal;
+    /// <summary>The D3DKMT handle of the hardware adapter; null when it could not be opened.</summary>
+    private readonly uint? _gpuAdapter;
+    /// <summary>The names of the installed Hyper-V guests, running or not.</summary>
+    private readonly List<string> _installedGuests = InstalledGuests();
 
     /// <summary>Opens the counters and takes the first collection.</summary>
     public SystemMetricsReader()
@@ -49,9 +56,10 @@ public sealed class SystemMetricsReader : IDisposable
         _netReceived = _query.AddCounter(@"\Network Interface(*)\Bytes Received/sec");
         _compressed = _query.AddCounter(@"\Process(Memory Compression)\Working Set");
         _guestPages = _query.AddCounter(@"\Hyper-V VM Vid Partition(*)\Physical Pages Allocated");
-        _gpuDedicatedTotal = DedicatedVideoMemory();
+        _gpuDedicatedTotal = DedicatedVideoMemory(out var luid);
         if (_gpuDedicatedTotal is not null)
         {
+            _gpuAdapter = OpenAdapter(luid);
             _gpuEngine = _query.AddCounter(@"\GPU Engine(*)\Utilization Percentage");
             _gpuDedicated = _query.AddCounter(@"\GPU Adapter Memory(*)\Dedicated Usage");
             _gpuShared = _query.AddCounter(@"\GPU Adapter Memory(*)\Shared Usage");
@@ -62,7 +70,7 @@ public sealed class SystemMetricsReader : IDisposable
     /// <summary>GPU use per pid at the last Read (its busiest engine), 0..100.</summary>
     internal IReadOnlyDictionary<int, double> GpuByPid { get; private set; } = new Dictionary<int, double>();
 
-    /// <summary>The running Hyper-V guests at the last Read.</summary>
+    /// <summary>The Hyper-V guests at the last Read; those switched off use no memory.</summary>
     internal IReadOnlyList<VirtualPcUsage> VirtualPcs { get; private set; } = [];
 
     /// <summary>Takes one reading; counters that can't be read give zeros or empty lists.</summary>
@@ -138,13 +146,16 @@ public sealed class SystemMetricsReader : IDisposable
         return new GpuSample(
             types.Count > 0 ? types.Max(e => e.Percent) : 0,
             (long)Array(_gpuDedicated, true).Sum(kv => kv.Value), dedicatedTotal,
-            (long)Array(_gpuShared, true).Sum(kv => kv.Value), null)
+            (long)Array(_gpuShared, true).Sum(kv => kv.Value), GpuTemperature())
         {
             Engines = types,
         };
     }
 
-    /// <summary>Running guests by name, keyed virtualpc#name#n (n counts repeated names).</summary>
+    /// <summary>
+    /// Running guests by name, then each installed guest with no running partition of its name at
+    /// 0 bytes; keyed virtualpc#name#n (n counts repeated names).
+    /// </summary>
     private List<VirtualPcUsage> ReadGuests()
     {
         var seen = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -155,6 +166,13 @@ public sealed class SystemMetricsReader : IDisposable
             var n = seen.GetValueOrDefault(name);
             seen[name] = n + 1;
             guests.Add(new VirtualPcUsage($"virtualpc#{name}#{n}", name, (long)pages * GuestPageBytes));
+        }
+        var running = seen.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var name in _installedGuests.Where(g => !running.Contains(g)))
+        {
+            var n = seen.GetValueOrDefault(name);
+            seen[name] = n + 1;
+            guests.Add(new VirtualPcUsage($"virtualpc#{name}#{n}", name, 0));
         }
         return guests;
     }
@@ -179,8 +197,37 @@ public sealed class SystemMetricsReader : IDisposable
         return parts.Length == 2 && int.TryParse(parts[0], out var g) && int.TryParse(parts[1], out var i) ? (g, i) : (int.MaxValue, int.MaxValue);
     }
 
-    /// <summary>Closes the counters.</summary>
-    public void Dispose() => _query.Dispose();
+    /// <summary>Closes the counters and the GPU adapter.</summary>
+    public void Dispose()
+    {
+        _query.Dispose();
+        if (_gpuAdapter is { } adapter) D3DKMTCloseAdapter(adapter);
+    }
+
+    // ---------------------------------------------------------------- Hyper-V
+
+    /// <summary>The installed guests' names; empty without Hyper-V or where this user may not read them.</summary>
+    private static List<string> InstalledGuests()
+    {
+        var names = new List<string>();
+        try
+        {
+            // The host itself is also an Msvm_ComputerSystem, under another caption.
+            using var searcher = new ManagementObjectSearcher(@"root\virtualization\v2",
+                "SELECT ElementName FROM Msvm_ComputerSystem WHERE Caption = 'Virtual Machine'");
+            using var guests = searcher.Get();
+            foreach (var guest in guests)
+                using (guest)
+                {
+                    if (guest["ElementName"] is string name) names.Add(name);
+                }
+        }
+        catch (Exception ex) when (ex is ManagementException or COMException or UnauthorizedAccessException or PlatformNotSupportedException)
+        {
+            names.Clear();
+        }
+        return names;
+    }
 
     // ---------------------------------------------------------------- DXGI
 
@@ -193,6 +240,13 @@ public sealed class SystemMetricsReader : IDisposable
     private static extern int CreateDXGIFactory1(in Guid iid, out nint factory);
 
     [StructLayout(LayoutKind.Sequential)]
+    private struct Luid
+    {
+        public uint Low;
+        public int High;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
     private unsafe struct DxgiAdapterDesc1
     {
         public fixed char Description[128];
@@ -203,9 +257,13 @@ public sealed class SystemMetricsReader : IDisposable
         public uint Flags;
     }
 
-    /// <summary>The hardware adapters' dedicated memory together; null when there is none.</summary>
-    private static unsafe long? DedicatedVideoMemory()
+    /// <summary>
+    /// The hardware adapters' dedicated memory together; null when there is none.
+    /// <paramref name="luid"/> is the first hardware adapter's.
+    /// </summary>
+    private static unsafe long? DedicatedVideoMemory(out Luid luid)
     {
+        luid = default;
         try
         {
             if (CreateDXGIFactory1(IidDxgiFactory1, out var factory) < 0) return null;
@@ -221,7 +279,10 @@ public sealed class SystemMetricsReader : IDisposable
                         var getDesc = (delegate* unmanaged[Stdcall]<nint, DxgiAdapterDesc1*, int>)(*(nint**)adapter)[GetDesc1Slot];
                         DxgiAdapterDesc1 desc;
                         if (getDesc(adapter, &desc) >= 0 && (desc.Flags & DxgiAdapterFlagSoftware) == 0)
+                        {
+                            if (total is null) luid = new Luid { Low = desc.LuidLow, High = desc.LuidHigh };
                             total = (total ?? 0) + (long)desc.DedicatedVideoMemory;
+                        }
                     }
                     finally
                     {
@@ -239,5 +300,75 @@ public sealed class SystemMetricsReader : IDisposable
         {
             return null;
         }
+    }
+
+    // ---------------------------------------------------------------- D3DKMT
+
+    /// <summary>KMTQAITYPE_ADAPTERPERFDATA.</summary>
+    private const int KmtQaiTypeAdapterPerfData = 62;
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct D3dkmtOpenAdapterFromLuid
+    {
+        public Luid AdapterLuid;
+        public uint Adapter;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private unsafe struct D3dkmtQueryAdapterInfo
+    {
+        public uint Adapter;
+        public int Type;
+        public void* PrivateDriverData;
+        public uint PrivateDriverDataSize;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct D3dkmtAdapterPerfData
+    {
+        public uint PhysicalAdapterIndex;
+        public ulong MemoryFrequency, MaxMemoryFrequency, MaxMemoryFrequencyOc, MemoryBandwidth, PcieBandwidth;
+        /// <summary>Temperature is in tenths of a degree Celsius; 0 when not reported.</summary>
+        public uint FanRpm, Power, Temperature;
+        public byte PowerStateOverride;
+    }
+
+    [DllImport("gdi32.dll", ExactSpelling = true)]
+    private static extern int D3DKMTOpenAdapterFromLuid(ref D3dkmtOpenAdapterFromLuid open);
+
+    [DllImport("gdi32.dll", ExactSpelling = true)]
+    private static extern int D3DKMTQueryAdapterInfo(ref D3dkmtQueryAdapterInfo query);
+
+    /// <summary>Takes a D3DKMT_CLOSEADAPTER, which holds only the handle.</summary>
+    [DllImport("gdi32.dll", ExactSpelling = true)]
+    private static extern int D3DKMTCloseAdapter(in uint adapter);
+
+    /// <summary>The adapter's D3DKMT handle; null when it can't be opened.</summary>
+    private static uint? OpenAdapter(Luid luid)
+    {
+        try
+        {
+            var open = new D3dkmtOpenAdapterFromLuid { AdapterLuid = luid };
+            return D3DKMTOpenAdapterFromLuid(ref open) == 0 ? open.Adapter : null;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>The adapter's temperature in degrees Celsius; null when the query fails or none is reported.</summary>
+    private unsafe double? GpuTemperature()
+    {
+        if (_gpuAdapter is not { } adapter) return null;
+        D3dkmtAdapterPerfData perf = default;
+        var query = new D3dkmtQueryAdapterInfo
+        {
+            Adapter = adapter,
+            Type = KmtQaiTypeAdapterPerfData,
+            PrivateDriverData = &perf,
+            PrivateDriverDataSize = (uint)sizeof(D3dkmtAdapterPerfData),
+        };
+        return D3DKMTQueryAdapterInfo(ref query) == 0 && perf.Temperature > 0 ? perf.Temperature / 10.0 : null;
     }
 }
