@@ -1,6 +1,6 @@
 /*
- * Tests of the pages' rules: the actions a turned-off row offers, and searching and sorting the
- * Apps list over the demo PC's groups.
+ * Tests of the pages' rules: the actions a turned-off row and a service row offer, and searching
+ * and sorting the Apps list over the demo PC's groups.
  */
 using FreeMyMemory.Core.Demo;
 using FreeMyMemory.Core.Model;
@@ -10,15 +10,28 @@ namespace FreeMyMemory.Core.Tests;
 
 public sealed class PagesTests
 {
+    /// <summary>A running app group's row on a page that acts on it, with nothing holding it back.</summary>
+    private static readonly RowFacts Running = new(RowSort.AppGroup, ItemKind.AppGroup, Windowless: false,
+        ClosableCopy: false, ServiceRunning: true, ServiceOn: true, StartupOn: true, InUse: false, InUseChipOnly: false,
+        HiddenCopyInUse: false, InformationOnly: false, CanStopNow: true, CanKeepOff: true, StillOpen: false,
+        StartupColumns: false, CanTurnOn: false);
+
     [Fact]
     public void A_turned_off_row_offers_turn_on_and_nothing_that_acts_on_a_running_item()
     {
-        var facts = new RowFacts(RowSort.TurnedOff, ItemKind.Startup, Windowless: false, ClosableCopy: false,
-            ServiceRunning: true, ServiceOn: true, StartupOn: true, InUse: false, InUseChipOnly: false,
-            HiddenCopyInUse: false, InformationOnly: false, CanStopNow: true, CanKeepOff: true, StillOpen: false,
-            StartupColumns: false, CanTurnOn: true);
+        var facts = Running with { Sort = RowSort.TurnedOff, Kind = ItemKind.Startup, CanTurnOn = true };
 
         Assert.Equal(new Offered(false, false, false, false, false, false, false, TurnOn: true), OfferedActions.For(facts));
+    }
+
+    [Fact]
+    public void Force_stop_is_offered_for_processes_and_app_groups_but_not_for_services()
+    {
+        Assert.True(OfferedActions.For(Running).ForceStop);
+
+        // A service stops through close and keeps off through its menu; it has no force stop.
+        var service = OfferedActions.For(Running with { Sort = RowSort.Service, Kind = ItemKind.Service });
+        Assert.Equal(new Offered(Close: true, false, false, false, KeepOff: true, false, KeepOffInMenu: true, false), service);
     }
 
     [Fact]

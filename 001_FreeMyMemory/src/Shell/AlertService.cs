@@ -1,7 +1,8 @@
 /*
- * Runs the alert rules on every metrics snapshot while alerts are on, and hands each alert raised
- * to the UI thread to be shown. The rules speak through the resource texts and name apps as the
- * catalog does.
+ * Runs the alert rules on every metrics snapshot, and hands each alert raised to the UI thread to
+ * be shown. While alerts are off the rules raise nothing but still see each snapshot, so their
+ * sustain timers start afresh when alerts come back on. The rules speak through the resource
+ * texts and name apps as the catalog does.
  */
 using System.Windows.Threading;
 using FreeMyMemory.Core.Advisor;
@@ -43,11 +44,11 @@ public sealed class AlertService : IDisposable
 
     void OnSnapshot(MetricsSnapshot snapshot)
     {
-        if (!AlertRules.AreOn(_rules.Settings))
-            return;
         try
         {
-            foreach (var alert in _rules.Evaluate(snapshot, DateTime.UtcNow, _hiddenTotals(snapshot)))
+            // The hidden copies are only counted while the rules can use them.
+            var hidden = AlertRules.AreOn(_rules.Settings) ? _hiddenTotals(snapshot) : null;
+            foreach (var alert in _rules.Evaluate(snapshot, DateTime.UtcNow, hidden))
                 _dispatcher.InvokeAsync(() => _show(alert));
         }
         catch (Exception ex)

@@ -638,7 +638,7 @@ public sealed class HomeViewModel : ObservableObject
 				var tile = tiles[n];
 				// Rebuilt from the tile on every pass; its Key is used for _rowsByKey and for the
 				// hosts and apart lookups.
-				RowSubject subject = new AppGroupSubject(tile.Group, false);
+				RowSubject subject = new AppGroupSubject(tile.Group, IsBackground: tile.Group.TotalWindows == 0);
 				if (_rowsByKey.TryGetValue(subject.Key, out var group))
 				{
 					// UpdateAsync is not awaited.

@@ -1,8 +1,9 @@
 /*
  * Closes and ends real processes. A process is opened by pid and accepted only when its start time
  * (GetProcessTimes) equals the identity's, so a recycled pid never matches. A polite close posts
- * WM_CLOSE to the process's visible top-level windows (EnumWindows) and waits for it to exit; a
- * terminate calls TerminateProcess. Access denied, on opening or posting, reads as NeedsAdmin.
+ * WM_CLOSE to the process's visible top-level windows, and to the UWP frames that host it, as
+ * WindowEnumerator reads them, and waits for it to exit; a terminate calls TerminateProcess.
+ * Access denied, on opening or posting, reads as NeedsAdmin.
  */
 using System.ComponentModel;
 using System.Runtime.InteropServices;
@@ -30,7 +31,10 @@ public sealed class ProcessControl : IProcessControl
         DemoGuard.ThrowIfOn("close a process");
         using var h = Open(id, ProcessQueryLimitedInformation | Synchronize, out var failure);
         if (h is null) return failure;
-        var windows = VisibleTopLevelWindows(id.Pid);
+        // A UWP app's window is a child of a frame host's frame, so the frame is what gets closed.
+        var windows = WindowEnumerator.Enumerate()
+            .Where(w => w.Visible && (w.Pid == id.Pid || (w.IsFrameHost && w.ChildPids.Contains(id.Pid))))
+            .Select(w => w.Handle).ToList();
         if (windows.Count == 0) return ActionOutcome.Failed;
         var posted = windows.Count(w => User32Native.PostMessageW(w, WmClose, 0, 0));
         // Windows of an elevated program refuse messages from a program that isn't.
@@ -96,15 +100,4 @@ public sealed class ProcessControl : IProcessControl
 
     private static bool Exited(ProcessHandle h, TimeSpan wait) =>
         Kernel32Native.WaitForSingleObject(h, (uint)Math.Clamp(wait.TotalMilliseconds, 0, uint.MaxValue - 1)) == WaitObject0;
-
-    private static List<nint> VisibleTopLevelWindows(int pid)
-    {
-        var found = new List<nint>();
-        User32Native.EnumWindows((hwnd, _) =>
-        {
-            if (User32Native.GetWindowThreadProcessId(hwnd, out var owner) != 0 && owner == pid && User32Native.IsWindowVisible(hwnd)) found.Add(hwnd);
-            return true;
-        }, 0);
-        return found;
-    }
 }

@@ -59,10 +59,10 @@ public static class OfferedActions
                 && f.Kind is >= ItemKind.Process and <= ItemKind.Startup
                 && f.CanStopNow;
 
-        // Unlike close, the upper bound here is exclusive, so a Startup item can be closed but not
-        // force-stopped.
+        // Force stop is for processes and app groups only: a service stops through close (the
+        // service flow), and a Startup item can be closed but not force-stopped.
         var forceStop = f.Sort != RowSort.HiddenCopy && !info && !chip
-            && f.Kind is >= ItemKind.Process and < ItemKind.Startup
+            && f.Kind is >= ItemKind.Process and < ItemKind.Service
             && f.CanStopNow;
 
         // Both on-flags must be true whatever the kind, so an item that is already off offers
