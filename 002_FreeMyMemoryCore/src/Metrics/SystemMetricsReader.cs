@@ -222,7 +222,7 @@ public sealed class SystemMetricsReader : IDisposable
                     if (guest["ElementName"] is string name) names.Add(name);
                 }
         }
-        catch (Exception ex) when (ex is ManagementException or COMException or UnauthorizedAccessException or PlatformNotSupportedException)
+        catch (Exception ex) when (ex is ManagementException or COMException or UnauthorizedAccessException)
         {
             names.Clear();
         }
