@@ -160,20 +160,17 @@ public sealed class SystemMetricsReader : IDisposable
     {
         var seen = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var guests = new List<VirtualPcUsage>();
+        void Add(string name, long bytes)
+        {
+            var n = seen.GetValueOrDefault(name);
+            seen[name] = n + 1;
+            guests.Add(new VirtualPcUsage($"virtualpc#{name}#{n}", name, bytes));
+        }
         foreach (var (name, pages) in Array(_guestPages, true))
-        {
-            if (name == "_Total") continue;
-            var n = seen.GetValueOrDefault(name);
-            seen[name] = n + 1;
-            guests.Add(new VirtualPcUsage($"virtualpc#{name}#{n}", name, (long)pages * GuestPageBytes));
-        }
+            if (name != "_Total") Add(name, (long)pages * GuestPageBytes);
+        // Taken before the installed ones are added, so two switched-off guests of one name both show.
         var running = seen.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
-        foreach (var name in _installedGuests.Where(g => !running.Contains(g)))
-        {
-            var n = seen.GetValueOrDefault(name);
-            seen[name] = n + 1;
-            guests.Add(new VirtualPcUsage($"virtualpc#{name}#{n}", name, 0));
-        }
+        foreach (var name in _installedGuests.Where(g => !running.Contains(g))) Add(name, 0);
         return guests;
     }
 
