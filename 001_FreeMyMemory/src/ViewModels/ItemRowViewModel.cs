@@ -832,8 +832,9 @@ public sealed class ItemRowViewModel : ObservableObject
             return;
         }
         // A hidden copy's badge comes from the copy itself, so moving into or out of one needs a
-        // full ApplyRating. Other rows keep their rating, path and search name, and only their
-        // live figures are redrawn.
+        // full ApplyRating. Other rows keep their rating, path and search name; their live
+        // figures are redrawn, and the offer is raised again, since a service that stopped or a
+        // startup entry that changed state offers other verbs.
         var wasCopy = _subject is HiddenCopySubject;
         _subject = subject;
         RecomputeOffered();
@@ -844,6 +845,7 @@ public sealed class ItemRowViewModel : ObservableObject
         else
         {
             ApplySubjectDefaults();
+            OnActionsChanged();
         }
     }
 

@@ -87,7 +87,7 @@ public sealed record OtherToolsSubject(
     /// <summary>
     /// With neither a startup entry nor a service, the item id is shown as the name.
     /// </summary>
-    public override string DefaultName => Startup?.Name ?? Service?.DisplayName ?? ItemId;
+    public override string DefaultName => Service?.DisplayName ?? Startup?.Name ?? ItemId;
     public override string? DefaultDescription => Service?.Description;
     public override string? FilePath => Service is { } s ? new ServiceSubject(s).FilePath
                                        : Startup is { } st ? new StartupSubject(st).FilePath

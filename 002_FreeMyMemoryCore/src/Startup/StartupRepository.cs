@@ -181,9 +181,11 @@ public sealed partial class StartupRepository : IStartupRepository, IDisposable
         using (var list = machine.OpenSubKey($@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\{sid}"))
             if (list?.GetValue("ProfileImagePath", null, RegistryValueOptions.DoNotExpandEnvironmentNames) is string p)
                 profile = Environment.ExpandEnvironmentVariables(p);
-        // With no ProfileList entry, the profile falls back to a Users path built from
-        // SystemDrive, or from C: when that variable is unset.
-        profile ??= Path.Combine(Environment.GetEnvironmentVariable("SystemDrive") ?? "C:", "Users");
+        // With no ProfileList entry, the profile falls back to the default layout: the account's
+        // own folder under Users on SystemDrive, or on C: when that variable is unset. An account
+        // Windows cannot name throws, as a hive that is not loaded does.
+        profile ??= Path.Combine((Environment.GetEnvironmentVariable("SystemDrive") ?? "C:") + @"\", "Users",
+            new SecurityIdentifier(sid).Translate(typeof(NTAccount)).Value.Split('\\')[^1]);
         string? raw = null;
         // Read unexpanded from the account's own hive, because the %USERPROFILE% in it refers to
         // that account, not to this process.
