@@ -833,9 +833,10 @@ public sealed class ItemRowViewModel : ObservableObject
         }
         // A hidden copy's badge comes from the copy itself, so moving into or out of one needs a
         // full ApplyRating. Other rows keep their rating, path and search name; their live
-        // figures are redrawn, and the offer is raised again, since a service that stopped or a
-        // startup entry that changed state offers other verbs.
+        // figures are redrawn, and the offer and the switch are raised again only when the new
+        // subject changed them, as a process that lost its windows or a service that stopped does.
         var wasCopy = _subject is HiddenCopySubject;
+        var (offered, wasOn) = (_offered, IsOn);
         _subject = subject;
         RecomputeOffered();
         if (wasCopy || subject is HiddenCopySubject)
@@ -845,7 +846,10 @@ public sealed class ItemRowViewModel : ObservableObject
         else
         {
             ApplySubjectDefaults();
-            OnActionsChanged();
+            if (_offered != offered || IsOn != wasOn)
+            {
+                OnActionsChanged();
+            }
         }
     }
 
