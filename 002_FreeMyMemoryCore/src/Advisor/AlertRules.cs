@@ -181,7 +181,7 @@ public sealed class AlertRules
 
     /// <summary>The tip builder from a catalog: whatever the entry for an app’s root process says against it, or
     /// nothing when it says nothing.</summary>
-    public static Func<AppGroup, string?> TipsFrom(Knowledge.Catalog catalog)
+    public static Func<AppGroup, string?> TipsFrom(Catalog catalog)
     {
         ArgumentNullException.ThrowIfNull(catalog);
         // An executable not in the catalog yields null and so gives no tip.
@@ -246,7 +246,7 @@ public sealed class AlertRules
             // naming is refused, the else branch assigns it again with the percent alone.
             if (worst is not null && Share(worst) >= NameSharePercent && MayName(_namedByMemory, worst.Key, nowUtc) &&
                 Message(MemoryAppTextKey, memoryArgs = Args(percent, _displayName(worst),
-                    FreeMyMemory.Core.Formatting.Format.Bytes(worst.TotalPrivateBytes))) is { } namedText)
+                    Format.Bytes(worst.TotalPrivateBytes))) is { } namedText)
             {
                 alerts.Add(new Alert(MemoryKind, namedText, worst.Key, memoryArgs, Tip(worst)));
                 // Naming here holds the app back from the per-app and usual warnings too.
@@ -286,7 +286,7 @@ public sealed class AlertRules
             // warning names someone else or stays quiet.
             if (g.Key == overallNamed) continue;
             if (!MayName(_namedByApp, g.Key, nowUtc)) continue;
-            var args = Args(_displayName(g), FreeMyMemory.Core.Formatting.Format.Bytes(g.TotalPrivateBytes));
+            var args = Args(_displayName(g), Format.Bytes(g.TotalPrivateBytes));
             // When the app is growing, the growing wording is used where there is one. The share above still decides
             // whether an app is named at all.
             if (Grows(g.Key) && Message(AppGrowingTextKey, args) is { } grown)
@@ -325,7 +325,7 @@ public sealed class AlertRules
         if (normal is not { } n || n <= 0) return null;
         // The product is capped at half of long.MaxValue before the cast, so a huge normal load
         // cannot overflow.
-        var threeTimes = (long)Math.Min((double)UsualTimes * n, long.MaxValue / 2);
+        var threeTimes = (long)Math.Min(UsualTimes * n, long.MaxValue / 2);
         // Worked example: a normal load of 400 MiB gives 1200 MiB for three times, and 1424 MiB
         // for a gigabyte more. The 1536 MiB floor is higher than both, so the line is 1536 MiB.
         // With a 1 GiB normal load, the line is 3 GiB.
@@ -468,7 +468,7 @@ public sealed class AlertRules
     /// <summary>An app may be named when it was never named, or once <see cref="RateLimit"/> has passed since its last
     /// naming and it has either dipped below the line or <see cref="NamedRefire"/> has passed.</summary>
     private static bool MayName(Dictionary<string, Named> named, string key, DateTime nowUtc) =>
-        !named.TryGetValue(key, out var at) || nowUtc - at.At >= RateLimit && (at.DippedBelow || nowUtc - at.At >= NamedRefire);
+        !named.TryGetValue(key, out var entry) || nowUtc - entry.At >= RateLimit && (entry.DippedBelow || nowUtc - entry.At >= NamedRefire);
 
     private void MarkNamed(string key, DateTime nowUtc)
     {
@@ -488,11 +488,11 @@ public sealed class AlertRules
         if (named.Count == 0) return;
         var byKey = new Dictionary<string, AppGroup>(StringComparer.Ordinal);
         foreach (var g in groups) byKey.TryAdd(g.Key, g);
-        foreach (var (key, at) in named.ToList())
+        foreach (var (key, entry) in named.ToList())
         {
             if (!byKey.TryGetValue(key, out var g)) { named.Remove(key); continue; }   // it exited
             // Once set, the dip flag stays until the app is named again and gets a fresh record.
-            if (share(g) < threshold) at.DippedBelow = true;
+            if (share(g) < threshold) entry.DippedBelow = true;
         }
     }
 

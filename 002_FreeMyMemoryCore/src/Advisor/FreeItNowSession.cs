@@ -145,7 +145,7 @@ public sealed class FreeItNowSession
         SetPhase(FreeItNowPhase.Measuring);
         await _wait(_settle);
         var after = await ReadUsedAsync();
-        FreedBytes = _usedBefore is { } before && after is { } now ? Math.Max(0, before - now) : null;
+        FreedBytes = _usedBefore is { } before && after is { } usedAfter ? Math.Max(0, before - usedAfter) : null;
         SetPhase(FreeItNowPhase.Results);
     }
 

@@ -67,16 +67,16 @@ public sealed class GrowthWatch
                 // The newest entry sits just before _next; adding Capacity keeps the index
                 // non-negative, e.g. with _next at 0 it is (0 - 1 + 60) % 60 = 59.
                 var lastAt = _ring[(_next - 1 + Capacity) % Capacity].At;
-                var held = now - lastAt;
+                var gap = now - lastAt;
                 // Exactly two minutes still counts as inside the window; only a strictly wider gap
                 // resets.
-                if (held > MaxGap || held < TimeSpan.Zero)
+                if (gap > MaxGap || gap < TimeSpan.Zero)
                 {
                     // A gap no heartbeat explains: sleep, a frozen scan,
                     // a provider that began over. Start the history again.
                     _next = _count = 0;
                 }
-                else if (held < SampleEvery)
+                else if (gap < SampleEvery)
                 {
                     // The heartbeat runs once a minute; a caller that calls more
                     // often must not turn a half-second into a "two minutes" the

@@ -65,7 +65,7 @@ public static class HiddenCopies
             : s.Groups.SelectMany(g => g.Members).ToList();
         // This pid lookup is built from the same process list and is what LiveParentOf searches
         // for the root's parent.
-        var renderer = ConsoleHosts.ByPid(processes);
+        var byPid = ConsoleHosts.ByPid(processes);
         var copies = new List<HiddenCopy>();
         // Each group gives at most one row, and groups that Detect rejects give none.
         foreach (var g in s.Groups)
@@ -77,7 +77,7 @@ public static class HiddenCopies
                 continue;
             }
 
-            var parent = LiveParentOf(g.Root, renderer);
+            var parent = LiveParentOf(g.Root, byPid);
             // If the root appears to start after the snapshot, lived comes out negative and is
             // clamped to zero.
             var lived = s.TakenUtc - g.Root.Id.StartTimeUtc;
@@ -187,8 +187,8 @@ public static class HiddenCopies
         // A process with the parent pid that started after the root cannot be its parent, so it is
         // rejected. A match with the root's own identity is rejected as well.
         if (!byPid.TryGetValue(root.ParentPid, out var parent)
-            || !(parent.Id != root.Id)
-            || !(parent.Id.StartTimeUtc <= root.Id.StartTimeUtc))
+            || parent.Id == root.Id
+            || parent.Id.StartTimeUtc > root.Id.StartTimeUtc)
         {
             return null;
         }

@@ -181,8 +181,8 @@ public sealed class HiddenCopyMonitor
                 ? InUseReason.None
                 : InUseReason.JustSeen;
         if (_signal.TryGetValue(root, out var signals))
-            foreach (var (reasonOne, at) in signals)
-                if (nowUtc - at <= InUseTracker.Hold) reason |= reasonOne;
+            foreach (var (signal, at) in signals)
+                if (nowUtc - at <= InUseTracker.Hold) reason |= signal;
         // With a quiet clock started at 10:00, Connected is cleared from 10:30 on, even if a
         // Connected stamp is still within Hold; JustSeen and Working are untouched.
         if (_quietSince.TryGetValue(root, out var quiet) && nowUtc - quiet >= QuietForUnused)
@@ -260,18 +260,18 @@ public sealed class HiddenCopyMonitor
                 if (TcpTable.SeenOnPorts(listen, rows)) added |= InUseReason.Connected;
                 // The quiet clock only keeps running while the port list was read, a port is
                 // really being listened to and nothing was connected; otherwise it starts over
-                var still = listsLoaded && listen.Count > 0 && (added & InUseReason.Connected) == 0 && _quietSince.TryGetValue(root, out var prior)
+                var quietStart = listsLoaded && listen.Count > 0 && (added & InUseReason.Connected) == 0 && _quietSince.TryGetValue(root, out var prior)
                     ? prior
                     : nowUtc;
-                nextQuiet[root] = still;
-                quietNow = nowUtc - still >= QuietForUnused;
+                nextQuiet[root] = quietStart;
+                quietNow = nowUtc - quietStart >= QuietForUnused;
             }
             // Missing samples count as zero; for example, samples of 1.0 and 0.5 over three window
             // observations on 4 cores give 1.5 / 3 × 4 = 2, just enough for Working.
             var cpu = baseline.Sum(x => x.Cpu) / _observations.Count * _cores;
             // A copy whose quiet clock has reached 30 minutes is never flagged Working, whatever
             // its CPU.
-            if (cpu >= 2 && !quietNow) added |= InUseReason.Working;
+            if (cpu >= InUseTracker.HiddenCopyBusyCorePercent && !quietNow) added |= InUseReason.Working;
             if (added != InUseReason.None)
             {
                 if (!_signal.TryGetValue(root, out var got))

@@ -84,7 +84,7 @@ public static class HomeAdvisor
     /// </summary>
     public static HomeAdvice Advise(
         MetricsSnapshot s,
-        System.Func<AppGroup, RatedItem> rate,
+        Func<AppGroup, RatedItem> rate,
         ProtectionLevel level,
         int foregroundPid,
         int topN = 6,
@@ -152,7 +152,7 @@ public static class HomeAdvisor
             freeable,
             FreeableBytes: freeable.Sum(r => r.Group.TotalPrivateBytes),
             BiggestHelper: freeable.Count > 0 ? freeable[0] : null,
-            TopUsers: rated.Take(System.Math.Max(0, topN)).ToList(),
+            TopUsers: rated.Take(Math.Max(0, topN)).ToList(),
             OpenAppsBytes: openApps);
     }
 
@@ -161,7 +161,7 @@ public static class HomeAdvisor
     /// memory, biggest first — the list <see cref="Advise"/>'s freeable filter
     /// and TopUsers head read.
     /// </summary>
-    public static List<RatedGroup> RateAll(MetricsSnapshot s, System.Func<AppGroup, RatedItem> rate)
+    public static List<RatedGroup> RateAll(MetricsSnapshot s, Func<AppGroup, RatedItem> rate)
     {
         ArgumentNullException.ThrowIfNull(s);
         ArgumentNullException.ThrowIfNull(rate);

@@ -392,7 +392,7 @@ public sealed class InUseTracker
                 // Members never raise RunningTask. A child started 30 s ago counts whatever its
                 // CPU, and one started 5 minutes ago counts at 1.2 core-percent. A start time
                 // later than now gives a negative age and counts only by CPU.
-                if (!member.IsMember && (age >= TimeSpan.Zero && age <= Window || core >= 1.0))
+                if (!member.IsMember && (age >= TimeSpan.Zero && age <= Window || core >= ChildCorePercent))
                 {
                     reason |= InUseReason.RunningTask;
                 }
