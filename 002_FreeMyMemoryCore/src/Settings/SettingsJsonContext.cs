@@ -3,9 +3,9 @@ using System.Text.Json.Serialization;
 
 namespace FreeMyMemory.Core.Settings
 {
-    [global::System.Text.Json.Serialization.JsonSourceGenerationOptionsAttribute(JsonSerializerDefaults.General, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true, UseStringEnumConverter = true, ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true, WriteIndented = true)]
-    [global::System.Text.Json.Serialization.JsonSerializable(typeof(global::FreeMyMemory.Core.Settings.AppSettings))]
-    internal sealed partial class SettingsJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
+    [JsonSourceGenerationOptions(JsonSerializerDefaults.General, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true, UseStringEnumConverter = true, ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true, WriteIndented = true)]
+    [JsonSerializable(typeof(AppSettings))]
+    internal sealed partial class SettingsJsonContext : JsonSerializerContext
     {
     }
 }
