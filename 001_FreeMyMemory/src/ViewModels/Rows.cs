@@ -49,7 +49,7 @@ public sealed record ServiceSubject(ServiceInfo Service) : RowSubject
     /// <summary>
     /// The image path is parsed as a command line and only its file part is kept before cleaning.
     /// </summary>
-    public override string? FilePath => CleanPath(StartupCommand.Parse(Service.ImagePath).full);
+    public override string? FilePath => CleanPath(StartupCommand.Parse(Service.ImagePath).exe);
     public override RatedItem Rate(ItemRater rater) => rater.Rate(Service);
 }
 

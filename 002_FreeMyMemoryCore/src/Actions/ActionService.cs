@@ -417,7 +417,7 @@ public sealed class ActionService
                 DateTime.UtcNow, OriginalStartType: original, OriginalEnabled: null, UserSid: null);
             // The dependents go first, then the service itself if it was running,
             // and last of all the start type.
-            var r2 = WithUndoRecord(rec, () =>
+            var result = WithUndoRecord(rec, () =>
             {
                 // fresh.IsRunning is the state read before the confirmation and the restore point,
                 // not read again at this point.
@@ -426,9 +426,9 @@ public sealed class ActionService
             });
             // The reuse note is added only to a clean Done with no other detail, so it never hides
             // a failure message.
-            return rpReused && r2.Outcome == ActionOutcome.Done && r2.Detail is null
-                ? r2 with { Detail = RestorePointReusedKey }
-                : r2;
+            return rpReused && result.Outcome == ActionOutcome.Done && result.Detail is null
+                ? result with { Detail = RestorePointReusedKey }
+                : result;
         }));
     }
 

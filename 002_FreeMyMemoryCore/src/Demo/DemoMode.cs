@@ -10,7 +10,7 @@ using System.Threading;
 namespace FreeMyMemory.Core.Demo
 {
     /// <summary>Thrown by any service-writing call made while demo mode is on, even if a caller somehow gets past the buttons.</summary>
-    public sealed class DemoModeException : System.InvalidOperationException
+    public sealed class DemoModeException : InvalidOperationException
     {
         public DemoModeException()
             : base("Demo mode never acts on or writes to this PC.") { }
@@ -22,7 +22,7 @@ namespace FreeMyMemory.Core.Demo
         /// Passes the message through as given, without the fixed demo-mode wording the other
         /// constructors add.
         /// </summary>
-        public DemoModeException(string message, System.Exception inner) : base(message, inner) { }
+        public DemoModeException(string message, Exception inner) : base(message, inner) { }
     }
 
     /// <summary>One process-wide switch for demo mode. Once turned on it stays on; service-writing code asks <see cref="ThrowIfOn"/> before touching the machine.</summary>

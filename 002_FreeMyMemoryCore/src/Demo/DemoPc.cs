@@ -211,7 +211,7 @@ namespace FreeMyMemory.Core.Demo
 
         // ---------------------------------------------------------------- IRestorePointService
 
-        public System.Threading.Tasks.Task<RestorePointResult> CreateAsync(string description) =>
-            System.Threading.Tasks.Task.FromResult(RestorePointResult.Created);
+        public Task<RestorePointResult> CreateAsync(string description) =>
+            Task.FromResult(RestorePointResult.Created);
     }
 }

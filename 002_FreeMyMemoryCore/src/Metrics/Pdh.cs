@@ -64,7 +64,7 @@ public sealed class PdhQuery : IDisposable
     private const uint FmtNoScale = 0x00001000;  // PDH_FMT_NOSCALE
     /// <summary>Slack on a regrown array buffer, for instances that appear between two calls.</summary>
     private const uint BufferPadding = 4 * 1024;
-    private const uint MoreData = unchecked((uint)0x800007D2); // PDH_MORE_DATA
+    private const uint MoreData = 0x800007D2; // PDH_MORE_DATA
     private const uint CStatusValid = 0x0;
     /// <summary>
     /// Only these two counter statuses are accepted; every other status, such as invalid data, is

@@ -63,7 +63,7 @@ public static class AlertToasts
         // format and the alert builds no toast.
         var args = alert.Args?.ToArray() ?? [];
         // Named programs can make a memory alert one program's.
-        var grewBeforeStandby = alert.GroupKey is not null;
+        var namesGroup = alert.GroupKey is not null;
         // Arms are tried in order, so the guarded "memory" arm must stay above the plain one; the
         // plain memory toast opens the window rather than Home. The string match is
         // case-sensitive, so an unknown Kind, or a known one in other case, returns null.
@@ -74,7 +74,7 @@ public static class AlertToasts
             // Memory use compared with usual — still growing or not.
             "usual" => BuildNamed(text,
                 alert.StillGrowing ? UsualGrowingTitleKey : UsualTitleKey, alert.Tip, args),
-            "memory" when grewBeforeStandby => BuildNamed(text, MemoryAppTitleKey, alert.Tip, args),
+            "memory" when namesGroup => BuildNamed(text, MemoryAppTitleKey, alert.Tip, args),
             "memory" => Build(text, MemoryTitleKey, MemoryBodyKey, ToastAction.Window, args),
             "cpu" => Build(text, CpuTitleKey, CpuBodyKey, ToastAction.Window, args),
             "hiddencopies" => ForHiddenCopies(text, args),
@@ -107,10 +107,10 @@ public static class AlertToasts
         if (args.Length < 4)
             return null;
         // A count that isn't an integer in invariant form is left at 0.
-        int.TryParse(args[2], System.Globalization.NumberStyles.Integer,
-            System.Globalization.CultureInfo.InvariantCulture, out var apps);
-        int.TryParse(args[3], System.Globalization.NumberStyles.Integer,
-            System.Globalization.CultureInfo.InvariantCulture, out var each);
+        int.TryParse(args[2], NumberStyles.Integer,
+            CultureInfo.InvariantCulture, out var apps);
+        int.TryParse(args[3], NumberStyles.Integer,
+            CultureInfo.InvariantCulture, out var each);
         // The browser count is tested first: pages 3, browsers 2 gives the browsers title; pages
         // 1, browsers 1 gives the single-page pair; pages 3, browsers 1, or counts read as 0, give
         // the several-pages pair. Every branch passes all the args, so each template uses

@@ -68,17 +68,17 @@ public sealed class ToastRegistration
 
     // The AUMID's own subfolder under ToastNotificationManagerCompat\Apps.
     public string AppFolder =>
-        System.IO.Path.Combine(PackageFolder, "Apps", Aumid);
+        Path.Combine(PackageFolder, "Apps", Aumid);
 
     // The registered IconUri's target.
     public string IconFile =>
-        System.IO.Path.Combine(AppFolder, "Icon.png");
+        Path.Combine(AppFolder, "Icon.png");
 
     /// <summary>
     /// The shared parent of every app's folder; Remove deletes it only once it is empty.
     /// </summary>
     string PackageFolder =>
-        System.IO.Path.Combine(_localAppData, "ToastNotificationManagerCompat");
+        Path.Combine(_localAppData, "ToastNotificationManagerCompat");
 
     // The command the COM server key runs: the exe path quoted, then the toast flag.
     public static string ServerCommand(string exePath) =>
@@ -192,7 +192,7 @@ public sealed class ToastRegistration
             });
         // The parent folders go only if empty, so another app's subfolder or file keeps its
         // parent.
-        foreach (var dir in new[] { System.IO.Path.Combine(PackageFolder, "Apps"), PackageFolder })
+        foreach (var dir in new[] { Path.Combine(PackageFolder, "Apps"), PackageFolder })
         {
             // Apps is tried before PackageFolder, so when this pass has just emptied Apps,
             // PackageFolder can go in the same pass.

@@ -153,16 +153,16 @@ public static class TcpTable
     {
         if (data.Length < 4) return;
         int count = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(data);
-        int rowSize = family == TcpTable.AfInet ? V4RowSize : V6RowSize;
+        int rowSize = family == AfInet ? V4RowSize : V6RowSize;
         for (int i = 0; i < count; i++)
         {
             // A negative offset catches overflow from a huge count. Rows that would run past the
             // buffer end the loop. With count 3, IPv4 rows and 60 bytes, rows start at 4 and 28,
             // and the third would end at 76, so only two rows are kept.
-            int o = 4 + i * rowSize;
-            if (o < 0 || o + rowSize > data.Length) break;
-            ReadOnlySpan<byte> row = data.Slice(o, rowSize);
-            if (family == TcpTable.AfInet)
+            int offset = 4 + i * rowSize;
+            if (offset < 0 || offset + rowSize > data.Length) break;
+            ReadOnlySpan<byte> row = data.Slice(offset, rowSize);
+            if (family == AfInet)
             {
                 int state = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(row);
                 int localPort = Port(System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(row[8..]));
@@ -180,14 +180,14 @@ public static class TcpTable
             else
             {
                 int localPort = Port(System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(row[20..]));
-                bool hasRemote = row[TcpTable.V4RowSize..(TcpTable.V4RowSize + 16)].IndexOfAnyExcept((byte)0) >= 0;
+                bool hasRemote = row[V4RowSize..(V4RowSize + 16)].IndexOfAnyExcept((byte)0) >= 0;
                 int remotePort = Port(System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(row[44..]));
                 int state = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(row[48..]);
                 int pid = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(row[52..]);
                 rows.Add(new TcpRow(pid, State(state), localPort,
                     HasRemote: hasRemote || remotePort != 0,
                     RemotePort: remotePort,
-                    RemoteIsLoopback: IsLoopback6(row[TcpTable.V4RowSize..(TcpTable.V4RowSize + 16)])));
+                    RemoteIsLoopback: IsLoopback6(row[V4RowSize..(V4RowSize + 16)])));
             }
         }
     }
@@ -205,12 +205,12 @@ public static class TcpTable
         => raw is >= 2 and <= 11 ? (TcpState)raw : TcpState.Other;
 
     // ::1, or an IPv4-mapped 127/8 address.
-    private static bool IsLoopback6(ReadOnlySpan<byte> a)
+    private static bool IsLoopback6(ReadOnlySpan<byte> address)
     {
         // Both loopback forms need the first ten bytes to be zero.
-        if (a[..10].IndexOfAnyExcept((byte)0) >= 0) return false;
-        if (a[10] == 0 && a[11] == 0)
-            return a[12..15].IndexOfAnyExcept((byte)0) < 0 && a[15] == 1; // ::1
-        return a[10] == 255 && a[11] == 255 && a[12] == 127; // ::ffff:127.x.x.x
+        if (address[..10].IndexOfAnyExcept((byte)0) >= 0) return false;
+        if (address[10] == 0 && address[11] == 0)
+            return address[12..15].IndexOfAnyExcept((byte)0) < 0 && address[15] == 1; // ::1
+        return address[10] == 255 && address[11] == 255 && address[12] == 127; // ::ffff:127.x.x.x
     }
 }

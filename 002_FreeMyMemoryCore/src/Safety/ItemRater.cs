@@ -54,7 +54,7 @@ public sealed class ItemRater
     /// <summary>A service, by its name and the program its image path runs.</summary>
     public RatedItem Rate(ServiceInfo s)
     {
-        var exe = StartupCommand.Parse(s.ImagePath).full is { } full ? PathNormalizer.Expand(full) : "";
+        var exe = StartupCommand.Parse(s.ImagePath).exe is { } full ? PathNormalizer.Expand(full) : "";
         return _rater.Rate(new RatingInput(ItemKind.Service, s.Name, exe, false, false, false, Signed(exe)));
     }
 

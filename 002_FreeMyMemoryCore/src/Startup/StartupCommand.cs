@@ -21,7 +21,7 @@ public static partial class StartupCommand
     /// Order matters: quoted first token → the longest existing unquoted ".exe" prefix (which may
     /// contain spaces) wins over a shorter one → bare first token is the last resort. Returns
     /// (null, "") only for an empty command.</summary>
-    public static (string? full, string args) Parse(string? command, Func<string, bool>? exists = null)
+    public static (string? exe, string args) Parse(string? command, Func<string, bool>? exists = null)
     {
         // The check is injectable, so callers can test without touching the disk.
         exists ??= File.Exists;

@@ -338,7 +338,7 @@ public sealed partial class StartupRepository : IStartupRepository, IDisposable
             // -min; empty arguments leave no trailing space. An unresolved shortcut keeps its own
             // path.
             if (path.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) && ShellLinkResolver.Resolve(path) is { } link)
-                command = (Quote(link.Item1) + " " + link.Item2).TrimEnd();
+                command = (Quote(link.Target) + " " + link.Args).TrimEnd();
             // The approval flag is keyed on the full file name with its extension, while the name
             // shown drops the extension.
             var (enabled, at) = ReadApproved(source, file);

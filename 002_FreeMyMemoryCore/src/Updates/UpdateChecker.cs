@@ -73,9 +73,9 @@ public sealed class UpdateChecker
 
             // A tag that parses but marks another build variant is treated as UpToDate, and only
             // an unparsable tag is Failed.
-            if (!ReleaseTag.TryParse(rel.TagName, out string ver, out bool isVariant))
+            if (!ReleaseTag.TryParse(rel.TagName, out string ver, out bool isOtherVariant))
                 return UpdateCheckResult.Failed;
-            if (isVariant)
+            if (isOtherVariant)
                 return UpdateCheckResult.UpToDate;
             // Equal versions stay quiet: current 2.9.13 against tag 2.9.13 gives 0 and UpToDate.
             if (VersionComparer.Compare(ver, currentVersion) <= 0)
