@@ -110,8 +110,8 @@ public static class GroupList
             // The pane test comes first, so label is invoked only for groups that belong on this
             // pane.
             if (!BelongsOn(g, windowed)) { continue; }
-            var l = label(g);
-            if (!Matches(g, l, query.Search)) { continue; }
+            var groupLabel = label(g);
+            if (!Matches(g, groupLabel, query.Search)) { continue; }
 
             // With no copies map, or no entry for the key, the row's Copy is null.
             var copy = copies is not null && copies.TryGetValue(g.Key, out var held)
@@ -119,7 +119,7 @@ public static class GroupList
                 : null;
             // InUse and BusyUnused keep their defaults, None and false; this method never sets
             // them.
-            rows.Add(new ListedGroup(g, l, liveContext is null ? null : liveContext(g))
+            rows.Add(new ListedGroup(g, groupLabel, liveContext is null ? null : liveContext(g))
             {
                 Copy = copy,
             });

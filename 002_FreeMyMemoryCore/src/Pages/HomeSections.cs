@@ -72,12 +72,12 @@ public static class HomeSections
 
         // Left-out rows are dropped before grouping, so they add to no count or total; the lookup
         // yields an empty sequence for a kind with no rows.
-        var by = all.Where(r => !leaveOut.Contains(r.Group.Key)).ToLookup(r => KindOf(r, level));
+        var byKind = all.Where(r => !leaveOut.Contains(r.Group.Key)).ToLookup(r => KindOf(r, level));
         // Every kind gets a section, in the order of the enum's underlying values, even when it
         // holds no rows.
         return Enum.GetValues<HomeSectionKind>().Select(kind =>
         {
-            var ordered = by[kind]
+            var ordered = byKind[kind]
                 .OrderByDescending(r => r.Group.TotalPrivateBytes)
                 .ThenBy(r => r.Group.Key, StringComparer.Ordinal)
                 .ToList();

@@ -123,7 +123,7 @@ public static class PerformancePage
         // extra point. Some traced values: 5 minutes at 1 s gives 300 points, 60 s at 7 s gives
         // ceil(8.57) = 9, 60 s at 60 s gives 1 and is raised to 2, and 5 minutes at 0.4 s gives
         // 750 and is capped to 600.
-        return Math.Clamp((int)Math.Ceiling(Duration(w).TotalSeconds / seconds - 1e-9), 2, 600);
+        return Math.Clamp((int)Math.Ceiling(Duration(w).TotalSeconds / seconds - 1e-9), 2, History.DefaultCapacity);
     }
 
     /// <summary>The most recent points a window keeps from a longer series, in order. Holds only the points the
@@ -149,7 +149,7 @@ public static class PerformancePage
     {
         // Matching ignores case, and the key uses the known list's own spelling, not the caller's
         // casing.
-        var match = FreeMyMemory.Core.Metrics.SystemMetricsReader.KnownEngineTypes
+        var match = SystemMetricsReader.KnownEngineTypes
             .FirstOrDefault(k => string.Equals(k, engineType, StringComparison.OrdinalIgnoreCase));
         return match is null ? null : "Perf_Gpu_Engine_" + match;
     }

@@ -26,9 +26,6 @@ public sealed record RowFeedback(string? Key, string? Detail, bool StillOpen, bo
         // Only a close of something other than a service is reported as still open.
         bool checkable = verb == RowVerb.Close && r.Outcome == ActionOutcome.StillRunning
             && kind != ItemKind.Service;
-        // This is true only in the NeedsAdmin branch, so OfferAdmin can be set only there, and
-        // only when the process is not elevated.
-        bool needsAdmin = r.Outcome == ActionOutcome.NeedsAdmin;
         switch (r.Outcome)
         {
             case ActionOutcome.Done:
@@ -56,7 +53,7 @@ public sealed record RowFeedback(string? Key, string? Detail, bool StillOpen, bo
                 // Already elevated and still refused: offering to elevate would not help, so don't ask.
                 return elevated
                     ? new RowFeedback("Status_Refused", null, false, false)
-                    : new RowFeedback("Status_NeedsAdmin", null, false, needsAdmin);
+                    : new RowFeedback("Status_NeedsAdmin", null, false, true);
             // A cancel is recognised only by this exact detail; any other failure reaches the
             // generic line below.
             case ActionOutcome.Failed when r.Detail == "Cancelled":

@@ -188,7 +188,6 @@ public sealed class SafeModeFlow
         // Null tells the caller it needs admin, which is different from zero entries cleaned.
         if (!_isAdmin) return null;
         // The flow's own admin and Safe Mode flags are passed along to the service.
-        int count = await SafeModeService.CleanupStaleEntriesAsync(_runner, _isAdmin, _inSafeMode).ConfigureAwait(false);
-        return count;
+        return await SafeModeService.CleanupStaleEntriesAsync(_runner, _isAdmin, _inSafeMode).ConfigureAwait(false);
     }
 }

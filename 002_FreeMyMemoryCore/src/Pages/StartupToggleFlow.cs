@@ -74,8 +74,8 @@ namespace FreeMyMemory.Core.Pages
                 // and no RowPolicy reason is looked up, so Reason is None.
                 if (e.BlockedByPolicy) return new StartupToggleOutcome(was, new ActionResult(ActionOutcome.NotAllowedAtLevel, BlockedDetail), false, BlockReason.None, null);
                 // Turn-on works by item id, built the same way HasRecord builds its lookup key.
-                var on1 = await _turnOn(TurnedOffStore.StartupItemId(e, _sid()));
-                return Outcome(was, true, on1, null);
+                var turnOnResult = await _turnOn(TurnedOffStore.StartupItemId(e, _sid()));
+                return Outcome(was, true, turnOnResult, null);
             }
             // The level is read before rating and reused for the CanKeepOff check. The Outcome
             // call after keep-off reads _level() again, so the two can differ if the level changes
@@ -98,9 +98,9 @@ namespace FreeMyMemory.Core.Pages
             ProtectionLevel? level = null;
             // A reason is only looked up for a refusal with both a rating and a level. Turn-on
             // passes a null rating, so its refusals always show Reason None.
-            if (r.Outcome == ActionOutcome.NotAllowedAtLevel && rating is { } g && lvl is { } l)
+            if (r.Outcome == ActionOutcome.NotAllowedAtLevel && rating is { } knownRating && lvl is { } knownLevel)
             {
-                var perms = RowPolicy.Permissions(g, l, ItemKind.Startup);
+                var perms = RowPolicy.Permissions(knownRating, knownLevel, ItemKind.Startup);
                 (reason, level) = (perms.KeepOffReason, perms.KeepOffNeededLevel);
             }
             // IsOn becomes the requested state only when the action returns Done. For example,

@@ -170,37 +170,37 @@ public static class TurnedOffPage
         {
             // A service record gets the live service and no startup entry; a missing service means
             // NoLongerInstalled, but the record is still shown.
-            if (TurnedOffStore.ServiceNameOf(record.ItemId) is { } sname)
+            if (TurnedOffStore.ServiceNameOf(record.ItemId) is { } serviceName)
             {
-                svcByName.TryGetValue(sname, out var ls);
+                svcByName.TryGetValue(serviceName, out var liveService);
                 // No live service: it was removed since; a disabled one is still off; anything else is on again.
-                var st = ls is null
+                var state = liveService is null
                     ? TurnedOffState.NoLongerInstalled
-                    : ls.StartType == ServiceStartType.Disabled ? TurnedOffState.StillOff : TurnedOffState.OnAgain;
-                mine.Add(new TurnedOffRow(record, null, ls, st));
+                    : liveService.StartType == ServiceStartType.Disabled ? TurnedOffState.StillOff : TurnedOffState.OnAgain;
+                mine.Add(new TurnedOffRow(record, null, liveService, state));
             }
             else
             {
-                StartupEntry? le = null;
+                StartupEntry? liveEntry = null;
                 // Another account's items match no live item, so keep each one's own record
-                if (EntryIdOf(record.ItemId, sid) is { } eid)
+                if (EntryIdOf(record.ItemId, sid) is { } liveId)
                 {
-                    liveStartups.TryGetValue(eid, out le);
+                    liveStartups.TryGetValue(liveId, out liveEntry);
                 }
 
                 // Order matters: a missing entry is NoLongerInstalled, then a policy block
                 // outranks every other state (so CanTurnOn is false), then StartupPage.IsReverted,
                 // then Enabled decides OnAgain versus StillOff.
-                var st = le is null
+                var state = liveEntry is null
                     ? TurnedOffState.NoLongerInstalled
-                    : le.BlockedByPolicy
+                    : liveEntry.BlockedByPolicy
                         ? TurnedOffState.BlockedByPolicy
-                        : StartupPage.IsReverted(le, true)
+                        : StartupPage.IsReverted(liveEntry, true)
                             ? TurnedOffState.Reverted
-                            : le.Enabled
+                            : liveEntry.Enabled
                                 ? TurnedOffState.OnAgain
                                 : TurnedOffState.StillOff;
-                mine.Add(new TurnedOffRow(record, le, null, st));
+                mine.Add(new TurnedOffRow(record, liveEntry, null, state));
             }
         }
 
