@@ -7,7 +7,7 @@ using System.Collections.Generic;
 namespace FreeMyMemory.Core.Pages;
 
 /// <summary>
-/// A single global hotkey assignment (KB27).
+/// A single global hotkey assignment.
 /// </summary>
 /// <remarks>
 /// The text form keeps the modifiers in a fixed order — <c>Ctrl+Alt+Shift+Win+</c> — followed by

@@ -12,7 +12,7 @@ using System.Globalization;
 /// <summary>
 /// The hotkey's text form: "Ctrl+Alt+Y", modifiers first, one key last. Parse and Normalize
 /// are one deterministic map, so the text the user reads back is the text the hotkey runs on
-/// (FMM-169/171) -- the settings page uses both, on load and on save.
+/// -- the settings page uses both, on save.
 /// </summary>
 public static class HotkeyFormat
 {

@@ -10,10 +10,9 @@ namespace FreeMyMemory.Core.Pages;
 using System.Collections.ObjectModel;
 
 /// <summary>
-/// Reconciles a bound collection with freshly built items (NetworkPage's
-/// pattern): rows live once per key, survive rebuilds and keep their sort
-/// position, so the ListView never reorders mid-gesture (T2376). Pure over
-/// the collection, so it is the NetworkSortTests proof, no XAML.
+/// Reconciles a bound collection with freshly built items: rows live once per
+/// key, survive rebuilds and keep their sort position, so the list never
+/// reorders mid-gesture. Pure over the collection, no XAML.
 /// </summary>
 public static class KeyedSync
 {
@@ -22,11 +21,8 @@ public static class KeyedSync
     /// <param name="create">Build a row for a key new this rebuild (not yet in <paramref name="byKey"/>).</param>
     /// <param name="update">Mutate a surviving row in place.</param>
     /// <param name="holdPositions">
-    /// Never move or shift an existing row (the running list, T2242/T2376):
-    /// near-ties keep flipping under sparklines, so positions hold and only new
-    /// rows append. A member driving a "drag to reorder" feature must leave
-    /// this false, or holding positions and adopting the drag order fight each
-    /// other every rebuild (T2483).
+    /// Never move or shift an existing row: positions hold and only new rows
+    /// append.
     /// </param>
     public static void Apply<TItem, TRow>(
         ObservableCollection<TRow> rows,

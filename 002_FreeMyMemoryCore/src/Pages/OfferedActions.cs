@@ -6,11 +6,11 @@ namespace FreeMyMemory.Core.Pages;
 
 using FreeMyMemory.Core.Model;
 
-/// <summary>Which row-menu entries a row offers (the binding-free twin of RunningPage's tree).</summary>
+/// <summary>Which row-menu entries a row offers.</summary>
 /// <remarks>
-/// Indicators (T2245): per-state menu/button items do not exist, so Force stop /
+/// Per-state menu/button items do not exist, so Force stop /
 /// Keep off show only where they would do something NOW — else a click no-ops
-/// (ticket example: already-disabled startup item, service stopped).
+/// (for example: already-disabled startup item, service stopped).
 /// </remarks>
 public sealed record RowFacts(
     RowSort Sort,

@@ -6,14 +6,8 @@
 namespace FreeMyMemory.Core.Pages;
 
 /// <summary>
-/// When a monitoring page stops worrying the OS: it sits off-screen while
-/// another tab owns the UI, and no Mac build keeps existing pages alive at all
-/// (invisible tabs rebuild on demand). The last tab leaves, the booster polls
-/// nobody, and the working set falls back to baseline; coming back is a fresh
-/// first tick (Core/CLAUDE.md idle-after-open rule).
-///
-/// The flag is sticky on the owning page, so this and the rebuild that planted
-/// it must never overlap (T2380's failure class, pinned by TabContentTests).
+/// The pause flag of a monitoring page: it can be true only while the page and
+/// its window are shown, and hiding either one clears it.
 /// </summary>
 public sealed class PauseController
 {
@@ -59,12 +53,8 @@ public sealed class PauseController
     }
 
     /// <remarks>
-    /// Together with <see cref="WindowShown"/> this is NOT transition-gated: a
-    /// transition-gated pair bypasses <see cref="Changed"/> when the page is
-    /// preserved across a rebuild (its <c>OnAppearing</c> no longer fires), so
-    /// the first tick after the rebuild happens before the page is unpaused and
-    /// reports a stalled span the learner then folds into the average
-    /// (T2379, arrived via T2380's preservation).
+    /// Together with <see cref="WindowShown"/> this is NOT transition-gated: it
+    /// acts on every call, not only when the shown state changes.
     /// </remarks>
     public void PageShown(bool shown)
     {
@@ -77,7 +67,7 @@ public sealed class PauseController
         }
     }
 
-    /// <summary>Window in/out. <see cref="PageShown"/> for why this is not transition-gated.</summary>
+    /// <summary>Window in/out. Like <see cref="PageShown"/>, this is not transition-gated.</summary>
     public void WindowShown(bool shown)
     {
         _windowShown = shown;

@@ -12,14 +12,14 @@ using System.Linq;
 namespace FreeMyMemory.Core.Pages;
 
 /// <summary>
-/// Tells apart entries that share the same name, using free information that already exists (KB18).
+/// Tells apart entries that share the same name, using free information that already exists.
 /// </summary>
 /// <remarks>
 /// <para>
 /// A duplicate name genuinely occurs: a Chrome tab running next to a Chrome window. Each instance
 /// already carries its own <see cref="NameRow.Key"/>. What was missing was a line telling them
 /// apart, and that is all this adds: no new column, no new query, no new measurement, so nothing
-/// can slow the refresh (Risk 5).
+/// can slow the refresh.
 /// </para>
 /// <para>
 /// The line is built only from the start time and whether the entry has a window.
@@ -52,7 +52,7 @@ public static class SameNames
       if (items.Count < 2) continue;
 
       // "No window here" means something only for an entry that has windows somewhere in the
-      // group (KB19). When no member has one the extra phrase is noise, not information, so it
+      // group. When no member has one the extra phrase is noise, not information, so it
       // is not spoken.
       bool windows = items.Any (r => r.HasWindow) && items.Any (r => !r.HasWindow);
 
@@ -82,7 +82,7 @@ public static class SameNames
 
   /// <summary>
   /// One line for one entry: the start time, wrapped in the window phrase when the group mixes
-  /// entries with and without windows (KB18).
+  /// entries with and without windows.
   /// </summary>
   private static string Line (NameRow r, bool windows, int precision, DateTime nowUtc,
                               Func<string, string> text, TimeZoneInfo tz)

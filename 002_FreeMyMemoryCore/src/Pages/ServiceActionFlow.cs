@@ -17,7 +17,7 @@ using FreeMyMemory.Core.Services;
 namespace FreeMyMemory.Core.Pages;
 
 /// <summary>
-/// start, disable and keep-off service operation orchestration (KB5).
+/// stop, disable and keep-off service operation orchestration.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -30,16 +30,16 @@ namespace FreeMyMemory.Core.Pages;
 /// and ordering is part of the behaviour.
 /// </para>
 /// <para>
-/// <see cref="StopAsync"/> and <see cref="KeepOffAsync"/> return a result rather than throwing (KB5):
+/// <see cref="StopAsync"/> and <see cref="KeepOffAsync"/> return a result rather than throwing:
 /// a cancelled action is not an error.
 /// </para>
 /// </remarks>
 public sealed class ServiceActionFlow
 {
-  /// <summary>Windows Update's service name (KB5).</summary>
+  /// <summary>Windows Update's service name.</summary>
   public const string WindowsUpdateService = "wuauserv";
 
-  /// <summary>What to say when the person declines; shown exactly where the result is shown (KB36).</summary>
+  /// <summary>What to say when the person declines; shown exactly where the result is shown.</summary>
   public const string Cancelled = "Cancelled";
 
   private readonly Func<ServiceInfo, RatedItem> rate;
@@ -142,7 +142,7 @@ public sealed class ServiceActionFlow
     if (!ProtectionPolicy.CanKeepOff (fresh.Rating, lvl))
       return new (ActionOutcome.NotAllowedAtLevel, name);
 
-    // Windows Update is always confirmed, whatever its rating, and gets its own wording (KB7).
+    // Windows Update is always confirmed, whatever its rating, and gets its own wording.
     bool windowsUpdate = IsWindowsUpdate (s);
     // Windows Update forces the question even when the rating alone would skip it, and uses the
     // `KeepOffWindowsUpdate` wording.
@@ -158,7 +158,7 @@ public sealed class ServiceActionFlow
         deps => AskDependents (name, deps));
   }
 
-  /// <summary>"Stopping X will also stop…" — passed to the action so the dependent queue's security gate is unchanged (KB5).</summary>
+  /// <summary>"Stopping X will also stop…" — passed to the action so the dependent queue's security gate is unchanged.</summary>
   private Task<bool> AskDependents (string name, IReadOnlyList<ServiceInfo> deps)
       => confirm (new ServiceConfirm (
           ServiceConfirmKind.Dependents, name, null,
@@ -168,7 +168,7 @@ public sealed class ServiceActionFlow
   /// The user's last chance to stop before a service is set to <c>Disabled</c> with nothing to put it back from.
   /// </summary>
   /// <remarks>
-  /// Unavailable and failure-to-create both reach here (KB4): on a plain Windows install System Restore
+  /// Unavailable and failure-to-create both reach here: on a plain Windows install System Restore
   /// is off, so without this step Disable would have been silently unusable.
   /// </remarks>
   private Task<bool> AskWithoutPoint (string name, RestorePointResult point)
@@ -177,7 +177,7 @@ public sealed class ServiceActionFlow
                                           : ServiceConfirmKind.NoRestorePointFailed,
                                       name, null, Array.Empty<string> ()));
 
-  /// <summary>Rates the service again on a worker thread; a rating that fails counts as unknown (KB5).</summary>
+  /// <summary>Rates the service again on a worker thread; a rating that fails counts as unknown.</summary>
   private async Task<RatedItem> FreshAsync (ServiceInfo s)
   {
     // `Task.Run` keeps catalog and system lookups off the caller's thread.
@@ -192,7 +192,7 @@ public sealed class ServiceActionFlow
 
   /// <summary>
   /// The catalog name from the fresh rating when it has one, otherwise the service's display name,
-  /// so the list and the dialog name the service the same way (KB5).
+  /// so the list and the dialog name the service the same way.
   /// </summary>
   private static string NameOf (ServiceInfo s, RatedItem fresh)
       => fresh.Entry?.Name is { Length: > 0 } catalogName ? catalogName : s.DisplayName;

@@ -7,7 +7,7 @@
 namespace FreeMyMemory.Core.Pages;
 
 /// <summary>
-/// What the app asks the user before a service is disabled or stopped (KB5).
+/// What the app asks the user before a service is disabled or stopped.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -17,13 +17,13 @@ namespace FreeMyMemory.Core.Pages;
 /// </para>
 /// <para>
 /// The facts carry the decision: the catalog's consequence text names what is lost, and the
-/// dependent names are listed when they would be stopped too. Risk 1: lead with what is true.
+/// dependent names are listed when they would be stopped too. Lead with what is true.
 /// </para>
 /// </remarks>
 public sealed record ServiceConfirm(
     ServiceConfirmKind Kind,
     string Name,
-    /// <summary>Consequence-If-Off from the catalog, or null when the service is not in it (KB5).</summary>
+    /// <summary>Consequence-If-Off from the catalog, or null when the service is not in it.</summary>
     string? Consequence,
     /// <summary>Display names of services that would be stopped as well, in scan order.</summary>
     IReadOnlyList<string> Dependents)
@@ -39,7 +39,7 @@ public sealed record ServiceConfirm(
     /// </summary>
     public const string DependentItemKey = "Confirm_DependentItem";
 
-    /// <summary>Translation key for this confirmation (KB26).</summary>
+    /// <summary>Translation key for this confirmation.</summary>
     public string Key => Kind switch
     {
         ServiceConfirmKind.Stop => "Confirm_Stop",

@@ -12,7 +12,7 @@ using FreeMyMemory.Core.Services;
 namespace FreeMyMemory.Core.Pages;
 
 /// <summary>
-/// What the left panel of the Services tab shows and why each line looks the way it does (KB6).
+/// What the Services list shows and why each line looks the way it does.
 /// </summary>
 /// <remarks>
 /// No windowing dependency, so the rules are testable without a window.
@@ -42,7 +42,7 @@ public static class ServiceList
 
   /// <summary>
   /// Every scanned service, in a stable order, matching the search box against the shown name,
-  /// the service name, the display name and the description (KB6).
+  /// the service name, the display name and the description.
   /// </summary>
   /// <remarks>
   /// Ordered by the shown name, with the service name as tie-break. Risk is not one of the keys.
@@ -76,7 +76,7 @@ public static class ServiceList
   }
 
   /// <summary>
-  /// Which translation the row's state text comes from. UI binds the string, not this value (KB6).
+  /// Which translation the row's state text comes from. UI binds the string, not this value.
   /// </summary>
   public static string StateKey (ServiceInfo s)
   {
@@ -86,7 +86,7 @@ public static class ServiceList
   }
 
   /// <summary>
-  /// The row's second line, always spelled the same way the brief does (KB6).
+  /// The row's start-type text, spelled the same way everywhere it is shown.
   /// </summary>
   public static string StartTypeText (ServiceInfo s)
   {

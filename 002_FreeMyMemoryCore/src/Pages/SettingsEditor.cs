@@ -131,7 +131,7 @@ public sealed class SettingsEditor
         // settings change.
         if (!on && Current.StartWithWindows)
         {
-            // The entry names the tray executable (FMM-156): while it stands, leaving the tray
+            // The entry names the tray executable: while it stands, leaving the tray
             // for a window would have Windows running a copy that is not wanted.
             try { _startWithWindows.Disable(); }
             catch (Exception ex)
@@ -139,8 +139,8 @@ public sealed class SettingsEditor
                 // Disable threw: tray mode is still turned off, but StartWithWindows stays on in
                 // the settings. A failed save wins and is returned as NotSaved without the
                 // exception text. Otherwise the caller gets Failed with the exception's message.
-                SettingResult gone = Change(s => s with { TrayMode = false });
-                return gone.Outcome is SettingOutcome.NotSaved ? gone : new SettingResult(SettingOutcome.Failed, ex.Message);
+                SettingResult trayOffResult = Change(s => s with { TrayMode = false });
+                return trayOffResult.Outcome is SettingOutcome.NotSaved ? trayOffResult : new SettingResult(SettingOutcome.Failed, ex.Message);
             }
             // The entry is gone, so both flags go off in one save and the settings never show
             // startup on without the tray.
@@ -152,7 +152,7 @@ public sealed class SettingsEditor
     }
 
     /// <summary>
-    /// Whether the Windows-startup entry is wanted AND present (FMM-156): the setting on and
+    /// Whether the Windows-startup entry is wanted AND present: the setting on and
     /// the entry there.
     /// </summary>
     public bool StartWithWindowsOn => Current.StartWithWindows && _startWithWindows.IsEnabled();
@@ -187,13 +187,13 @@ public sealed class SettingsEditor
 
     /// <summary>
     /// Whether the standing Windows-startup entry launches a copy of the app other than this
-    /// one (FMM-158).
+    /// one.
     /// </summary>
     public bool StartupEntryMoved => _startWithWindows.PointsElsewhere();
 
     /// <summary>
     /// Points the standing Windows-startup entry at this copy, keeping the setting on -- and
-    /// on being in the tray, the only place the entry can be kept (FMM-158).
+    /// on being in the tray, the only place the entry can be kept.
     /// </summary>
     public SettingResult UpdateStartupEntry()
     {
@@ -214,7 +214,7 @@ public sealed class SettingsEditor
         if (result.Outcome is not SettingOutcome.NotSaved) return new SettingResult(SettingOutcome.Saved);
 
         // The new path is in the entry but the settings were not saved: put the old one back,
-        // or the entry would name a copy in a setting that does not say so (FMM-159). If the
+        // or the entry would name a copy in a setting that does not say so. If the
         // putting back also fails, say NotSaved with the cause.
         if (original is not null)
         {
@@ -265,7 +265,7 @@ public sealed class SettingsEditor
     /// A typed hotkey: Invalid when the text does not read as a combination
     /// (no modifier, more than one key, an unknown name) -- which is also what a user who
     /// deletes the field gets. Stored as the parsed combination's own text, so the settings
-    /// file never holds a spelling the parser had to fix up (FMM-169).
+    /// file never holds a spelling the parser had to fix up.
     /// </summary>
     public SettingResult SetHotkey(string? text)
     {

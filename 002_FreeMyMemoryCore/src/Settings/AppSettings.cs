@@ -133,16 +133,16 @@ public sealed record AppSettings
     /// </summary>
     public bool AlertsEnabled { get; init; }
 
-    /// <summary>"Memory above X%" threshold (metric #1).</summary>
+    /// <summary>"Memory above X%" threshold.</summary>
     public int AlertMemoryPercent { get; init; }
 
-    /// <summary>"CPU above X%" threshold (metric #2).</summary>
+    /// <summary>"CPU above X%" threshold.</summary>
     public int AlertCpuPercent { get; init; }
 
     /// <summary>How many seconds a breach must hold before alerting (default 30, max 10 min).</summary>
     public int AlertSustainSeconds { get; init; }
 
-    /// <summary>Threshold for "biggest app is using X% of memory" (metric #3).</summary>
+    /// <summary>Threshold for "biggest app is using X% of memory".</summary>
     public int AlertAppSharePercent { get; init; }
 
     public bool AlertUsualEnabled { get; init; }
