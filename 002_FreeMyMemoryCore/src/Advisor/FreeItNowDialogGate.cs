@@ -7,14 +7,11 @@ using System;
 namespace FreeMyMemory.Core.Advisor;
 
 /// <summary>
-/// One open Free it now dialog at a time, across every origin (0.5.295).
-/// The pending question and the headless flag are two switches the two
-/// entry points read separately, so neither could see that the other's
-/// dialog was on the screen: a tab click opened a second dialog while a
-/// triggered one was being read and held (ask.82.99), and the new one's
-/// own read killed the first.
+/// One open Free it now dialog at a time, across every origin. Without
+/// it, a click could open a second dialog while a triggered one was being
+/// read and held, and the new one's own read would kill the first.
 ///
-/// The rule is the second click is a no: ask.82.99's reason was exactly
+/// The rule is the second click is a no: the reason is exactly
 /// that a second dialog would kill the first's read, and a triggered one
 /// can now be open while that read is still running. TryOpen therefore
 /// cancels the question even when it opens nothing, because the pressed

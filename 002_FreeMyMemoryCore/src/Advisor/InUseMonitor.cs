@@ -23,37 +23,19 @@ namespace FreeMyMemory.Core.Advisor;
 public sealed class InUseMonitor : IInUseJudge
 {
     /// <summary>
-    /// Watch from the tray recommendation while the window is closed (0.5.128,
-    /// exe.27). Off: the slide is back to minute 1 with the window closed.
+    /// Watch from the tray recommendation while the window is closed. Off:
+    /// nothing feeds the monitor while the window is closed.
     /// </summary>
     public static readonly bool WatchFromTray = true;
 
     /// <summary>
-    /// How often (4 s) the window-closed reader polls the meter to tell whether
-    /// the recommendation moved (0.5.128, exe.27). One monitor pass per minute
-    /// (MaintenanceCheck.ApplyMinimumInterval) is too slow a picture: a tab that
-    /// went quiet a minute or two ago still reads as what it was until the next
-    /// pass, and a second pass runs 30 s after a move even if nothing moved. Four
-    /// seconds matches PollEvery, the window while it is open, the same read
-    /// every 2 s, so a pooled orange still downgrades and an overlay opened in a
-    /// tray popup still clears.
-    ///
-    /// The refresh itself reads nothing: TrayRecommendationSearcher asks the
-    /// background Searcher whether a compute is wanted or already running and
-    /// reads tray.json when it is not. The meter is fail-open, the disk tally and
-    /// the recommendation are cached the same way, and the 5 s poll watches the
-    /// live service, not this.
-    ///
-    /// A pass that moves nothing repaints nothing, so the cadence that is visible
-    /// is unchanged: one repaint a minute at most. The pass stays sequential,
-    /// Collect, then the PID scan, then the rate.
+    /// How often (4 s) the window-closed look may feed the tracker.
     /// </summary>
     public static readonly TimeSpan TrayEvery = TimeSpan.FromSeconds(4);
 
     /// <summary>
     /// Half a poll of slack on the 4 s guard, so a monitor pass that fires a few
-    /// milliseconds early, the 5 s poll landing just under the gap, does not
-    /// park the look for a whole extra minute.
+    /// milliseconds early does not park the look for a whole extra pass.
     /// </summary>
     private static readonly TimeSpan TraySlack = TimeSpan.FromMilliseconds(500);
 
@@ -63,13 +45,13 @@ public sealed class InUseMonitor : IInUseJudge
     /// </summary>
     private readonly Func<IReadOnlyList<ProcessSample>, ActivityReading> _readActivity;
     /// <summary>
-    /// Volatile because the window's timer writes it while the background worker reads it on
+    /// Volatile because the window writes it while the background worker reads it on
     /// another thread.
     /// </summary>
     private volatile bool _watching;
 
     /// <summary>
-    /// The last look from a tray pass, UTC (0.5.128, exe.27): a second monitor
+    /// The last look from a tray pass, UTC: a second monitor
     /// pass while the window is closed and the background refresh is mid-read
     /// cannot pile a second ObserveFromTray behind the first.
     /// </summary>
@@ -95,10 +77,7 @@ public sealed class InUseMonitor : IInUseJudge
     public InUseTracker Tracker { get; }
 
     /// <summary>
-    /// True only while the window's timer is running, so the monitor has been
-    /// watching for at least one poll (15-22-02: the nudge was firing on a
-    /// screen that was already showing the recommendation). The worker reads
-    /// this too: a closed window must not read memory (0.5.127, exe.26), so the
+    /// True only while the window is shown. The worker reads this too: the
     /// gate that decides whether the monitor is fed is the same one that decides
     /// whether the worker samples, and there is no window in which the monitor
     /// is fed but the worker is not.
@@ -111,9 +90,8 @@ public sealed class InUseMonitor : IInUseJudge
 
     /// <summary>
     /// Note one snapshot. Run this from the background worker on every
-    /// collection, not only while the window's timer is up (exe.28 through
-    /// exe.31), and only while the window is open (0.5.127, exe.26): tray
-    /// recommendations on the maintenance task's minute-spaced passes.
+    /// collection, and only while the window is open; the window-closed
+    /// passes go through ObserveFromTray.
     /// </summary>
     public void Observe(MetricsSnapshot snapshot, IReadOnlyList<RatedGroup> open)
     {
@@ -127,38 +105,33 @@ public sealed class InUseMonitor : IInUseJudge
             return;
         }
 
-        // Re-check inside the call (hotfix 0.5.128, exe.28): a tray look that
-        // ran between the gate above and this line is still inside its minute,
-        // so the late window pass records nothing.
+        // Re-check inside the call: a tray look that ran between the gate above
+        // and this line is still inside the tracker's interval, so the late
+        // window pass records nothing.
         Tracker.Observe(snapshot.TakenUtc, snapshot.Processes, open.Select(r => r.Group), SafeRead(snapshot.Processes),
             force: false);
     }
 
     /// <summary>
     /// Do the tray passes feed the monitor? True while the window is closed,
-    /// because the window feeds it itself while it is open, and alerts are on
-    /// (0.5.128, exe.27): with alerts off nobody and nothing can hear a
-    /// recommendation, so there is nothing to remember. The slide's own last
-    /// word is the seam, one source on each side, and it returns the moment the
-    /// window opens. The meter stays gated, it is the cost, not this switch.
+    /// because the window feeds it itself while it is open, and alerts are on:
+    /// with alerts off nobody and nothing can hear a recommendation, so there
+    /// is nothing to remember.
     /// </summary>
     public static bool LooksFromTray(bool windowWatching, bool alertsOn) =>
         WatchFromTray && !windowWatching && alertsOn;
 
     /// <summary>
-    /// Is the window-closed look due? True with no previous look, on the minute
-    /// after one, false inside the guard. It does not read DateTime.UtcNow: the
-    /// caller snaps the pass time once and hands it here, so the gates in
-    /// InUseTracker and here see the same now (0.5.270, 0.5.272).
+    /// Is the window-closed look due? True with no previous look, once the
+    /// guard has passed after one, false inside the guard. It does not read
+    /// DateTime.UtcNow: the caller snaps the pass time once and hands it here,
+    /// so the gates in InUseTracker and here see the same now.
     /// </summary>
     public static bool TrayLookDue(DateTime? lastUtc, DateTime nowUtc) =>
         lastUtc is not { } last || nowUtc < last || (nowUtc - last) >= TrayEvery - TraySlack;
 
     /// <summary>
-    /// Note one snapshot from the window-closed look (0.5.272). The rate
-    /// side's contract writes that the InrunWrite fuse refuses a second pass
-    /// while the worker is still reading candidates (0.5.271); this guards
-    /// the write-the-file side that the fuse does not see.
+    /// Note one snapshot from the window-closed look.
     /// </summary>
     public bool ObserveFromTray(MetricsSnapshot snapshot,
         Func<AppGroup, RatedItem> rate, bool alertsOn)
@@ -174,7 +147,7 @@ public sealed class InUseMonitor : IInUseJudge
         // earlier than the last look also passes, so a clock set back does not stall the look.
         lock (_trayGate)
         {
-            // alertsOn goes through the caller once, not again here: the bell may
+            // alertsOn goes through the caller once, not again here: the setting may
             // have flipped between the two reads, and one answer per pass is the
             // contract.
             if (!LooksFromTray(_watching, alertsOn)
@@ -215,7 +188,7 @@ public sealed class InUseMonitor : IInUseJudge
         return Tracker.Check(group.Group, group.ConsoleHost, nowUtc);
     }
 
-    /// <summary>Busy for a while on nothing heard (the orange cell's rule).</summary>
+    /// <summary>Busy for a while on nothing heard.</summary>
     public bool IsBusyUnused(RatedGroup group, DateTime nowUtc)
     {
         ArgumentNullException.ThrowIfNull(group);
@@ -232,7 +205,7 @@ public sealed class InUseMonitor : IInUseJudge
         ArgumentNullException.ThrowIfNull(group);
         if (fresh is null)
         {
-            return true; // never sample blind (exe.23): an unreadable system reads as in use
+            return true; // never sample blind: an unreadable system reads as in use
         }
 
         try
@@ -245,13 +218,13 @@ public sealed class InUseMonitor : IInUseJudge
         }
         catch (Exception)
         {
-            return true; // a scan that fails reads as in use, the honest side (exe.23)
+            return true; // a scan that fails reads as in use, the honest side
         }
     }
 
     /// <summary>
-    /// One read of the three detectors, in the background from a sampling worker
-    /// (0.3.74): the audio AudIO-20s include a native peak read per session and the
+    /// One read of the two detectors, in the background from a sampling worker:
+    /// the audio sessions include a native peak read per session and the
     /// microphone read a registry walk, so the window's monitor never finds any
     /// waiting when it asks.
     /// </summary>

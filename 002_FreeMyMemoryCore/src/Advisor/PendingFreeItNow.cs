@@ -9,12 +9,8 @@ using System;
 namespace FreeMyMemory.Core.Advisor;
 
 /// <summary>
-/// The question "a triggered Free it now waits for a tree to finish"
-/// (0.5.286 through 0.5.288). The meter holds a second pass with a bag
-/// running (InrunWrite, 0.5.271), so a fire that lands in that window
-/// takes the read as written and nobody looks. This is the promise the
-/// hold makes: a recommendation exists right now, so the click must not
-/// be silence.
+/// The question "a triggered Free it now waits for the read to be ready".
+/// This is the promise the request makes: the click must not be silence.
 ///
 /// Three rules that a boolean would get wrong: a question too old is
 /// stale, so it starts when the fire happens, not when the dialog opens;
@@ -43,9 +39,9 @@ public sealed class PendingFreeItNow
 
     /// <summary>
     /// One reading of the question (called on the reading pass, so the
-    /// expiry holds with no window open). A fresh read whose lookReady was
+    /// expiry holds with no window open). A fresh read whose ready was
     /// true is the moment the recommendation exists, and it lands at the
-    /// click's place behind the same front as a live fire (0.5.288), so a
+    /// click's place behind the same front as a live fire, so a
     /// question the window has not asked yet still lands on the dialog.
     /// </summary>
     public bool Poll(bool ready, bool homeOnScreen, DateTime nowUtc)

@@ -18,9 +18,8 @@ using FreeMyMemory.Core.Model;
 namespace FreeMyMemory.Core.Advisor;
 
 /// <summary>
-/// The memory regulator's per-program plan (0.6.11). <see cref="UsualWatch"/>
-/// feeds this once a minute; the live rate calibrator computes its own
-/// signal from labelled CPU intervals.
+/// The usual memory level of each program. <see cref="UsualWatch"/>
+/// feeds this once a minute.
 ///
 /// One job, FIFTY-TWO buckets per program and nothing more.
 /// </summary>
@@ -141,7 +140,7 @@ public sealed class UsualMemory
     /// The top of bucket <paramref name="b"/>, in bytes, rounding at the
     /// byte. Math.Pow and .NET's ToString("R") use different cores, and
     /// 67108864.000000015 against 67108864 flipped one fixture's expected
-    /// bytes between the two (0.5.7 exe.23); rounding here puts the same
+    /// bytes between the two; rounding here puts the same
     /// product out of both.
     /// </summary>
     public static long BucketTop(int b) => (long)Math.Round(MinBytes * Math.Pow(2, (b + 1) / 4.0));

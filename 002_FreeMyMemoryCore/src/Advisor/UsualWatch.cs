@@ -11,7 +11,7 @@ using FreeMyMemory.Core.Model;
 namespace FreeMyMemory.Core.Advisor;
 
 /// <summary>
-/// The only thing that feeds the memory (0.5.7 exe.20). It runs on the
+/// The only thing that feeds the memory. It runs on the
 /// background sampling worker, NOT on the window's timer, and nothing
 /// here reads the window's last snapshot for timing. One collection per
 /// minute keeps a week to ~10k histogram increments.
@@ -28,7 +28,7 @@ public sealed class UsualWatch
 {
     /// <summary>
     /// How often a sample is taken: one minute, so a week is ~10k
-    /// increments at most (0.5.7 exe.20).
+    /// increments at most.
     /// </summary>
     public static readonly TimeSpan SampleEvery = TimeSpan.FromMinutes(1);
 
