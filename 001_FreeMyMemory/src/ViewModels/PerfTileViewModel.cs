@@ -1,6 +1,6 @@
 /*
  * Defines the bindable state of one performance tile, plus the records for its readout lines and
- * memory breakdown rows. Every settable property goes through SetProperty, which raises
+ * GPU engine rows. Every settable property goes through SetProperty, which raises
  * PropertyChanged only when the value really changes. Some setters also raise a computed property
  * with no backing field, so bindings to it refresh when its source changes. Lists are
  * IReadOnlyList values swapped through setters, so a view updates only when a new list is
@@ -15,12 +15,12 @@ namespace FreeMyMemory.ViewModels;
 /// <summary>One readout line of a performance tile (label plus formatted value).</summary>
 public sealed record PerfDetail(string Label, string Value);
 
-/// <summary>One accounting line of the Memory tile, with the bar values it drives.</summary>
+/// <summary>One per-engine line of the GPU tile, with the bar values it drives.</summary>
 public sealed record PerfEngine(string Label, string Value, IReadOnlyList<double> Bar);
 
 /// <summary>
 /// One performance tile: a chart of recent values and a details pane of headline values.
-/// For CPU it also carries the last sample per logical core, and the Memory tile adds the accounting breakdown.
+/// For CPU it also carries the last sample per logical core, and the GPU tile adds its per-engine lines.
 /// <see cref="Key"/> is the category constant.
 /// </summary>
 public sealed class PerfTileViewModel : ObservableObject
@@ -84,7 +84,7 @@ public sealed class PerfTileViewModel : ObservableObject
     public double Maximum { get => _maximum; set => SetProperty(ref _maximum, value); }
     public int Capacity { get => _capacity; set => SetProperty(ref _capacity, value); }
 
-    /// <summary>Memory-tile accounting breakdown; empty on every other tile.</summary>
+    /// <summary>The GPU tile's per-engine lines; empty on every other tile.</summary>
     public IReadOnlyList<PerfEngine> Engines { get => _engines; set { if (SetProperty(ref _engines, value)) OnPropertyChanged(nameof(HasEngines)); } }
     public bool HasEngines => Engines.Count > 0;
     /// <summary>

@@ -25,7 +25,7 @@ using FreeMyMemory.Shell;
 namespace FreeMyMemory.ViewModels;
 
 /// <summary>The Turned Off page — what we turned off, nothing more than that,
-/// and the things the scan found but left alone (Doc 06, Doc 09).</summary>
+/// and the things the scan found but left alone.</summary>
 public sealed class TurnedOffViewModel : ObservableObject, IPage
 {
     /// <summary>How often the page re-reads what we know; cheaper than the
@@ -73,7 +73,7 @@ public sealed class TurnedOffViewModel : ObservableObject, IPage
         _timer.Tick += (_, _) => _ = RefreshAsync();
 
         // Another page may change the protection level (it is shared), which
-        // retires turned-off things other pages then leave out (Doc 06).
+        // retires turned-off things other pages then leave out.
         main.ProtectionChanged += (_, _) => _ = RefreshAsync();
 
         // The command is enabled only with at least one own row and no restore in progress. Its
@@ -124,14 +124,14 @@ public sealed class TurnedOffViewModel : ObservableObject, IPage
     public bool IsWaiting => !HasData;
 
     /// <summary>Whether we have turned off nothing that is still here. A warm
-    /// sentence, not a red one (Doc 06) — it is the normal state.</summary>
+    /// sentence, not a red one — it is the normal state.</summary>
     public bool IsMineEmpty => HasData && Mine.Count == 0;
 
     /// <summary>Whether the scan found nothing else off. Shown collapsed-friendly:
     /// the Others section is collapsed by default, so this is rarely glimpsed.</summary>
     public bool IsOthersEmpty => HasData && Others.Count == 0;
 
-    /// <summary>The Others heading, with the count (Group_Title shape, Doc 11).</summary>
+    /// <summary>The Others heading, with the count.</summary>
     public string OthersTitle => Text.F(Strings.TurnedOff_Others_Title, Others.Count);
 
     /// <summary>Whether the Others group's rows are showing.</summary>
@@ -152,8 +152,7 @@ public sealed class TurnedOffViewModel : ObservableObject, IPage
     /// <summary>Expands or collapses the Others group.</summary>
     public IRelayCommand ToggleOthersCommand { get; }
 
-    /// <summary>"Turn everything off back on" — strictly our own, named, logged
-    /// list (Doc 06).</summary>
+    /// <summary>"Turn everything off back on" — strictly our own, named, logged list.</summary>
     public IAsyncRelayCommand RestoreAllCommand { get; }
 
     /// <summary>Whether the last restore reported something worth showing.</summary>
@@ -199,7 +198,7 @@ public sealed class TurnedOffViewModel : ObservableObject, IPage
             return;
         }
 
-        // A slower refresh must never overwrite a newer one (Doc 14).
+        // A slower refresh must never overwrite a newer one.
         if (version != _version || !_active)
             return;
 
@@ -255,7 +254,7 @@ public sealed class TurnedOffViewModel : ObservableObject, IPage
     /// One reading of every source this page shows, taken off the UI thread:
     /// the records first, then what is running and turning on right now (the
     /// page's notes for the on / no-longer states). Driven by the service
-    /// cache (Doc 14).
+    /// cache.
     /// </summary>
     private static async Task<TurnedOffView> BuildView(AppHost host, ProtectionLevel level)
     {
@@ -290,7 +289,7 @@ public sealed class TurnedOffViewModel : ObservableObject, IPage
         {
             TurnedOffState.OnAgain => Strings.TurnedOff_OnAgain,
             TurnedOffState.NoLongerInstalled => Strings.TurnedOff_NoLongerInstalled,
-            // Honest that we cannot turn it on again while policy refuses (Doc 06).
+            // Honest that we cannot turn it on again while policy refuses.
             TurnedOffState.BlockedByPolicy => Strings.Startup_BlockedByPolicy,
             _ => null
         };
@@ -330,8 +329,8 @@ public sealed class TurnedOffViewModel : ObservableObject, IPage
 
     /// <summary>
     /// Returns everything we turned off back to exactly how it was found —
-    /// strictly our own, named, logged list — with a named confirmation first
-    /// (Doc 06). A warm nothing-here result when the list is empty.
+    /// strictly our own, named, logged list — with a named confirmation first.
+    /// A warm nothing-here result when the list is empty.
     /// </summary>
     private async Task RestoreAllAsync()
     {

@@ -1,5 +1,5 @@
 /*
- * Keeps the Memory page's virtual-machine lines in step with each reading. VirtualPcBlock syncs
+ * Keeps the virtual-machine lines in step with each reading. VirtualPcBlock syncs
  * Lines with the reading by each machine's Key, creating a line for a new key and updating an
  * existing one. Each line's title and note come from resource keys that VirtualPcText picks for
  * that machine. Show is decided by the same helper from the whole reading.
@@ -14,11 +14,11 @@ using FreeMyMemory.Resources;
 
 namespace FreeMyMemory.ViewModels;
 
-/// <summary>One virtual-machine host, for the Memory page's note (Doc 10, Doc 11).</summary>
+/// <summary>One virtual machine's line in the virtual-machine block.</summary>
 /// <remarks>
-/// The note is what changes how much the next two rows total to: a running
+/// The note says what frees the memory: a running
 /// guest holds its memory whatever we do with the host process around it —
-/// only turning the guests off reclaims that (Doc 12).
+/// only turning the guests off reclaims that.
 /// </remarks>
 public sealed class VirtualPcLineViewModel : ObservableObject
 {
@@ -42,7 +42,7 @@ public sealed class VirtualPcLineViewModel : ObservableObject
     /// <summary>For tests and automation.</summary>
     public override string ToString() => Title;
 
-    /// <summary>Fills the lines from a reading, in a known sentence (Doc 11).</summary>
+    /// <summary>Fills the title and note from a reading, in a known sentence.</summary>
     public void Update(VirtualPcUsage vm)
     {
         // The helper picks which title and note resources fit this machine.
@@ -55,7 +55,7 @@ public sealed class VirtualPcLineViewModel : ObservableObject
     }
 }
 
-/// <summary>The reclaimable block's virtual-machine lines, kept in step (Doc 14).</summary>
+/// <summary>The virtual-machine block's lines, kept in step.</summary>
 public sealed class VirtualPcBlock : ObservableObject
 {
     /// <summary>
@@ -68,7 +68,7 @@ public sealed class VirtualPcBlock : ObservableObject
     /// <summary>The lines, in the order given.</summary>
     public ObservableCollection<VirtualPcLineViewModel> Lines { get; } = [];
 
-    /// <summary>Whether to show them at all; other pages never do (Doc 12).</summary>
+    /// <summary>Whether to show them at all.</summary>
     public bool Show
     {
         get => _show;
