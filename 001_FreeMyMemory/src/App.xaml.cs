@@ -215,7 +215,7 @@ public partial class App : Application, IShell
         var trayShown = _tray.Apply(_host.Settings.TrayMode);
         // Starts hidden only when the tray option was given and the tray icon was actually shown;
         // otherwise the window is shown.
-        if (options.Tray & trayShown)
+        if (options.Tray && trayShown)
         {
             _tray.HideToTray();
         }

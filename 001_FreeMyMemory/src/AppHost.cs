@@ -333,7 +333,7 @@ public sealed class AppHost : IDisposable
         catch (Exception ex) { AppLog.Error("Saving settings failed", ex); error = ex.Message; return false; }
     }
 
-    IReadOnlyList<Core.Model.ProcessSample> SampleForActions()
+    IReadOnlyList<ProcessSample> SampleForActions()
     {
         // One sampler is shared, so samples are taken one at a time.
         lock (_actionSamplerGate) return _actionSampler?.Sample() ?? [];
@@ -384,10 +384,10 @@ public sealed class AppHost : IDisposable
 
     static string ExeDirectory()
     {
-        var exe = Path.GetDirectoryName(Environment.ProcessPath);
+        var folder = Path.GetDirectoryName(Environment.ProcessPath);
         // When ProcessPath is null, GetDirectoryName gives null and the base directory is used
         // instead.
-        return string.IsNullOrEmpty(exe) ? AppContext.BaseDirectory : exe;
+        return string.IsNullOrEmpty(folder) ? AppContext.BaseDirectory : folder;
     }
 
     public void Dispose()

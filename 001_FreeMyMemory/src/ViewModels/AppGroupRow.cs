@@ -14,7 +14,7 @@ using FreeMyMemory.Resources;
 
 namespace FreeMyMemory.ViewModels;
 
-/// <summary>What an <see cref="AppRow"/> ends up showing it is about.</summary>
+/// <summary>What an <see cref="ItemRowViewModel"/> ends up showing it is about.</summary>
 public abstract record RowSubject
 {
     public abstract ItemKind Kind { get; }
@@ -94,7 +94,7 @@ public sealed record HiddenCopySubject(HiddenCopy Copy, bool IsBackground = fals
     /// Uses the same kind and key as its group, so a hidden copy row and its group row share one
     /// key.
     /// </summary>
-    public override Core.Model.ItemKind Kind => Core.Model.ItemKind.AppGroup;
+    public override ItemKind Kind => ItemKind.AppGroup;
     public override string Key => Copy.Group.Key;
     public override string DefaultName => NameFor(null, false);
     /// <summary>

@@ -28,7 +28,7 @@ namespace FreeMyMemory.ViewModels
             LevelName = Text.Level(level);
 
             Items = new System.Collections.ObjectModel.ObservableCollection<FreeItemViewModel>(
-                System.Linq.Enumerable.Select(session.Items, i => new FreeItemViewModel(i, this)));
+                session.Items.Select(i => new FreeItemViewModel(i, this)));
 
             // Confirm is enabled only while choosing with at least one item checked, and
             // AsyncRelayCommand also disables it while it runs.
@@ -44,7 +44,7 @@ namespace FreeMyMemory.ViewModels
         /// <summary>
         /// Answers no to every prompt until the owner replaces it.
         /// </summary>
-        public System.Func<string, bool> ConfirmForceStop { get; set; } = (string _) => false;
+        public Func<string, bool> ConfirmForceStop { get; set; } = _ => false;
 
         public System.Collections.ObjectModel.ObservableCollection<FreeItemViewModel> Items { get; }
 
@@ -81,7 +81,7 @@ namespace FreeMyMemory.ViewModels
         public string ConfirmText => Text.F(
             Text.Get(FreeItNowText.ConfirmKey(_session.CheckedCount)) ?? "", _session.CheckedCount);
 
-        public bool AnyStillOpen => System.Linq.Enumerable.Any(Items, i => i.ShowForceStop);
+        public bool AnyStillOpen => Items.Any(i => i.ShowForceStop);
 
         public IAsyncRelayCommand ConfirmCommand { get; }
 
@@ -101,7 +101,7 @@ namespace FreeMyMemory.ViewModels
         {
             if (item != null)
             {
-                System.Linq.Enumerable.FirstOrDefault(Items, i => ReferenceEquals(i.Item, item))?.Refresh();
+                Items.FirstOrDefault(i => ReferenceEquals(i.Item, item))?.Refresh();
 
                 if (item.State == FreeItemState.NeedsElevation)
                 {

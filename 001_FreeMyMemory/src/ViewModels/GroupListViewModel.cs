@@ -237,7 +237,7 @@ public sealed class GroupListViewModel : ObservableObject, IHoverHold
         var windowed = _windowed;
         var host = _main.Host;
         var catalog = host.Catalog;
-        var lines = host.CommandLineOf;
+        var commandLineOf = host.CommandLineOf;
         IReadOnlyList<ListedGroup> listed;
         try
         {
@@ -249,7 +249,7 @@ public sealed class GroupListViewModel : ObservableObject, IHoverHold
                     .ToDictionary(c => c.Group.Key, StringComparer.Ordinal);
                 // Only the windowed list shows live context; the background list passes null.
                 Func<AppGroup, string>? liveContext = windowed
-                    ? g => ProcessDescriber.LiveContext(g, lines)    // process names — only in the windowed list
+                    ? g => ProcessDescriber.LiveContext(g, commandLineOf)    // process names — only in the windowed list
                     : null;
                 // A group that has a hidden copy is labelled from the copy; others from the
                 // catalog. A missing text resource falls back to its key.
@@ -427,13 +427,13 @@ public sealed class GroupRowViewModel : ObservableObject
         var copy = copySource?.Copy;
         // For example, a row rated 4 seconds ago with the same root, window count and copy status
         // only refreshes; at 5 seconds it re-rates. Two missing copies compare equal on Closable.
-        var rebuild = old.Root.Id != group.Root.Id
+        var rerate = old.Root.Id != group.Root.Id
             || old.TotalWindows != group.TotalWindows
             || now - _ratedUtc >= RerateEvery
             || (copy is null) != (listed.Copy is null)
             || copy?.Closable != listed.Copy?.Closable;
         var subject = SubjectFor(listed, _background);
-        if (rebuild)
+        if (rerate)
         {
             _ratedUtc = now;
             // Update doesn't wait on the new rating; the row carries its previous one until the
@@ -458,7 +458,7 @@ public sealed class GroupRowViewModel : ObservableObject
         // Member rows are re-rated on the same decision as the group's own row, and the hold is
         // passed through.
         if (IsExpanded)
-            SyncMembers(rebuild, hold);
+            SyncMembers(rerate, hold);
     }
 
     /// <summary>A group counts as in use unless it's a copy or judged not in use.</summary>

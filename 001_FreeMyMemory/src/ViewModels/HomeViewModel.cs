@@ -380,7 +380,7 @@ public sealed class HomeViewModel : ObservableObject
 					hiddenCopies.Select(c => c.Group.Key).ToHashSet(StringComparer.Ordinal), level);
 				var canClose = HomeSections.CanCloseCount(sections);
 				var learning = host.InUse.Tracker.IsLearning(snapshot.TakenUtc);
-				var freeableCallout = HiddenCopies.ShowsCallout(hiddenCopies, sys.TotalBytes);
+				var calloutShown = HiddenCopies.ShowsCallout(hiddenCopies, sys.TotalBytes);
 				// Rows are flattened across all sections; hosts holds an entry only for rows with
 				// a console host, and a key that appeared twice would make ToDictionary throw into
 				// the catch below.
@@ -393,7 +393,7 @@ public sealed class HomeViewModel : ObservableObject
 					rows.Select(t => new NameRow(t.Group.Key, HomeText.DisplayName(t),
 						t.Group.TotalWindows > 0, t.Group.Root.Id.StartTimeUtc)),
 					snapshot.TakenUtc, key => Text.Get(key) ?? key, host.DisplayZone);
-				return (advice, HomeText.Hint(advice, sys, canClose, learning, freeableCallout), hosts,
+				return (advice, HomeText.Hint(advice, sys, canClose, learning, calloutShown), hosts,
 					learning, hiddenCopies, apart, sections);
 			});
 		}
@@ -432,10 +432,10 @@ public sealed class HomeViewModel : ObservableObject
 			OnPropertyChanged(nameof(ShowNothingToFree));
 		}
 
-		var added = HomeText.OpenAppsLine(facts.Advice, sys, HiddenCopies.ShowsCallout(facts.HiddenCopies, sys.TotalBytes), _canClose, facts.Learning);
+		var openApps = HomeText.OpenAppsLine(facts.Advice, sys, HiddenCopies.ShowsCallout(facts.HiddenCopies, sys.TotalBytes), _canClose, facts.Learning);
 		// A null line hides the open-apps text through ShowOpenApps; otherwise the key is filled
 		// with the formatted byte count.
-		OpenAppsText = added is { } l ? Text.F(Text.Get(l.Item1) ?? "", Format.Bytes(l.Item2)) : null;
+		OpenAppsText = openApps is { } l ? Text.F(Text.Get(l.Key) ?? "", Format.Bytes(l.Bytes)) : null;
 		OnPropertyChanged(nameof(CanFree));
 		FreeItNowCommand.NotifyCanExecuteChanged();
 		// Callout and rows are applied before the first-pass notifications, so when ShowFreeable
@@ -534,7 +534,7 @@ public sealed class HomeViewModel : ObservableObject
 			// they are joined with spaces.
 			HiddenCopiesResult = string.Join(" ",
 				HiddenCopyText.Result(tally.Closed, tally.FreedBytes, tally.InUse, tally.Changed, tally.Failed)
-					.Select(p => Text.F(Text.Get(p.Item1) ?? "", p.Item2)));
+					.Select(p => Text.F(Text.Get(p.Key) ?? "", p.Args)));
 		}
 		catch (Exception ex)
 		{
@@ -605,9 +605,9 @@ public sealed class HomeViewModel : ObservableObject
 	{
 		// Maps each group key to the section view model it now belongs in, by position; a key
 		// found in two sections ends up in the later one.
-		var where = new Dictionary<string, HomeSectionViewModel>(StringComparer.Ordinal);
+		var sectionOf = new Dictionary<string, HomeSectionViewModel>(StringComparer.Ordinal);
 		for (var i = 0; i < sections.Count; i++)
-			foreach (var tile in sections[i].Rows) where[tile.Group.Key] = Sections[i];
+			foreach (var tile in sections[i].Rows) sectionOf[tile.Group.Key] = Sections[i];
 		// Rows that are no longer anywhere are taken out before the insert loop, that
 		// looks back.
 		foreach (var section in Sections)
@@ -617,7 +617,7 @@ public sealed class HomeViewModel : ObservableObject
 				// in another section raises RowMoving and keeps its _rowsByKey entry for reuse
 				// below; a row gone from every section loses its entry.
 				var row = section.Rows[i];
-				if (where.TryGetValue(row.Key, out var placed) && ReferenceEquals(placed, section)) continue;
+				if (sectionOf.TryGetValue(row.Key, out var placed) && ReferenceEquals(placed, section)) continue;
 				if (placed is not null)
 				{
 					// A failing handler is logged, and the row is removed anyway.

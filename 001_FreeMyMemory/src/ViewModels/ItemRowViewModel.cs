@@ -563,7 +563,7 @@ public sealed class ItemRowViewModel : ObservableObject
     /// <summary>
     /// True for every non-startup row, so the flag only restricts startup entries.
     /// </summary>
-    private bool StartupIsOn => _subject is not StartupSubject let || let.Entry.Enabled;
+    private bool StartupIsOn => _subject is not StartupSubject startup || startup.Entry.Enabled;
 
     /// <summary>
     /// Covers background app groups, processes with no visible window and hidden copies. It drives
@@ -866,8 +866,7 @@ public sealed class ItemRowViewModel : ObservableObject
         // information-only rows, then the catalog description, then the subject's default, then
         // "not listed" once a rating came back without an entry. While rating with nothing else
         // available, it is null.
-        var first = _subject.FixedDescription ?? (InformationOnly ? Strings.Row_CloseItYourself : (entry?.Description ?? _subject.DefaultDescription ?? (entry is null && _rated is not null ? Strings.Row_NotListed : null)));
-        Description = first;
+        Description = _subject.FixedDescription ?? (InformationOnly ? Strings.Row_CloseItYourself : (entry?.Description ?? _subject.DefaultDescription ?? (entry is null && _rated is not null ? Strings.Row_NotListed : null)));
         Icon = Text.Icon(entry?.Icon);
         // Only groups, hidden copies, processes and services carry live figures; other kinds keep
         // whatever these properties already held.
@@ -1045,11 +1044,11 @@ public sealed class ItemRowViewModel : ObservableObject
 
     /// <summary>
     /// Re-rates on a worker thread so the confirmation reflects the item's current state rather
-    /// than the row's cached rating; a failure counts as Unknown. When Denied is true, the caller
+    /// than the row's cached rating; a failure counts as Unknown. When NeedsConfirm is true, the caller
     /// asks for confirmation before going on. The consequence text comes from the catalog entry,
     /// else a console-host note, else the unknown text.
     /// </summary>
-    private async Task<(bool Denied, string Consequence)> FreshWarningAsync(RowSubject subject)
+    private async Task<(bool NeedsConfirm, string Consequence)> FreshWarningAsync(RowSubject subject)
     {
         RatedItem rated;
         try
@@ -1061,7 +1060,7 @@ public sealed class ItemRowViewModel : ObservableObject
             AppLog.Error("Re-rating " + subject.Key + " failed", ex);
             rated = new RatedItem(Core.Model.Rating.Unknown, null, null);
         }
-        var deny = ProtectionPolicy.ConfirmBeforeStop(rated?.Rating ?? Core.Model.Rating.Unknown, subject.ExeName);
+        var needsConfirm = ProtectionPolicy.ConfirmBeforeStop(rated?.Rating ?? Core.Model.Rating.Unknown, subject.ExeName);
         var consequence = rated?.Entry?.Consequence;
         if (consequence is null)
         {
@@ -1070,10 +1069,10 @@ public sealed class ItemRowViewModel : ObservableObject
                 : Strings.Consequence_Unknown;
         }
 
-        return (deny, consequence);
+        return (needsConfirm, consequence);
     }
 
-    private async Task<(bool Denied, string Consequence, bool InUse)> FreshCloseCheckAsync(RowSubject subject)
+    private async Task<(bool NeedsConfirm, string Consequence, bool InUse)> FreshCloseCheckAsync(RowSubject subject)
     {
         // The in-use check applies only to app-group rows with a check set. It starts before the
         // re-rate is awaited, so both run at once, and a check that throws counts as in use, which
@@ -1093,7 +1092,7 @@ public sealed class ItemRowViewModel : ObservableObject
             })
             : Task.FromResult(false);
         var warning = await FreshWarningAsync(subject);
-        return (warning.Denied, warning.Consequence, await inUseTask);
+        return (warning.NeedsConfirm, warning.Consequence, await inUseTask);
     }
 
     private ServiceActionFlow ServiceFlow()
@@ -1138,7 +1137,7 @@ public sealed class ItemRowViewModel : ObservableObject
 
         // Confirmation is asked only when the fresh rating requires it. Declining returns without
         // touching the status line.
-        if (warning.Denied && !await _host.ConfirmAsync(Text.F(Strings.Confirm_Stop, Name, warning.Consequence)))
+        if (warning.NeedsConfirm && !await _host.ConfirmAsync(Text.F(Strings.Confirm_Stop, Name, warning.Consequence)))
         {
             return;
         }
@@ -1253,7 +1252,7 @@ public sealed class ItemRowViewModel : ObservableObject
         IsBusy = true;
         var warning = await FreshWarningAsync(subject);
         IsBusy = false;
-        if (warning.Denied && !await _host.ConfirmAsync(Text.F(Strings.Confirm_KeepOff, Name, warning.Consequence)))
+        if (warning.NeedsConfirm && !await _host.ConfirmAsync(Text.F(Strings.Confirm_KeepOff, Name, warning.Consequence)))
         {
             return;
         }

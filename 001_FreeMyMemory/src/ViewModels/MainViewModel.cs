@@ -73,7 +73,7 @@ public sealed class MainViewModel : ObservableObject, IRowHost
     /// list is built once per instance.
     /// </summary>
     public IReadOnlyList<ProtectionOption> ProtectionOptions { get; } =
-        [.. System.Enum.GetValues<ProtectionLevel>().Select(l => new ProtectionOption(l, Text.Level(l), Text.LevelHint(l)))];
+        [.. Enum.GetValues<ProtectionLevel>().Select(l => new ProtectionOption(l, Text.Level(l), Text.LevelHint(l)))];
 
     public MainViewModel(AppHost host, IShell shell, Dispatcher dispatcher)
     {
@@ -233,7 +233,7 @@ public sealed class MainViewModel : ObservableObject, IRowHost
         foreach (var n in AllNav()) n.IsSelected = n.Key == key;
         // Uses the registered view model. A valid key with no registration gets a new placeholder
         // titled from its nav item.
-        var next = _pages.TryGetValue(key, out var page_) ? page_ : (object)new PlaceholderPageViewModel(CurrentPageTitle);
+        var next = _pages.TryGetValue(key, out var registered) ? registered : new PlaceholderPageViewModel(CurrentPageTitle);
 
         // Tells the pause controller whether the Apps page is the one now showing.
         Pause.PageShown(key == "apps");
@@ -263,7 +263,7 @@ public sealed class MainViewModel : ObservableObject, IRowHost
         {
             // An undefined value is dropped before anything else happens, including closing the
             // menu.
-            if (!System.Enum.IsDefined(value)) return;
+            if (!Enum.IsDefined(value)) return;
             // The menu closes even when the level already in effect is picked again.
             IsProtectionMenuOpen = false;
             if (_host.Protection == value) return;

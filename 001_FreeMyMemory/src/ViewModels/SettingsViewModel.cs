@@ -316,19 +316,19 @@ public sealed class SettingsViewModel : ObservableObject, IPage
         // with bounds 50 and 100; when TryParseWhole returns false the lambda yields null, which
         // Commit shows as the percent error and the stored value is left as it was.
         set => Commit(ref _alertMemoryText, value, nameof(AlertMemoryError), e => _alertMemoryError = e,
-            t => SettingsEditor.TryParseWhole(t, 50, 100, out var v) ? _editor.SetAlertMemoryPercent(v) : null, Strings.Settings_Error_Percent);
+            t => SettingsEditor.TryParseWhole(t, SettingsEditor.MinAlertPercent, SettingsEditor.MaxAlertPercent, out var v) ? _editor.SetAlertMemoryPercent(v) : null, Strings.Settings_Error_Percent);
     }
     public string AlertCpuText
     {
         get => _alertCpuText;
         set => Commit(ref _alertCpuText, value, nameof(AlertCpuError), e => _alertCpuError = e,
-            t => SettingsEditor.TryParseWhole(t, 50, 100, out var v) ? _editor.SetAlertCpuPercent(v) : null, Strings.Settings_Error_Percent);
+            t => SettingsEditor.TryParseWhole(t, SettingsEditor.MinAlertPercent, SettingsEditor.MaxAlertPercent, out var v) ? _editor.SetAlertCpuPercent(v) : null, Strings.Settings_Error_Percent);
     }
     public string AlertSustainText
     {
         get => _alertSustainText;
         set => Commit(ref _alertSustainText, value, nameof(AlertSustainError), e => _alertSustainError = e,
-            t => SettingsEditor.TryParseWhole(t, 5, 600, out var v) ? _editor.SetAlertSustainSeconds(v) : null, Strings.Settings_Error_Seconds);
+            t => SettingsEditor.TryParseWhole(t, SettingsEditor.MinSustainSeconds, SettingsEditor.MaxSustainSeconds, out var v) ? _editor.SetAlertSustainSeconds(v) : null, Strings.Settings_Error_Seconds);
     }
     public string AlertAppText
     {
@@ -336,7 +336,7 @@ public sealed class SettingsViewModel : ObservableObject, IPage
         // Same pattern as the other alert boxes, but TryParseWhole gets the bounds 25 and 90, and
         // the error text is the one for app share.
         set => Commit(ref _alertAppText, value, nameof(AlertAppError), e => _alertAppError = e,
-            t => SettingsEditor.TryParseWhole(t, 25, 90, out var v) ? _editor.SetAlertAppSharePercent(v) : null, Strings.Settings_Error_AppShare);
+            t => SettingsEditor.TryParseWhole(t, SettingsEditor.MinAppSharePercent, SettingsEditor.MaxAppSharePercent, out var v) ? _editor.SetAlertAppSharePercent(v) : null, Strings.Settings_Error_AppShare);
     }
     public string HotkeyText
     {

@@ -28,7 +28,7 @@ namespace FreeMyMemory.ViewModels;
 /// signs in, whether or not it is allowed to.</summary>
 /// <remarks>
 /// <para>
-/// It looks at startup from where a person sits (Doc 10). Hiding something here
+/// It looks at startup from where a person sits. Hiding something here
 /// keeps the program and only stops it launching: it is the answer "it still
 /// starts", and turning it back on puts it exactly as we found it.
 /// </para>
@@ -167,8 +167,7 @@ public sealed class StartupViewModel : ObservableObject, IPage
         {
             // Both the registry walk and the record read run on a pool thread. The await resumes
             // on the dispatcher, so Rows is only touched on the UI thread.
-            var work = await Task.Run(() => (host.Startup.List(), host.Store.Peek()));
-            (entries, records) = work;
+            (entries, records) = await Task.Run(() => (host.Startup.List(), host.Store.Peek()));
         }
         catch (Exception ex)
         {
@@ -214,7 +213,7 @@ public sealed class StartupViewModel : ObservableObject, IPage
     /// <summary>
     /// The entry's live state, drawn from the last reading. A turn-on's impact
     /// is what turning it back on would cost, and a hidden entry is drawn
-    /// greyed (Doc 04, via the snapshot's hidden state).
+    /// greyed (via the snapshot's hidden state).
     /// </summary>
     private void Decorate(
         ItemRowViewModel row,
@@ -225,9 +224,9 @@ public sealed class StartupViewModel : ObservableObject, IPage
         if (!e.Enabled)
         {
             // Turning it on is what "revert" means for us, and it puts the state
-            // back exactly (Doc 09) — so the gentler wording stays while a person
+            // back exactly — so the gentler wording stays while a person
             // may still do that. Once someone has turned it back on themselves,
-            // or something else has restored it, the point is made (Doc 11).
+            // or something else has restored it, the point is made.
             _revertedByToggle.Remove(e.Id);
         }
 
@@ -249,7 +248,7 @@ public sealed class StartupViewModel : ObservableObject, IPage
 
     /// <summary>
     /// What it is and who put it there, for the description line. Shared with
-    /// the management window so the two never word the same fact differently.
+    /// the Turned Off page so the two never word the same fact differently.
     /// The source is always given, because without it "Microsoft" has nothing
     /// to be weighed against.
     /// </summary>
@@ -298,16 +297,15 @@ public sealed class StartupViewModel : ObservableObject, IPage
         {
             // Only the impact text is recomputed here. Revert state and context wait for the next
             // refresh.
-            if (row.Subject is StartupSubject s2)
-                row.ImpactText = StartupPage.ImpactText(StartupPage.Measure(s2.Entry, _groups, copies), Key);
+            if (row.Subject is StartupSubject subject)
+                row.ImpactText = StartupPage.ImpactText(StartupPage.Measure(subject.Entry, _groups, copies), Key);
         }
     }
 
     private void OnActionCompleted(object? sender, ActionResult r)
     {
         // Remember a successful revert even while the Startup page is off screen:
-        // the row is rebuilt when next shown, and the wording is decided by then
-        // (Doc 11).
+        // the row is rebuilt when next shown, and the wording is decided by then.
         if (sender is ItemRowViewModel { Subject: StartupSubject s } && StartupPage.IsReverted(r))
             _revertedByToggle.Add(s.Entry.Id);
 

@@ -81,7 +81,7 @@ namespace FreeMyMemory.Views
                 {
                     // The window is inactive: set its logical focus so it is restored on activation.
                     IInputElement? want = (replacement == null ? null : Find<ButtonBase>(replacement, static b => b.Focusable && b.IsEnabled && b.IsVisible))
-                        ?? (IInputElement?)header;
+                        ?? header;
 
                     if (win != null && want is not null)
                     {
@@ -108,7 +108,7 @@ namespace FreeMyMemory.Views
             // Depth-first, pre-order search that returns the first match, or null if there is
             // none. A child is tested before its descendants, so an outer match wins over one
             // nested inside it.
-            static T? Find<T>(DependencyObject root, System.Func<T, bool> match) where T : DependencyObject
+            static T? Find<T>(DependencyObject root, Func<T, bool> match) where T : DependencyObject
             {
                 for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
                 {
