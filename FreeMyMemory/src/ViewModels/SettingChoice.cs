@@ -10,12 +10,12 @@ namespace FreeMyMemory.ViewModels;
 /// switched off through <see cref="Sync"/>, so Settings shows the mode that is actually running.</summary>
 public sealed class SettingChoice : ObservableObject
 {
-    readonly Action select;
+    readonly Action _select;
     bool _isChecked;
 
     public SettingChoice(string group, string label, Action select)
     {
-        this.select = select;
+        _select = select;
         Group = group;
         Label = label;
     }
@@ -30,7 +30,7 @@ public sealed class SettingChoice : ObservableObject
         {
             // Checking does not store true; the choice stays unchecked until Sync confirms it.
             // Unchecking is stored directly.
-            if (value) select();
+            if (value) _select();
             else SetProperty(ref _isChecked, value);
         }
     }
